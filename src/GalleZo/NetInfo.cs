@@ -1,0 +1,4 @@
+using System.Management;
+using System.Security.Cryptography;
+
+namespace GalleZo;

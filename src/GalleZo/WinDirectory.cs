@@ -1,0 +1,4 @@
+using Syravan;
+using System.Web;
+
+namespace GalleZo;

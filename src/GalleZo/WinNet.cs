@@ -1,0 +1,4 @@
+using NetFwTypeLib;
+using System.Net.Sockets;
+
+namespace GalleZo;

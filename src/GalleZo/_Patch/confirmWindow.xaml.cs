@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace GalleZo._Patch {
+    /// <summary>
+    /// confirmWindow.xaml の相互作用ロジック
+    /// </summary>
+    public partial class ConfirmWindow : Window {
+        /// <summary>
+        /// When null the dialog only asks for confirmation and the source list stays disabled.
+        /// </summary>
+        public Syravan.AppData appData = null;
+        /// <summary>
+        /// Filled by the OK button only when the source list is enabled; otherwise it keeps its
+        /// initial empty value.
+        /// </summary>
+        public List<Tuple<Syravan.DestinationKey, Syravan.Source>> destinationToSources = new List<Tuple<Syravan.DestinationKey, Syravan.Source>>();
+        public List<Syravan.Server> servers = new List<Syravan.Server>();
+        public required string title;
+
+        public ConfirmWindow() {
+            InitializeComponent();
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e) {
+            Title = title;
+            textBlock.Text = (appData == null) ? L.i["MessageBoxMessage_GamePatchConfirm1"] : L.i["MessageBoxMessage_GamePatchConfirm2"];
+
+            if (appData == null) {
+                dstCheckBox.IsEnabled = false;
+                rootPathLiewView.IsEnabled = false;
+            } else {
+                dstCheckBox.IsChecked = false;
+                rootPathLiewView.IsEnabled = false;
+                // Each row is a copy built with with-expressions, so edits to rows never touch
+                // appData's own config.
+                rootPathLiewView.ItemsSource = appData.destinationToConfigMap.Select(kv => {
+                    string path;
+                    // A path already chosen for this destination overrides the config's default
+                    // source path.
+                    path = appData.destinationToSourcePathMap.TryGetValue(kv.Key, out var p) ? p : kv.Value.source.path;
+
+                    return Tuple.Create(kv.Key, kv.Value with {
+                        source = kv.Value.source with {
+                            path = path,
+                        },
+                    });
+                }).ToList();
+            }
+        }
+
+        private void dstCheckBox_Checked(object sender, RoutedEventArgs e) {
+            // IsChecked is bool?, so an indeterminate state also counts as enabled.
+            rootPathLiewView.IsEnabled = dstCheckBox.IsChecked != false;
+        }
+
+        private void rootPathLiewViewContextMenu_Opened(object sender, RoutedEventArgs e) {
+            int i = 0;
+            MenuItem rootPathLiewViewContextMenuModify = ((ContextMenu)sender).Items[i++] as MenuItem;
+            List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = App.getSelectedItems<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>(rootPathLiewView);
+
+            // Modify applies to exactly one destination, so it is disabled for zero or several
+            // selected rows.
+            rootPathLiewViewContextMenuModify.IsEnabled = (items.Count == 1);
+        }
+
+        private void rootPathLiewViewContextMenuModify_Click(object sender, RoutedEventArgs e) {
+            _ = rootPathLiewView.SelectedItem as Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>;
+        }
+
+        private void okButton_Click(object sender, RoutedEventArgs e) {
+            // The source list is enabled only while appData is set and the checkbox is checked, so
+            // only then are the rows copied out.
+            if (rootPathLiewView.IsEnabled) {
+                // This cast holds because Window_Loaded assigns a List of these tuples as
+                // ItemsSource.
+                List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = (List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>)rootPathLiewView.ItemsSource;
+
+                destinationToSources = items.Select(i => {
+                    return Tuple.Create(i.Item1, i.Item2.source);
+                }).ToList();
+            }
+            DialogResult = true;
+        }
+    }
+}
