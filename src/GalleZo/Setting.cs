@@ -27,6 +27,15 @@ public class Setting
     public string pw { get; set; }
 
     /// <summary>
+    /// The web server's domains ("host" or "host:port"), tried in order; the updater gets them
+    /// too, with the pipe name it connects to when the program must quit and the key it asks for
+    /// hashes with.
+    /// </summary>
+    public string[] domains { get; set; }
+    public string updatePipeName { get; set; }
+    public string updateKey { get; set; }
+
+    /// <summary>
     /// Each flag records whether that client-list column is chosen for display.
     /// </summary>
     public bool client_column_isOnline { get; set; }

@@ -106,6 +106,15 @@ namespace NetFwTypeLib
         NET_FW_IP_PROTOCOL_ANY = 256
     }
 
+    /// <summary>
+    /// Base of INetFwRule2, which redeclares every member; only its IID is needed, for Add.
+    /// </summary>
+    [Guid("AF230D27-BABA-4E42-ACED-F524F22CFCE2"), ComImport]
+    [System.Runtime.InteropServices.TypeIdentifier]
+    public interface INetFwRule
+    {
+    }
+
     [Guid("9C27C8DA-189B-4DDE-89F7-8B39A316782C"), ComImport]
     [System.Runtime.InteropServices.TypeIdentifier]
     public interface INetFwRule2 : INetFwRule

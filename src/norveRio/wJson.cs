@@ -85,7 +85,7 @@ namespace norveRio {
 		#endregion
 		#region Serialize
 
-		public static string? serialize(object? data, bool indent) {
+		public static string? serialize(object? data, bool indent = false) {
 			JsonSerializerOptions options = new JsonSerializerOptions {
 				DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
 				Encoder = javaScriptEncoder,

@@ -1,0 +1,14 @@
+namespace norveRio {
+	/// <summary>
+	/// A pair that serialises as {"a":...,"b":...}.
+	/// </summary>
+	public class strA<TA, TB> {
+		public TA a { get; set; }
+		public TB b { get; set; }
+
+		public strA(TA a, TB b) {
+			this.a = a;
+			this.b = b;
+		}
+	}
+}
