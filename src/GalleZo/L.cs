@@ -68,6 +68,8 @@ public sealed class L
         { "MessageBoxMessage_MicVolume", "클라이언트가 부팅될 때 맞출 마이크(입력 장치) 볼륨입니다." },
         { "MessageBoxMessage_Sunshine", "클라이언트에서 썬샤인을 실행하여 문라이트의 접속을 받을 수 있게 할지 여부입니다." },
         { "MessageBoxMessage_Moonlight", "클라이언트에서 문라이트를 실행하여 썬샤인이 실행 중인 PC에 접속할 수 있게 할지 여부입니다." },
+        { "MessageBoxMessage_MoonlightNoAddress", "이 클라이언트의 IP 주소가 없습니다." },
+        { "MessageBoxMessage_MoonlightFailed", "문라이트 접속에 실패했습니다.\r\n\r\n{0}" },
 
         { "ComboBoxItem_Noname", "이름 없음" },
         { "DriveCleanupStatus_Game", "게임" },

@@ -40,13 +40,19 @@ public class ClientRecovery
     public string nicDriver { get; set; }
 
     public System.UInt64 personalDiskSize { get; set; }
+    public bool personalIsEnabled { get; set; }
     public bool powerSavingMode { get; set; }
+
+    public System.Collections.Generic.List<ProcessNetworkRateLimit>? processNetworkRateLimits { get; set; }
 
     public System.Collections.Generic.SortedSet<string>? _primaryServerIds { get; set; }
 
     public PxeType pxeType { get; set; }
     public bool secureBoot { get; set; }
     public SsdVhdTransferType ssdVhdTransferType { get; set; }
+
+    public bool? useMonitorOutputOrder { get; set; }
+    public string? vanguardDriverPath { get; set; }
 
     public string addressIpStr => this.addressIp > 0 ? norveRio.wCommon.ipUIntToString((uint)this.addressIp) : "-";
 
@@ -86,7 +92,8 @@ public class ClientRecovery
     public string macStrLower => this.macStr.ToLowerInvariant();
     public string netmaskIpStr => this.netmaskIp > 0 ? norveRio.wCommon.ipUIntToString((uint)this.netmaskIp) : "-";
 
-    public System.Windows.Media.Imaging.BitmapImage? permanentIcon => this.isPermanent ? GalleZo.IconSet.mstscax_13546 : null;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public object? permanentIcon => this.isPermanent ? GalleZo.IconSet.mstscax_13546 : null;
 
     #endregion
 
@@ -123,17 +130,22 @@ public class ClientRecovery
 
         if (this.nicDriver?.Length > 0) return true;
 
-        if (this.personalDiskSize > 0 || this.powerSavingMode) return true;
+        if (this.personalDiskSize > 0 || this.personalIsEnabled || this.powerSavingMode) return true;
+
+        if (this.processNetworkRateLimits?.Count > 0) return true;
 
         if (this._primaryServerIds?.Count > 0) return true;
 
-        // Auto is the default PXE type and None the default transfer type; any other value counts
-        // as set.
-        if (this.pxeType != PxeType.Auto) return true;
+        // Normal (0) is the default PXE type and None the default transfer type; any other value
+        // counts as set.
+        if (this.pxeType != PxeType.Normal) return true;
 
         if (this.secureBoot) return true;
 
         if (this.ssdVhdTransferType != SsdVhdTransferType.None) return true;
+
+        // Unset (null) is the default monitor output order, whichever way it is shown.
+        if (this.useMonitorOutputOrder != null || this.vanguardDriverPath?.Length > 0) return true;
 
         return false;
     }

@@ -8,6 +8,60 @@ using System.ComponentModel;
 namespace Syravan
 {
     /// <summary>
+    /// What a server machine reports while connected. There is one object per machine, kept in a
+    /// cache keyed by WmscId, so every Server object of that machine reads the same state; the
+    /// channel fills it.
+    /// </summary>
+    public class ServerLive : INotifyPropertyChanged
+    {
+        private static readonly ConcurrentDictionary<string, ServerLive> map = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>
+        /// Never null: the first call for a machine creates its entry.
+        /// </summary>
+        public static ServerLive get(GalleZo.WmscId id)
+        {
+            return map.GetOrAdd(id.ToString(), _ => new ServerLive());
+        }
+
+        public bool isOnline { get; set; }
+        /// <summary>
+        /// Open PatchWindows of this server; they add and remove themselves under lock.
+        /// </summary>
+        public List<Window> patchWindows = new();
+
+        private ServerLivePatch? _patch;
+        /// <summary>
+        /// Setting it also points the patch back at this object.
+        /// </summary>
+        public ServerLivePatch? patch
+        {
+            get { return _patch; }
+            set
+            {
+                _patch = value;
+                if (value != null)
+                    value.live = this;
+            }
+        }
+        public ServerRecovery? recovery { get; set; }
+        public ServerLiveNat? nat { get; set; }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+        public void changed(string? propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+        public void changedAll(long timer)
+        {
+            changed(null);
+            patch?.changedAll();
+            recovery?.changedAll(timer);
+            nat?.changedAll();
+        }
+    }
+
+    /// <summary>
     /// Live view of address mappings; changedAll raises a null-name change on this object and then
     /// on every mapping, so bindings re-read all computed strings at once.
     /// </summary>

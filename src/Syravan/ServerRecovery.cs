@@ -39,4 +39,31 @@ namespace Syravan
             }
         }
     }
+
+    /// <summary>
+    /// One volume cache of a recovery server, as the channel reports it.
+    /// </summary>
+    public class VolumeCache : INotifyPropertyChanged
+    {
+        /// <summary>
+        /// Bytes the cache holds; the cache has content when this is above 0.
+        /// </summary>
+        public long usedSize { get; set; }
+
+        public bool has()
+        {
+            return usedSize > 0;
+        }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        public void changed(string? propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+        public void changedAll(long timer)
+        {
+            changed(null);
+        }
+    }
 }

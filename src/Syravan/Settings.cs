@@ -15,7 +15,8 @@ namespace Syravan {
     public ulong ramWritebackSize { get; set; }
 
     #region getter
-    public BitmapImage diskIcon => disk?.icon;
+    [System.Text.Json.Serialization.JsonIgnore]
+    public object diskIcon => disk?.icon;
     /// <summary>
     /// With no disk, shows the key as eight hex digits, so key 255 shows as "? (000000FF)".
     /// </summary>

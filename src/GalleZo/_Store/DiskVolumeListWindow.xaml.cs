@@ -1,3 +1,4 @@
+using Syravan;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,0 +1,150 @@
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Text.Json.Serialization;
+using System.Windows;
+using GalleZo;
+using norveRio;
+
+namespace Syravan;
+
+/// <summary>
+/// A client PC of a store. Only the stored settings go to JSON: the client is sent back to the
+/// server whole, so the store link is a field and everything read from links or live data is
+/// [JsonIgnore].
+/// </summary>
+public class Client : INotifyPropertyChanged, IComparable<Client>
+{
+    public string _id { get; set; }
+    /// <summary>
+    /// Seat number; 0 means none is assigned yet.
+    /// </summary>
+    public int number { get; set; }
+    public string? name { get; set; }
+    public string? groupName { get; set; }
+    public string? comment { get; set; }
+    public ClientRecovery? recovery { get; set; }
+    public ClientPatch? patch { get; set; }
+    public ClientStreamCloud? streamCloud { get; set; }
+
+    /// <summary>
+    /// Set by Store.validate; wmscId and the live parts need it.
+    /// </summary>
+    public Store? store;
+    private WmscId? _wmscId;
+
+    /// <summary>
+    /// Kept until the store id or the client id changes.
+    /// </summary>
+    [JsonIgnore]
+    public WmscId wmscId => _wmscId is { } i && i.id0 == store?._id && i.id1 == _id ? i : (_wmscId = new WmscId(this));
+
+    /// <summary>
+    /// null until the agent has reported, or while the client has no store.
+    /// </summary>
+    [JsonIgnore]
+    public ClientLive? live0 => store != null ? ClientLive.find(wmscId) : null;
+    // live and live0 both read the agent's live data.
+    [JsonIgnore]
+    public ClientLive? live => live0;
+    [JsonIgnore]
+    public ClientLiveStreamCloud? liveStreamCloud => live0?.streamCloud;
+
+    #region 속성
+
+    [JsonIgnore]
+    public string? groupNameLower => groupName?.ToLowerInvariant();
+    /// <summary>
+    /// The name, or the seat number when the name is empty.
+    /// </summary>
+    [JsonIgnore]
+    public string nameOrNumber => string.IsNullOrEmpty(name) ? number.ToString() : name;
+    [JsonIgnore]
+    public string nameOrNumberLower => nameOrNumber.ToLowerInvariant();
+
+    /// <summary>
+    /// File name of the first file disk in the client's disk settings; null when there is none.
+    /// </summary>
+    [JsonIgnore]
+    public string? firstDiskFileName => Path.GetFileName(recovery?.diskSettings?.Find(i => i.disk?.type == DiskType.File)?.disk.filePath);
+
+    /// <summary>
+    /// Sort key of the state, highest first: 2 when the agent is online, 1 when only the
+    /// stream-cloud side is, 0 otherwise.
+    /// </summary>
+    [JsonIgnore]
+    public int iconInt => live0?.isOnline == true ? 2 : liveStreamCloud?.isOnline == true ? 1 : 0;
+
+    #endregion
+
+    /// <summary>
+    /// Starts Moonlight (Moonlight\Moonlight.exe next to the program) on this PC's desktop, served
+    /// by its Sunshine at the client's address; a missing address or a failed start is shown in a
+    /// message box.
+    /// </summary>
+    public void remoteMoonlight()
+    {
+        try
+        {
+            if (!(recovery?.addressIp > 0))
+                throw new InvalidOperationException(L.i["MessageBoxMessage_MoonlightNoAddress"]);
+
+            using var process = Process.Start(new ProcessStartInfo(Path.Combine(wCommon.baseDirectory, "Moonlight", "Moonlight.exe"))
+            {
+                ArgumentList = { "stream", wCommon.ipUIntToString((uint)recovery.addressIp), "Desktop" },
+                UseShellExecute = false,
+            });
+        }
+        catch (Exception e)
+        {
+            MessageBox.Show(string.Format(L.i["MessageBoxMessage_MoonlightFailed"], e.Message), $"{store?.name} - {nameOrNumber}", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+    }
+
+    /// <summary>
+    /// Orders by seat number, then by address and MAC, which tell collected clients (all numbered
+    /// 0) apart.
+    /// </summary>
+    public int CompareTo(Client? other)
+    {
+        if (other == null)
+            return 1;
+
+        var result = number.CompareTo(other.number);
+        if (result != 0)
+            return result;
+
+        result = (recovery?.addressIp ?? 0).CompareTo(other.recovery?.addressIp ?? 0);
+        if (result != 0)
+            return result;
+
+        return string.CompareOrdinal(recovery?.mac, other.recovery?.mac);
+    }
+
+    /// <summary>
+    /// Lists without columns (collected clients) show address, MAC and comment.
+    /// </summary>
+    public override string ToString() => $"{recovery?.addressIpStr ?? "-"} {recovery?.macStr ?? "-"} {comment}".TrimEnd();
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    public void changed(string? propertyName = null)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
+    public void changedAll(long timer)
+    {
+        changed(null);
+        live0?.changedAll(timer);
+    }
+}
+
+/// <summary>
+/// Stream-cloud settings of a client; null is shown like true.
+/// </summary>
+public class ClientStreamCloud
+{
+    public bool? runSunshine { get; set; }
+    public bool? runMoonlight { get; set; }
+}

@@ -1,0 +1,24 @@
+using norveRio;
+
+namespace Syravan;
+
+/// <summary>
+/// A physical disk of a server or client, as the channel reports it.
+/// </summary>
+public class DiskLive
+{
+    /// <summary>
+    /// The physical drive number, the one Disk.physicalDrive stores.
+    /// </summary>
+    public int index { get; set; }
+    public string? name { get; set; }
+    /// <summary>
+    /// In bytes.
+    /// </summary>
+    public long size { get; set; }
+
+    /// <summary>
+    /// Lists without columns show a disk as "0: model (size)".
+    /// </summary>
+    public override string ToString() => $"{index}: {name} ({wCommon.byteSizeToString(size)})";
+}
