@@ -1,0 +1,55 @@
+extern alias stub;
+using System.Net;
+using norveRio;
+
+namespace GalleZo.Tests;
+
+/// <summary>
+/// The web server stand-in (stubs/ManagerServer) started on a loopback port, and the program's
+/// request forms for logging in and registering.
+/// </summary>
+public sealed class StandIn : IAsyncDisposable
+{
+    public static readonly HashSet<HttpStatusCode> successStatus = [HttpStatusCode.OK, HttpStatusCode.BadRequest, HttpStatusCode.Unauthorized, HttpStatusCode.Forbidden, HttpStatusCode.NotFound, HttpStatusCode.Conflict];
+    public static readonly wEncDec encDec = new();
+
+    readonly Microsoft.AspNetCore.Builder.WebApplication app;
+    public readonly wDomainSet domainSet;
+
+    StandIn(Microsoft.AspNetCore.Builder.WebApplication app, string domain)
+    {
+        this.app = app;
+        domainSet = new wDomainSet([domain]);
+    }
+
+    public static async Task<StandIn> start()
+    {
+        string domain = $"127.0.0.1:{HttpClientTests.freePort()}";
+        var app = stub::ManagerServer.ManagerServerApp.build(["--urls", $"http://{domain}"]);
+        await app.StartAsync();
+        return new StandIn(app, domain);
+    }
+
+    public async ValueTask DisposeAsync() => await app.DisposeAsync();
+
+    /// <summary>
+    /// The __auth value of LoginWindow: the encrypted id (trimmed, lower case) and password.
+    /// </summary>
+    public static string auth(string id, string pw) => encDec.encryptStr("_id=" + encDec.encryptStr(id.Trim().ToLowerInvariant()) + "&pw=" + encDec.encryptStr(pw));
+
+    public async Task<wHttpClientContext> call(string path, string? auth, string? content = null, bool json = false)
+    {
+        var context = new wHttpClientContext { requestContent = content, requestTimeout = 10000 };
+        if (json)
+            context.requestContentType = "application/json";
+        if (auth != null)
+            context.addRequestHeader("__auth", auth);
+        return await wHttpClient.request("http", domainSet, path, successStatus, context);
+    }
+
+    public async Task<string> register(string id, string pw, string tel)
+    {
+        var context = await call("/Manager/Register", null, $"type=0&id={id}&pw={pw}&name=%EA%B4%80%EB%A6%AC%EC%9E%90&tel={tel}");
+        return System.Text.Encoding.UTF8.GetString(context.responseContentBytes ?? []);
+    }
+}

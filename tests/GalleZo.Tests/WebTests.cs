@@ -1,0 +1,44 @@
+using System.Net;
+using norveRio;
+using Syravan;
+using Xunit;
+
+namespace GalleZo.Tests;
+
+public class WebTests
+{
+    [Fact]
+    public async Task login_accepts_the_right_password_only()
+    {
+        await using var server = await StandIn.start();
+        Assert.Equal("Success", await server.register("boss", "password1", "010-1234-5678"));
+
+        Assert.Equal(HttpStatusCode.OK, (await server.call("/Manager/Login", StandIn.auth(" Boss ", "password1"))).responseStatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.call("/Manager/Login", StandIn.auth("boss", "password2"))).responseStatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await server.call("/Manager/StoreGetList", null)).responseStatusCode);
+    }
+
+    [Fact]
+    public async Task store_list_decrypts_into_stores_and_an_edit_comes_back_from_StoreGet()
+    {
+        await using var server = await StandIn.start();
+        await server.register("boss", "password1", "010-1234-5678");
+        string auth = StandIn.auth("boss", "password1");
+
+        // StoreRegisterWindow's request, then StoreControl's list.
+        var register = await server.call("/Manager/StoreRegister", auth, wJson.serialize(new { licenseCount = 5, licenseTypeIndex = (int)LicenseType.Long, managerId = "boss", storeName = "강남점" }), true);
+        Assert.Equal(HttpStatusCode.OK, register.responseStatusCode);
+        var list = await server.call("/Manager/StoreGetList", auth);
+        Assert.True(wJson.deserialize(out List<Store> stores, StandIn.encDec.decryptDecompress(list.responseContentBytes)));
+        var store = Assert.Single(stores);
+        Assert.Equal(("강남점", "boss", LicenseType.Long, 0, 0), (store.name, store._managerId, store.licenseType, store.serverCount, store.clientCount));
+
+        // SettingControl's edit, then StoreWindow's get.
+        var update = await server.call("/Manager/StoreUpdate", auth, wJson.serialize(new { featureTypeSet = new SortedSet<FeatureType> { FeatureType.Recovery, FeatureType.Patch }, licenseCount = 0, licenseType = (int)LicenseType.Monthly, storeId = store._id, managerId = "boss", name = "역삼점" }), true);
+        Assert.Equal(HttpStatusCode.OK, update.responseStatusCode);
+        var get = await server.call("/Manager/StoreGet", auth, $"_storeId={store._id}");
+        Assert.True(wJson.deserialize(out Store edited, StandIn.encDec.decryptDecompress(get.responseContentBytes)));
+        Assert.Equal(("역삼점", LicenseType.Monthly, 0), (edited.name, edited.licenseType, edited.licenseCount));
+        Assert.Equal(new[] { FeatureType.Recovery, FeatureType.Patch }, edited.featureTypeSet);
+    }
+}
