@@ -42,6 +42,10 @@ public class ClientLive : INotifyPropertyChanged
 
     public bool isOnline { get; set; }
     /// <summary>
+    /// wCommon.getTimerMsLong() of the last status that named this machine.
+    /// </summary>
+    public long timer;
+    /// <summary>
     /// The "OS / version / elapsed" text as the channel builds it.
     /// </summary>
     public string? versionStr { get; set; }
@@ -66,8 +70,14 @@ public class ClientLive : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
+    /// <summary>
+    /// A machine no status has named for 5 s counts as offline (only the low 32 bits of the timers
+    /// are compared, as for ServerLive).
+    /// </summary>
     public void changedAll(long timer)
     {
+        if (isOnline && unchecked((int)timer - (int)this.timer) > 5000)
+            isOnline = false;
         changed(null);
     }
 }

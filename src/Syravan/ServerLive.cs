@@ -26,9 +26,15 @@ namespace Syravan
 
         public bool isOnline { get; set; }
         /// <summary>
-        /// Open PatchWindows of this server; they add and remove themselves under lock.
+        /// wCommon.getTimerMsLong() of the last status that named this machine.
         /// </summary>
-        public List<Window> patchWindows = new();
+        public long timer;
+        private List<Window>? _patchWindows;
+        /// <summary>
+        /// Open PatchWindows of this server; they add and remove themselves under lock. Made on
+        /// first use, so a ServerLive can exist where the window types are not loaded.
+        /// </summary>
+        public List<Window> patchWindows => System.Threading.LazyInitializer.EnsureInitialized(ref _patchWindows);
 
         private ServerLivePatch? _patch;
         /// <summary>
@@ -52,8 +58,14 @@ namespace Syravan
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
+        /// <summary>
+        /// A machine no status has named for 5 s counts as offline. Callers pass either timer form,
+        /// so only the low 32 bits are compared.
+        /// </summary>
         public void changedAll(long timer)
         {
+            if (isOnline && unchecked((int)timer - (int)this.timer) > 5000)
+                isOnline = false;
             changed(null);
             patch?.changedAll();
             recovery?.changedAll(timer);

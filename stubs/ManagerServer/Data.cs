@@ -445,6 +445,21 @@ public sealed class Data
         return Results.NotFound();
     }
 
+    /// <summary>
+    /// For the hub: the server and client ids of the named stores the caller may see; null when
+    /// the caller is not logged in.
+    /// </summary>
+    public List<(string storeId, string[] serverIds, string[] clientIds)>? status(string? auth, IEnumerable<string> storeIds)
+    {
+        lock (sync)
+        {
+            if (authenticate(auth) is not { } manager)
+                return null;
+            string[] ids(JsonObject store, string key) => array(store, key).Select(i => str(i?["_id"]) ?? "").ToArray();
+            return storeIds.Select(i => findStore(manager, i)).OfType<JsonObject>().Select(i => (str(i["_id"])!, ids(i, "servers"), ids(i, "clients"))).ToList();
+        }
+    }
+
     #endregion
 
     #region Logs

@@ -171,7 +171,7 @@ namespace GalleZo._Main {
                 // An already open window for the same store id is brought up instead of opening a
                 // second one.
                 if(!WindowMap.show(key)){
-                    _=WindowMap.set(key,new StoreWindow {
+                    WindowMap.set(key,new StoreWindow {
                         _storeId = store._id
                     });
                 }

@@ -124,7 +124,7 @@ namespace GalleZo._Patch
             }
 
             // Free the name in WindowMap so the window can be opened again.
-            _ = WindowMap.remove(this.windowName);
+            WindowMap.remove(this.windowName);
         }
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
@@ -432,7 +432,7 @@ namespace GalleZo._Patch
             };
 
             // WindowMap.remove in Window_Closed frees this name again.
-            _ = WindowMap.set(windowName, window, true);
+            WindowMap.set(windowName, window, true);
         }
 
         private void gameListViewContextMenu_Opened(object sender, RoutedEventArgs e)
