@@ -216,6 +216,26 @@ public static class Wmsc
         }
     }
 
+    /// <summary>
+    /// Runs a consumer on the UI thread.
+    /// </summary>
+    static void post(Action action)
+    {
+        Application.Current?.Dispatcher.BeginInvoke(action);
+    }
+
+    /// <summary>
+    /// Hands a reply on the UI thread to the window registered under the name, when it is a T.
+    /// </summary>
+    static void toWindow<T>(string windowName, Action<T> action) where T : Window
+    {
+        post(() =>
+        {
+            if (WindowMap.get(windowName) is T window)
+                action(window);
+        });
+    }
+
     #region Frames
 
     /// <summary>
