@@ -27,6 +27,7 @@ public partial class App : Application
     public static readonly HashSet<HttpStatusCode> httpSuccessStatus = [HttpStatusCode.OK, HttpStatusCode.BadRequest, HttpStatusCode.Unauthorized, HttpStatusCode.Forbidden, HttpStatusCode.NotFound, HttpStatusCode.Conflict];
 
     public static string auth, id, idEnc, pwEnc;
+    public static string admin => auth;
     /// <summary>
     /// Super administrator, from the /admin switch: shows the delete-completely menus and keeps
     /// the credentials out of GalleZo.json.

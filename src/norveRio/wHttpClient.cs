@@ -28,6 +28,24 @@ namespace norveRio {
 		public HttpStatusCode responseStatusCode { get; set; }
 		public byte[]? responseContentBytes { get; set; }
 		internal Dictionary<string, string> responseHeaders = new(StringComparer.OrdinalIgnoreCase);
+		internal readonly string path = "";
+
+		public wHttpClientContext() {
+		}
+
+		/// <summary>
+		/// A form request to path, given without its leading slash ("Manager/Register").
+		/// </summary>
+		public wHttpClientContext(string path, string content) {
+			this.path = path;
+			requestContent = content;
+		}
+
+		/// <summary>
+		/// Success only for status 200.
+		/// </summary>
+		public wHttpClientResult result => new(responseStatusCode == HttpStatusCode.OK ? NetworkCredentialStatus.Success : NetworkCredentialStatus.Failure);
+		public string resultString => Encoding.UTF8.GetString(responseContentBytes ?? []);
 
 		public void addRequestHeader(string name, string value) {
 			requestHeaders.Add(new(name, value));
@@ -38,6 +56,17 @@ namespace norveRio {
 		/// </summary>
 		public string? tryGetFirstResponseHeader(string name) {
 			return responseHeaders.TryGetValue(name, out var value) ? value : null;
+		}
+
+		/// <summary>
+		/// Sends the request to path over the domains; a non-null admin is the logged-in manager's
+		/// __auth.
+		/// </summary>
+		internal async Task run(object? admin, wDomainSet domainSet, IReadOnlySet<HttpStatusCode> successStatus) {
+			if (admin != null) {
+				addRequestHeader("__auth", admin.ToString()!);
+			}
+			await wHttpClient.request("http", domainSet, "/" + path, successStatus, this).ConfigureAwait(false);
 		}
 
 		internal HttpRequestMessage createRequest(string url) {
@@ -53,6 +82,10 @@ namespace norveRio {
 			return request;
 		}
 	}
+
+	public enum NetworkCredentialStatus { Success, Failure }
+
+	public sealed record wHttpClientResult(NetworkCredentialStatus status);
 
 	/// <summary>
 	/// HTTP requests that never throw: the context carries the answer.

@@ -47,9 +47,15 @@ public sealed class StandIn : IAsyncDisposable
         return await wHttpClient.request("http", domainSet, path, successStatus, context);
     }
 
-    public async Task<string> register(string id, string pw, string tel)
+    /// <summary>
+    /// ManagerWindow's register request and what it reads of the answer: type 0 (register me), or
+    /// type 1 (register another) with the logged-in manager's auth as admin.
+    /// </summary>
+    public async Task<(NetworkCredentialStatus status, RegisterResult result)> register(string id, string pw, string tel, string? admin = null)
     {
-        var context = await call("/Manager/Register", null, $"type=0&id={id}&pw={pw}&name=%EA%B4%80%EB%A6%AC%EC%9E%90&tel={tel}");
-        return System.Text.Encoding.UTF8.GetString(context.responseContentBytes ?? []);
+        var form = new Dictionary<string, string> { { "type", admin == null ? "0" : "1" }, { "id", id }, { "pw", pw }, { "name", "관리자" }, { "tel", tel } };
+        var context = new wHttpClientContext("Manager/Register", BuilderObject.format(form));
+        await context.run(admin, domainSet, successStatus);
+        return (context.result.status, BuilderObject.parse(context.resultString));
     }
 }

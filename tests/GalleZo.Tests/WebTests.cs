@@ -11,7 +11,7 @@ public class WebTests
     public async Task login_accepts_the_right_password_only()
     {
         await using var server = await StandIn.start();
-        Assert.Equal("Success", await server.register("boss", "password1", "010-1234-5678"));
+        Assert.Equal((NetworkCredentialStatus.Success, RegisterResult.Success), await server.register("boss", "password1", "010-1234-5678"));
 
         Assert.Equal(HttpStatusCode.OK, (await server.call("/Manager/Login", StandIn.auth(" Boss ", "password1"))).responseStatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.call("/Manager/Login", StandIn.auth("boss", "password2"))).responseStatusCode);

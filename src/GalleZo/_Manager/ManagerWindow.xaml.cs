@@ -128,7 +128,7 @@ namespace GalleZo._Manager {
                 if (wControlForm.isError(
                         pwTextBlock1.wTagName("비밀번호").wRequired(pwPasswordBox1.Password.Length > 0, () => pwPasswordBox1.Password.notParseStringPw(8, 64)) |
                         pwTextBlock2.wTagName("비밀번호확인").wRequired(pwPasswordBox1.Password.Length > 0 || pwPasswordBox2.Password.Length > 0) |
-                        wControlText.Run(pwPasswordBox2, "비밀번호확인", 8, 64, EnumInputString.Password, false, () => pwPasswordBox1.Password == pwPasswordBox2.Password, "비밀번호가 일치하지 않습니다.") |
+                        wControlText.Run(pwPasswordBox2, "비밀번호확인", 8, 64, EnumInputString.Password, true, () => pwPasswordBox1.Password == pwPasswordBox2.Password, "비밀번호가 일치하지 않습니다.") |
                         wControlText.Run(nameTextBox, "이름", 2, 20, EnumInputString.Hangul, false) |
                         wControlText.Run(telTextBox, "전화번호", 10, 12, EnumInputString.Phone, false)
                     ) != null)
