@@ -227,7 +227,7 @@ public static class Wmsc
     /// <summary>
     /// Hands a reply on the UI thread to the window registered under the name, when it is a T.
     /// </summary>
-    static void toWindow<T>(string windowName, Action<T> action) where T : Window
+    static void toWindow<T>(string windowName, Action<T> action) where T : class
     {
         post(() =>
         {
