@@ -3,7 +3,9 @@ using System.Net.WebSockets;
 using System.Threading;
 using System.Threading.Channels;
 using System.Windows;
+using System.Windows.Media.Imaging;
 using GalleZo._Patch;
+using GalleZo._Store;
 using norveRio;
 using Syravan;
 
@@ -45,8 +47,10 @@ namespace GalleZo;
  *                             uint writebackRamSize, bool streamCloudIsOnline, bool isRunningSunshine
  *   DriveListRequest      string windowName
  *   DriveListResponse     string windowName, list<drive>: char drive, string label, long totalSize, long freeSize
+ *   DriveFormatRequest    char drive
  *   DiskListRequest       string windowName
  *   DiskListResponse      string windowName, list<disk>: int index, string name, long size
+ *   DiskCleanRequest      int index
  *   DirFileListRequest    string windowName, string directory, string pattern
  *   DirFileListResponse   string windowName, string directory, string pattern, bool isListed,
  *                           [if isListed] list<dirFile>: string name, uint fileAttributes, long size,
@@ -55,6 +59,8 @@ namespace GalleZo;
  *   LogListResponse       list<logFile>: string name, long size
  *   LogContentRequest     string fileName
  *   LogContentResponse    string fileName, string content
+ *   LogDeleteRequest      list<string fileName>
+ *   CommandRunRequest     string command
  *   ProcessListRequest    -
  *   ProcessListResponse   list<process>: uint pid, string processName, uint sid, string userName,
  *                           double load, ulong workingSet, string title, string fileName
@@ -65,6 +71,7 @@ namespace GalleZo;
  *     RebootRequest       list<string clientId>, byte type
  *     PowerOffRequest     list<string clientId>, byte type
  *     CollectClientsRequest -
+ *     CollectClientsResponse list<client>: string mac, long addressIp, long gatewayIp, string comment
  *     VhdCreateChild      long parentDiskKey, string fileName, DateTime utcNow
  *   Module PatchServer:
  *     AppDatasRequest     -
@@ -208,6 +215,64 @@ public static class Wmsc
                 case WmscPacketId.StatusResponse:
                     applyStatus(body, wCommon.getTimerMsLong());
                     break;
+                case WmscPacketId.DriveListResponse:
+                    if (readDriveList(body) is var (driveWindowName, drives))
+                        post(() =>
+                        {
+                            switch (WindowMap.get(driveWindowName))
+                            {
+                                case DiskVolumeListWindow window: window.setDrives(drives); break;
+                                case DiskLogicalWindow window: window.setDrives(drives); break;
+                                case RemoteFileSelectWindow window: window.setDrives(drives); break;
+                            }
+                        });
+                    break;
+                case WmscPacketId.DiskListResponse:
+                    if (readDiskList(body) is var (diskWindowName, disks))
+                        post(() =>
+                        {
+                            switch (WindowMap.get(diskWindowName))
+                            {
+                                case DiskVolumeListWindow window: window.setDisks(disks); break;
+                                case DiskPhysicalWindow window: window.setDisks(disks); break;
+                            }
+                        });
+                    break;
+                case WmscPacketId.DirFileListResponse:
+                    if (readDirFileList(body) is var (dirWindowName, directory, pattern, dirFiles))
+                        toWindow<RemoteFileSelectWindow>(dirWindowName, w => w.setDirFiles(directory, pattern, dirFiles));
+                    break;
+                case WmscPacketId.LogListResponse:
+                    if (readLogList(body) is { } logFileInfos)
+                        toWindow<LogWindow>($"LogWindow {sender}", w => w.setLogListBox(logFileInfos));
+                    break;
+                case WmscPacketId.LogContentResponse:
+                    if (readLogContent(body) is var (logFileName, content))
+                        toWindow<LogWindow>($"LogWindow {sender}", w => w.setLogTextBox(logFileName, content));
+                    break;
+                case WmscPacketId.ProcessListResponse:
+                    if (readProcessList(body) is { } processLives)
+                        toWindow<ProcessListWindow>($"ProcessListWindow {sender}", w => w.setProcessListView(processLives));
+                    break;
+                case WmscPacketId.FileIconListResponse:
+                    if (readFileIconList(body) is { } icons)
+                        toWindow<ProcessListWindow>($"ProcessListWindow {sender}", w =>
+                        {
+                            SortedDictionary<string, Tuple<byte[]?, BitmapImage?>> iconMap = new(StringComparer.OrdinalIgnoreCase);
+                            foreach (var (fileName, icon) in icons)
+                                iconMap[fileName] = Tuple.Create(icon, IconSet.load(icon));
+                            w.setIcons(iconMap);
+                        });
+                    break;
+                case WmscPacketId.Module:
+                    switch (openModule(body))
+                    {
+                        case (WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.CollectClientsResponse):
+                            if (readCollectClients(body) is { } clients)
+                                toWindow<CollectClientsWindow>($"CollectClientsWindow {sender.id0}", w => w.addClients(clients));
+                            break;
+                    }
+                    break;
             }
         }
         catch (Exception e)
@@ -226,8 +291,10 @@ public static class Wmsc
 
     /// <summary>
     /// Hands a reply on the UI thread to the window registered under the name, when it is a T.
+    /// T is not constrained to Window: that constraint would load WPF with Wmsc, which the tests
+    /// cannot.
     /// </summary>
-    static void toWindow<T>(string windowName, Action<T> action) where T : Window
+    static void toWindow<T>(string windowName, Action<T> action) where T : class
     {
         post(() =>
         {
@@ -335,9 +402,19 @@ public static class Wmsc
         send(WmscPacketId.DriveListRequest, wmscId, ms => ms.writeString(windowName));
     }
 
+    public static void sendDriveFormatRequest(WmscId wmscId, char drive)
+    {
+        send(WmscPacketId.DriveFormatRequest, wmscId, ms => ms.write((ushort)drive));
+    }
+
     public static void sendDiskListRequest(WmscId wmscId, string windowName)
     {
         send(WmscPacketId.DiskListRequest, wmscId, ms => ms.writeString(windowName));
+    }
+
+    public static void sendDiskCleanRequest(WmscId wmscId, int index)
+    {
+        send(WmscPacketId.DiskCleanRequest, wmscId, ms => ms.write(index));
     }
 
     public static void sendDirFileListRequest(WmscId wmscId, string windowName, string directory, string pattern)
@@ -358,6 +435,16 @@ public static class Wmsc
     public static void sendLogContentRequest(WmscId wmscId, string logFileName)
     {
         send(WmscPacketId.LogContentRequest, wmscId, ms => ms.writeString(logFileName));
+    }
+
+    public static void sendLogDeleteRequest(WmscId wmscId, List<string> logFileNames)
+    {
+        send(WmscPacketId.LogDeleteRequest, wmscId, ms => writeList(ms, logFileNames, ms.writeString));
+    }
+
+    public static void sendCommandRunRequest(WmscId wmscId, string command)
+    {
+        send(WmscPacketId.CommandRunRequest, wmscId, ms => ms.writeString(command));
     }
 
     public static void sendProcessListRequest(WmscId wmscId)
@@ -672,6 +759,16 @@ public static class Wmsc
         foreach (var (fileName, icon) in icons)
             map[fileName] = icon.Length > 0 ? icon : null;
         return map;
+    }
+
+    /// <summary>
+    /// The PCs a recovery server found on its network, as new clients that hold only these fields.
+    /// </summary>
+    internal static Client[]? readCollectClients(wMemoryStream ms)
+    {
+        return readArray(ms, i => i.readString(out string mac) && i.read(out long addressIp) && i.read(out long gatewayIp) && i.readString(out string comment)
+            ? new Client { comment = comment, recovery = new ClientRecovery { mac = mac, addressIp = addressIp, gatewayIp = gatewayIp } }
+            : null);
     }
 
     internal static List<AppData>? readAppDatas(wMemoryStream ms)

@@ -17,6 +17,8 @@ public class DiskLive
     /// </summary>
     public long size { get; set; }
 
+    public string sizeStr => wCommon.byteSizeToString(size);
+
     /// <summary>
     /// Lists without columns show a disk as "0: model (size)".
     /// </summary>

@@ -72,6 +72,24 @@ public class WmscTests
     }
 
     [Fact]
+    public void machine_commands_carry_their_target_and_fields()
+    {
+        Wmsc.sendLogDeleteRequest(new WmscId("S1", "C1"), ["a.log", "b.dmp"]);
+        Assert.Equal(["a.log", "b.dmp"], readStrings(sent(WmscPacketId.LogDeleteRequest, "S1", "C1")));
+
+        Wmsc.sendCommandRunRequest(new WmscId("S1", "V1"), "shutdown /r /t 0");
+        Assert.Equal("shutdown /r /t 0", str(sent(WmscPacketId.CommandRunRequest, "S1", "V1")));
+
+        Wmsc.sendDiskCleanRequest(new WmscId("S1", "V1"), 2);
+        Assert.True(sent(WmscPacketId.DiskCleanRequest, "S1", "V1").read(out int index));
+        Assert.Equal(2, index);
+
+        Wmsc.sendDriveFormatRequest(new WmscId("S1", "V1"), 'E');
+        Assert.Equal('E', (char)u16(sent(WmscPacketId.DriveFormatRequest, "S1", "V1")));
+        Assert.Equal(0, Wmsc.outbox.Reader.Count);
+    }
+
+    [Fact]
     public void module_requests_carry_module_inner_id_and_fields()
     {
         Wmsc.sendRecoveryServerRebootRequest("S1", ["C1", "C2"], 3);
@@ -79,6 +97,12 @@ public class WmscTests
         Assert.Equal(["C1", "C2"], readStrings(reboot));
         Assert.True(reboot.read(out byte type));
         Assert.Equal(3, type);
+
+        Wmsc.sendRecoveryServerPowerOffRequest("S1", ["C1"], 1);
+        var powerOff = sentModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.PowerOffRequest, "S1", "");
+        Assert.Equal(["C1"], readStrings(powerOff));
+        Assert.True(powerOff.read(out byte powerOffType));
+        Assert.Equal(1, powerOffType);
 
         var utcNow = new DateTime(2026, 12, 13, 1, 2, 3, DateTimeKind.Utc);
         Wmsc.sendRecoveryServerVhdCreateChild("S1", 0x1234, "base-C.vhdx", utcNow);
@@ -164,6 +188,49 @@ public class WmscTests
         var process = Assert.Single(processes!);
         Assert.Equal((4321u, "game.exe", 1u, "user", 12.5, 1UL << 30, "Game", @"C:\Games\game.exe"),
             (process.pid, process.processName, process.sid, process.userName, process.load, process.workingSet, process.title, process.fileName));
+    }
+
+    [Fact]
+    public void disk_log_icon_and_collected_client_replies_decode_into_what_their_windows_read()
+    {
+        var disks = Wmsc.readDiskList(reply(WmscPacketId.DiskListResponse, ms =>
+        {
+            ms.writeString("DiskPhysicalWindow");
+            ms.writeVSize(1);
+            ms.write(1);
+            ms.writeString("NVMe SSD");
+            ms.write(1L << 30);
+        }));
+        var disk = Assert.Single(disks!.Value.disks);
+        Assert.Equal(("DiskPhysicalWindow", 1, "NVMe SSD", 1L << 30), (disks.Value.windowName, disk.index, disk.name, disk.size));
+
+        Assert.Equal(("a.log", "line 1\r\nline 2"), Wmsc.readLogContent(reply(WmscPacketId.LogContentResponse, ms =>
+        {
+            ms.writeString("a.log");
+            ms.writeString("line 1\r\nline 2");
+        })));
+
+        var icons = Wmsc.readFileIconList(reply(WmscPacketId.FileIconListResponse, ms =>
+        {
+            ms.writeVSize(2);
+            ms.writeString(@"C:\Game.exe");
+            ms.writeBytes(new byte[] { 1, 2, 3 });
+            ms.writeString(@"C:\none.exe");
+            ms.writeBytes(Array.Empty<byte>());
+        }));
+        Assert.Equal(new byte[] { 1, 2, 3 }, icons![@"c:\game.EXE"]);
+        Assert.Null(icons[@"C:\none.exe"]);
+
+        var clients = Wmsc.readCollectClients(reply(WmscPacketId.Module, ms =>
+        {
+            ms.writeVSize(1);
+            ms.writeString("001122AABBCC");
+            ms.write(0x0A00000AL);
+            ms.write(0x0A000001L);
+            ms.writeString("PC-10");
+        }));
+        var client = Assert.Single(clients!);
+        Assert.Equal(("001122AABBCC", 0x0A00000AL, 0x0A000001L, "PC-10"), (client.recovery!.mac, client.recovery.addressIp, client.recovery.gatewayIp, client.comment));
     }
 
     [Fact]

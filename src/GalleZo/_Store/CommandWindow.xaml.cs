@@ -31,6 +31,16 @@ namespace GalleZo._Store {
             commandTextBlock.Text = $"({commandTextBox.Text.Trim().Length} / {commandTextBox.MaxLength})";
         }
 
+        private void sendButton_Click(object sender, RoutedEventArgs e) {
+            var command = commandTextBox.Text.Trim();
+            if (command.Length == 0) return;
+
+            foreach (var client in clients ?? []) Wmsc.sendCommandRunRequest(client.wmscId, command);
+            foreach (var server in servers ?? []) Wmsc.sendCommandRunRequest(server.wmscId, command);
+
+            Close();
+        }
+
     }
 
 }

@@ -84,6 +84,28 @@ namespace GalleZo._Store {
 
         }
 
+        private void diskListViewContextMenuInit_Click(object sender, RoutedEventArgs e) {
+
+            var disks = App.getSelectedItems<DiskLive>(diskListView);
+            if (disks.Count == 0) return;
+
+            if (norveRio.wMessageBox.show(this, $"다음 디스크를 초기화합니다. 디스크의 모든 데이터가 지워집니다.\r\n\r\n{string.Join("\r\n", disks)}\r\n\r\n계속하시겠습니까?", "디스크 초기화 확인", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+
+            foreach (var disk in disks) Wmsc.sendDiskCleanRequest(wmscId, disk.index);
+
+        }
+
+        private void volumeListViewContextMenuInit_Click(object sender, RoutedEventArgs e) {
+
+            var drives = App.getSelectedItems<Syravan.DriveLive>(volumeListView);
+            if (drives.Count == 0) return;
+
+            if (norveRio.wMessageBox.show(this, $"다음 볼륨을 포맷합니다. 볼륨의 모든 데이터가 지워집니다.\r\n\r\n{string.Join("\r\n", drives)}\r\n\r\n계속하시겠습니까?", "볼륨 초기화 확인", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+
+            foreach (var drive in drives) Wmsc.sendDriveFormatRequest(wmscId, drive.drive);
+
+        }
+
 
         /// <summary>
         /// Called off the UI thread, so the update is marshalled through the Dispatcher. Replacing

@@ -100,6 +100,17 @@ namespace GalleZo._Store {
 
         }
 
+        private void logListBoxContextMenuDelete_Click(object sender, RoutedEventArgs e) {
+
+            var list = App.getSelectedItems<LogFileInfo>(logListBox);
+            if (list.Count == 0) return;
+
+            logTextBox.Text = "";
+            Wmsc.sendLogDeleteRequest(wmscId, list.Select(i => i.name).ToList());
+            Wmsc.sendLogListRequest(wmscId);
+
+        }
+
 
         public void setLogListBox(LogFileInfo[] logFileInfos) {
 
