@@ -14,7 +14,7 @@ using norveRio;
 namespace GalleZo;
 
 /// <summary>
-/// The start: settings, the shared statics and the updater, then the login window (StartupUri).
+/// The start: settings, the shared statics and the updater, then the login window.
 /// </summary>
 public partial class App : Application
 {
@@ -50,6 +50,8 @@ public partial class App : Application
         domainSet = new wDomainSet(setting.domains ?? []);
 
         Update.update(setting.updatePipeName, setting.updateKey, domainSet.domains);
+
+        new _Login.LoginWindow().Show();
     }
 
     public static List<T> getSelectedItems<T>(ListBox listBox)

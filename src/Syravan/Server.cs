@@ -53,6 +53,17 @@ public class Server : INotifyPropertyChanged
     [JsonIgnore]
     public ServerLive live => ServerLive.get(wmscId);
 
+    #region 속성
+
+    [JsonIgnore]
+    public string? storeName => store?.name;
+    [JsonIgnore]
+    public string bindIpSetStr => norveRio.wCommon.arrayConcatenate(bindIpSet, ", ", i => norveRio.wCommon.ipUIntToString((uint)i));
+    [JsonIgnore]
+    public string featureTypeSetStr => norveRio.wCommon.arrayConcatenate(featureTypeSet, ", ");
+
+    #endregion
+
     /// <summary>
     /// Lists without columns show a server by its name.
     /// </summary>
@@ -91,14 +102,14 @@ public class Server : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Relinks every listed server to its store in the store list (null when that store is not
-    /// listed) after either list was replaced.
+    /// Relinks every listed server to its store in the store list after either list was
+    /// replaced; a server whose store is not listed keeps the link it has.
     /// </summary>
     public static void refresh()
     {
         foreach (var server in map.Values)
         {
-            server.store = Store.getById(server._storeId?.ToUpperInvariant());
+            server.store = Store.getById(server._storeId?.ToUpperInvariant()) ?? server.store;
             server.changed(null);
         }
     }

@@ -49,6 +49,7 @@ namespace Syravan
         /// Bytes the cache holds; the cache has content when this is above 0.
         /// </summary>
         public long usedSize { get; set; }
+        public string usedSizeStr => wCommon.byteSizeToString(usedSize);
 
         public bool has()
         {

@@ -127,7 +127,7 @@ namespace GalleZo._Main
             }
             if (listView.SelectedItem is not Manager manager) return;
             var window = new ManagerWindow() { Owner = Window.GetWindow(this), _bossId = manager._bossId };
-            window.type = manager._id == App.id ? ManagerWindow.Type.ChangeMe : ManagerWindow.Type.ChangeOther;
+            window.type = manager._id == App.id ? ManagerWindow.Type.EditMe : ManagerWindow.Type.EditAnother;
             window.manager = manager;
             window.ShowDialog();
             if (window.DialogResult == true) refreshButton_Click(sender, e);

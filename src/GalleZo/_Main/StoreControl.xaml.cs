@@ -77,7 +77,7 @@ namespace GalleZo._Main {
                     listView.Tag=map.Values.ToList();
                     this.messageTextBlock.Visibility=map.Count is 0 ? Visibility.Visible : Visibility.Hidden;
                     this.updateListView();
-                    GalleZo.refresh();
+                    Syravan.Manager.refresh();
                     Syravan.Server.refresh();
                     MainWindow.mainWindow.managerControl.updateListView();
                     MainWindow.mainWindow.serverControl.updateListView();
@@ -176,6 +176,36 @@ namespace GalleZo._Main {
                     });
                 }
             });
+        }
+        private async void listViewContextMenuDelete_Click(object sender,RoutedEventArgs e) {
+            await deleteStores("/Manager/StoreDelete","매장 삭제");
+        }
+        private async void listViewContextMenuDeleteCompletely_Click(object sender,RoutedEventArgs e) {
+            await deleteStores("/Manager/StoreDeleteCompletely","매장 완전 삭제");
+        }
+        /// <summary>
+        /// One request per selected store, with the store id in the _id header as ManagerControl
+        /// sends a manager's; it stops at the first failure and refreshes the list.
+        /// </summary>
+        private async Task deleteStores(string path,string title) {
+            var stores = App.getSelectedItems<Syravan.Store>(listView);
+            this.IsEnabled=false;
+            foreach(var store in stores) {
+                var context = new norveRio.wHttpClientContext {
+                    requestTimeout=10000
+                };
+                context.addRequestHeader("__auth",App.auth);
+                context.addRequestHeader("_id",store._id);
+                await norveRio.wHttpClient.request("http",App.domainSet,path,App.httpSuccessStatus,context);
+                if(context.responseStatusCode!=HttpStatusCode.OK) {
+                    this.IsEnabled=true;
+                    norveRio.wMessageBox.show(this,$"{title}에 실패하였습니다. ({context.responseStatusCode})",title+" 실패",MessageBoxButton.OK,MessageBoxImage.Error);
+                    refreshButton_Click(null,null);
+                    return;
+                }
+            }
+            this.IsEnabled=true;
+            refreshButton_Click(null,null);
         }
         private void listView_MouseDoubleClick(object sender,MouseButtonEventArgs e) {
             // A double-click goes through the same path as the edit menu item, including the
