@@ -100,6 +100,7 @@ public sealed class L
         { "Window_GameRefresh1", "게임 검사" },
         { "Window_GameRefresh2", "게임 정밀 검사" },
         { "Window_GameDownload", "게임 다운로드" },
+        { "MessageBoxMessage_GameDownloadDependencies", "다음 게임에 필요한 게임이 설치되어 있지 않은 서버가 있습니다.\r\n\r\n{0}\r\n\r\n그래도 다운로드하시겠습니까?" },
 
         { "Window_RustDeskDownload", "RustDesk 다운로드" },
         { "TextBlock_RustDeskWaiting", "대기 중..." },

@@ -80,7 +80,8 @@ namespace GalleZo;
  *                           list<string destination, string sourcePath>
  *     AppDataRefresh1, AppDataRefresh2, AppDataDownload
  *                         list<ushort appDataId>, list<string destination, string source, bool isDirectory>
- *     AppDataStop, AppDataStartNow, AppDataUndo   list<ushort appDataId>
+ *     AppDataStop, AppDataStartNow, AppDataUndo, AppDataDelete   list<ushort appDataId>
+ *     ForePatchMigrationRequest   -
  *     DriveCleanupScanRequest     uint requestId, char drive
  *     DriveCleanupScanProgress    uint requestId, ulong scanId, ulong directoryCount, ulong fileCount,
  *                                   ulong totalSize, string currentPath
@@ -88,6 +89,7 @@ namespace GalleZo;
  *                                   list<node>: uint id, uint parentId, string name, ulong size,
  *                                   ulong fileCount, ulong directoryCount, uint attributes,
  *                                   byte protection, list<ushort appDataId>
+ *     DriveCleanupDeleteRequest   uint requestId, ulong scanId, list<uint nodeId>
  *     DriveCleanupDeleteProgress  uint requestId, ulong scanId, uint index, uint count, string currentPath
  *     DriveCleanupDeleteResponse  uint requestId, ulong scanId, uint errorCode, bool canceled,
  *                                   uint succeededCount, uint failedCount,
@@ -224,6 +226,7 @@ public static class Wmsc
                                 case DiskVolumeListWindow window: window.setDrives(drives); break;
                                 case DiskLogicalWindow window: window.setDrives(drives); break;
                                 case RemoteFileSelectWindow window: window.setDrives(drives); break;
+                                case DriveCleanupWindow window: window.setDrives(sender, drives); break;
                             }
                         });
                     break;
@@ -270,6 +273,36 @@ public static class Wmsc
                         case (WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.CollectClientsResponse):
                             if (readCollectClients(body) is { } clients)
                                 toWindow<CollectClientsWindow>($"CollectClientsWindow {sender.id0}", w => w.addClients(clients));
+                            break;
+                        case (WmscModule.PatchServer, (byte)WmscPatchServerPacketId.AppDatasResponse):
+                            if (readAppDatas(body) is { } appDatas)
+                            {
+                                var patchWindows = ServerLive.get(sender).patchWindows;
+                                List<PatchWindow> windows;
+                                lock (patchWindows)
+                                    windows = patchWindows.ToList();
+                                post(() =>
+                                {
+                                    foreach (var window in windows)
+                                        window.setAppDatas(sender.id1, appDatas);
+                                });
+                            }
+                            break;
+                        case (WmscModule.PatchServer, (byte)WmscPatchServerPacketId.DriveCleanupScanProgress):
+                            if (readDriveCleanupScanProgress(body) is { } scanProgress)
+                                toWindow<DriveCleanupWindow>($"DriveCleanupWindow {sender}", w => w.setScanProgress(scanProgress.requestId, scanProgress.scanId, scanProgress.directoryCount, scanProgress.fileCount, scanProgress.totalSize, scanProgress.currentPath));
+                            break;
+                        case (WmscModule.PatchServer, (byte)WmscPatchServerPacketId.DriveCleanupScanResponse):
+                            if (readDriveCleanupScanResponse(body) is { } scanResponse)
+                                toWindow<DriveCleanupWindow>($"DriveCleanupWindow {sender}", w => w.setScanResponse(scanResponse.requestId, scanResponse.scanId, scanResponse.errorCode, scanResponse.canceled, scanResponse.isLast, scanResponse.nodes));
+                            break;
+                        case (WmscModule.PatchServer, (byte)WmscPatchServerPacketId.DriveCleanupDeleteProgress):
+                            if (readDriveCleanupDeleteProgress(body) is { } deleteProgress)
+                                toWindow<DriveCleanupWindow>($"DriveCleanupWindow {sender}", w => w.setDeleteProgress(deleteProgress.requestId, deleteProgress.scanId, deleteProgress.index, deleteProgress.count, deleteProgress.currentPath));
+                            break;
+                        case (WmscModule.PatchServer, (byte)WmscPatchServerPacketId.DriveCleanupDeleteResponse):
+                            if (readDriveCleanupDeleteResponse(body) is { } deleteResponse)
+                                toWindow<DriveCleanupWindow>($"DriveCleanupWindow {sender}", w => w.setDeleteResponse(deleteResponse.requestId, deleteResponse.scanId, deleteResponse.errorCode, deleteResponse.canceled, deleteResponse.succeededCount, deleteResponse.failedCount, deleteResponse.failures));
                             break;
                     }
                     break;
@@ -550,12 +583,32 @@ public static class Wmsc
         sendModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.AppDataUndo, wmscId, ms => writeAppDataIds(ms, appDataIds));
     }
 
+    public static void sendPatchAppDataDelete(WmscId wmscId, List<ushort> appDataIds)
+    {
+        sendModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.AppDataDelete, wmscId, ms => writeAppDataIds(ms, appDataIds));
+    }
+
+    public static void sendPatchForePatchMigrationRequest(WmscId wmscId)
+    {
+        sendModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.ForePatchMigrationRequest, wmscId, ms => { });
+    }
+
     public static void sendPatchDriveCleanupScanRequest(WmscId wmscId, uint requestId, char drive)
     {
         sendModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.DriveCleanupScanRequest, wmscId, ms =>
         {
             ms.write(requestId);
             ms.write((ushort)drive);
+        });
+    }
+
+    public static void sendPatchDriveCleanupDeleteRequest(WmscId wmscId, uint requestId, ulong scanId, List<uint> nodeIds)
+    {
+        sendModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.DriveCleanupDeleteRequest, wmscId, ms =>
+        {
+            ms.write(requestId);
+            ms.write(scanId);
+            writeList(ms, nodeIds, ms.write);
         });
     }
 

@@ -29,12 +29,12 @@ namespace Syravan
         /// wCommon.getTimerMsLong() of the last status that named this machine.
         /// </summary>
         public long timer;
-        private List<Window>? _patchWindows;
+        private List<GalleZo._Patch.PatchWindow>? _patchWindows;
         /// <summary>
         /// Open PatchWindows of this server; they add and remove themselves under lock. Made on
         /// first use, so a ServerLive can exist where the window types are not loaded.
         /// </summary>
-        public List<Window> patchWindows => System.Threading.LazyInitializer.EnsureInitialized(ref _patchWindows);
+        public List<GalleZo._Patch.PatchWindow> patchWindows => System.Threading.LazyInitializer.EnsureInitialized(ref _patchWindows);
 
         private ServerLivePatch? _patch;
         /// <summary>

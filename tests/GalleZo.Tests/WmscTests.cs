@@ -122,6 +122,26 @@ public class WmscTests
     }
 
     [Fact]
+    public void patch_delete_migration_and_cleanup_delete_requests_carry_their_fields()
+    {
+        Wmsc.sendPatchAppDataDelete(new WmscId("S1", "P1"), [3, 5]);
+        var delete = sentModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.AppDataDelete, "S1", "P1");
+        Assert.True(delete.readVSize(out uint idCount));
+        Assert.Equal((2u, (ushort)3, (ushort)5), (idCount, u16(delete), u16(delete)));
+
+        Wmsc.sendPatchForePatchMigrationRequest(new WmscId("S1", "P1"));
+        Assert.Equal(0, sentModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.ForePatchMigrationRequest, "S1", "P1").available());
+
+        Wmsc.sendPatchDriveCleanupDeleteRequest(new WmscId("S1", "P1"), 42, 9, [1, 7]);
+        var cleanup = sentModule(WmscModule.PatchServer, (byte)WmscPatchServerPacketId.DriveCleanupDeleteRequest, "S1", "P1");
+        Assert.Equal(42u, u32(cleanup));
+        Assert.True(cleanup.read(out ulong scanId));
+        Assert.True(cleanup.readVSize(out uint nodeCount));
+        Assert.Equal((9UL, 2u, 1u, 7u), (scanId, nodeCount, u32(cleanup), u32(cleanup)));
+        Assert.Equal(0, Wmsc.outbox.Reader.Count);
+    }
+
+    [Fact]
     public void machine_lists_decode_into_what_their_windows_read()
     {
         var drives = Wmsc.readDriveList(reply(WmscPacketId.DriveListResponse, ms =>

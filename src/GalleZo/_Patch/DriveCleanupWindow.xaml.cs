@@ -312,6 +312,19 @@ public partial class DriveCleanupWindow : Window
         this.setButtons();
     }
 
+    private void deleteButton_Click(object sender, RoutedEventArgs e)
+    {
+        // The server finds the checked nodes by their ids in the scan that listed them.
+        var nodeIds = this.nodeMap.Values.Where(i => i.isSelected).Select(i => i.id).ToList();
+        if (nodeIds.Count == 0)
+            return;
+
+        this.operation = Operation.Deleting;
+        this.setButtons();
+
+        Wmsc.sendPatchDriveCleanupDeleteRequest(this.server.wmscId, this.requestId, this.scanId, nodeIds);
+    }
+
     private void closeButton_Click(object sender, RoutedEventArgs e)
     {
         this.Close();

@@ -435,6 +435,14 @@ namespace GalleZo._Patch
             WindowMap.set(windowName, window, true);
         }
 
+        private void forePatchMigrationButton_Click(object sender, RoutedEventArgs e)
+        {
+            foreach (var server in servers)
+            {
+                Wmsc.sendPatchForePatchMigrationRequest(server.wmscId);
+            }
+        }
+
         private void gameListViewContextMenu_Opened(object sender, RoutedEventArgs e)
         {
             var contextMenu = (ContextMenu)sender;
@@ -549,6 +557,35 @@ namespace GalleZo._Patch
             }
         }
 
+        /// <summary>
+        /// Asks before downloading games that need a game not installed on every server. A needed
+        /// game that is in the same download counts as present.
+        /// </summary>
+        private bool confirmDownloadDependencies(List<AppData> selectedItems)
+        {
+            var lines = new List<string>();
+
+            foreach (var appData in selectedItems)
+            {
+                var missingNames = appData.dependencyAppDataIdSet
+                    .Where(i => !selectedItems.Any(j => j.id == i) && !isAppDataInstalledOnAllServers(i))
+                    .Select(i => appDatas.Find(j => j.id == i)?.name ?? $"@{i}")
+                    .ToList();
+
+                if (missingNames.Count > 0)
+                {
+                    lines.Add($"- {appData.name}: {string.Join(", ", missingNames)}");
+                }
+            }
+
+            if (lines.Count == 0)
+            {
+                return true;
+            }
+
+            return wMessageBox.show(this, string.Format(L.i["MessageBoxMessage_GameDownloadDependencies"], string.Join("\r\n", lines)), L.i["MessageBoxTitle_Warning"], MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes;
+        }
+
         private void gameListViewContextMenuDownload_Click(object sender, RoutedEventArgs e)
         {
             var selectedItems = App.getSelectedItems<AppData>(this.gameListView);
@@ -600,6 +637,23 @@ namespace GalleZo._Patch
             }
         }
 
+        private void gameListViewContextMenuDelete_Click(object sender, RoutedEventArgs e)
+        {
+            var selectedItems = App.getSelectedItems<AppData>(this.gameListView);
+
+            if (selectedItems.Count == 0)
+            {
+                return;
+            }
+
+            selectedItems.Sort();
+
+            foreach (var server in servers)
+            {
+                Wmsc.sendPatchAppDataDelete(server.wmscId, selectedItems.Select(i => i.id).ToList());
+            }
+        }
+
         private void gameListViewContextMenuStartNow_Click(object sender, RoutedEventArgs e)
         {
             var selectedItems = App.getSelectedItems<AppData>(this.gameListView);
@@ -636,7 +690,11 @@ namespace GalleZo._Patch
 
         private void gameListView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-
+            // A double-click goes through the Download button, and only while it is enabled.
+            if (downloadButton.IsEnabled)
+            {
+                gameListViewContextMenuDownload_Click(sender, e);
+            }
         }
     }
 }

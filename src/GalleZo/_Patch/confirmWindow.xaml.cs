@@ -69,7 +69,31 @@ namespace GalleZo._Patch {
         }
 
         private void rootPathLiewViewContextMenuModify_Click(object sender, RoutedEventArgs e) {
-            _ = rootPathLiewView.SelectedItem as Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>;
+            Tuple<Syravan.DestinationKey, Syravan.DestinationConfig> item = rootPathLiewView.SelectedItem as Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>;
+            // Only one destination at a time, and only one whose config lets its source be set.
+            if (item == null || rootPathLiewView.SelectedItems.Count != 1 || !item.Item2.canSetSourcePath) return;
+            _Store.ServerSelectWindow serverSelectWindow = new _Store.ServerSelectWindow {
+                Owner = this,
+                servers = servers
+            };
+            // With exactly one server that is online, the selection dialog is skipped.
+            if (servers.Count == 1 && servers[0].live.isOnline) serverSelectWindow.server = servers[0];
+            else if (serverSelectWindow.ShowDialog() != true) return;
+            _Store.RemoteFileSelectWindow remoteFileSelectWindow = new _Store.RemoteFileSelectWindow {
+                mode = item.Item2.source.isDirectory ? _Store.RemoteFileSelectWindow.Mode.DirectorySelect : _Store.RemoteFileSelectWindow.Mode.FileSelect,
+                Owner = this,
+                pattern = "*.*",
+                server = serverSelectWindow.server
+            };
+            if (remoteFileSelectWindow.ShowDialog() != true) return;
+            // Rows are tuples, so the row is replaced in the list that OK copies out.
+            List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = (List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>)rootPathLiewView.ItemsSource;
+            items[items.IndexOf(item)] = Tuple.Create(item.Item1, item.Item2 with {
+                source = item.Item2.source with {
+                    path = remoteFileSelectWindow.fileNames[0],
+                },
+            });
+            rootPathLiewView.Items.Refresh();
         }
 
         private void okButton_Click(object sender, RoutedEventArgs e) {
