@@ -73,6 +73,9 @@ namespace GalleZo;
  *     CollectClientsRequest -
  *     CollectClientsResponse list<client>: string mac, long addressIp, long gatewayIp, string comment
  *     VhdCreateChild      long parentDiskKey, string fileName, DateTime utcNow
+ *     VhdMerge            long diskKey, long parentDiskKey
+ *     VhdReset            long diskKey, DateTime utcNow
+ *     VhdCompact          list<long diskKey>
  *   Module PatchServer:
  *     AppDatasRequest     -
  *     AppDatasResponse    list<appData>: ushort id, bool isModified, byte state, long patchSize,
@@ -499,6 +502,35 @@ public static class Wmsc
             ms.writeString(fileName);
             ms.write(utcNow.ToUniversalTime().Ticks);
         });
+    }
+
+    /// <summary>
+    /// Merges the child disk into its parent; the child file is gone afterwards.
+    /// </summary>
+    public static void sendRecoveryServerVhdMerge(string storeId, long diskKey, long parentDiskKey)
+    {
+        sendModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.VhdMerge, new WmscId(storeId, ""), ms =>
+        {
+            ms.write(diskKey);
+            ms.write(parentDiskKey);
+        });
+    }
+
+    /// <summary>
+    /// Recreates the disk file, stamped with utcNow like a new child.
+    /// </summary>
+    public static void sendRecoveryServerVhdReset(string storeId, long diskKey, DateTime utcNow)
+    {
+        sendModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.VhdReset, new WmscId(storeId, ""), ms =>
+        {
+            ms.write(diskKey);
+            ms.write(utcNow.ToUniversalTime().Ticks);
+        });
+    }
+
+    public static void sendRecoveryServerVhdCompact(string storeId, List<long> diskKeys)
+    {
+        sendModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.VhdCompact, new WmscId(storeId, ""), ms => writeList(ms, diskKeys, ms.write));
     }
 
     public static void sendPatchAppDatasRequest(WmscId wmscId)

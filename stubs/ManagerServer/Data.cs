@@ -251,7 +251,8 @@ public sealed class Data
             ["name"] = name,
             ["_managerId"] = managerId,
             ["registerDate"] = DateTime.UtcNow,
-            ["licenseType"] = (int?)json["licenseTypeIndex"] ?? 0,
+            // The register window's items: monthly, long, temporary 14 days, temporary 30 days.
+            ["licenseType"] = Math.Min((int?)json["licenseTypeIndex"] ?? 0, 2),
             ["licenseCount"] = (int?)json["licenseCount"] ?? 0,
             ["featureTypeSet"] = new JsonArray(),
             ["servers"] = new JsonArray(),

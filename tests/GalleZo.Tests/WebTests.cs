@@ -41,4 +41,38 @@ public class WebTests
         Assert.Equal(("역삼점", LicenseType.Monthly, 0), (edited.name, edited.licenseType, edited.licenseCount));
         Assert.Equal(new[] { FeatureType.Recovery, FeatureType.Patch }, edited.featureTypeSet);
     }
+
+    [Fact]
+    public async Task recovery_settings_and_disk_edits_come_back_from_StoreGet()
+    {
+        await using var server = await StandIn.start();
+        await server.register("boss", "password1", "010-1234-5678");
+        string auth = StandIn.auth("boss", "password1");
+        await server.call("/Manager/StoreRegister", auth, wJson.serialize(new { licenseCount = 0, licenseTypeIndex = 0, managerId = "boss", storeName = "강남점" }), true);
+        var list = await server.call("/Manager/StoreGetList", auth);
+        Assert.True(wJson.deserialize(out List<Store> stores, StandIn.encDec.decryptDecompress(list.responseContentBytes)));
+        string storeId = Assert.Single(stores)._id;
+        async Task send(string path, object body) => Assert.Equal(HttpStatusCode.OK, (await server.call(path, auth, wJson.serialize(body), true)).responseStatusCode);
+        async Task<Store> get()
+        {
+            var response = await server.call("/Manager/StoreGet", auth, $"_storeId={storeId}");
+            Assert.True(wJson.deserialize(out Store store, StandIn.encDec.decryptDecompress(response.responseContentBytes)));
+            store.validate();
+            return store;
+        }
+
+        // SettingRecoveryControl's edit, a VHD added, then a child disk of it.
+        await send("/Manager/StoreRecoveryUpdate", new { _storeId = storeId, recovery = new { autoRestartTime = (int?)450, mtu = 1400, writebackPath = @"X:\_wb\", writebackResetSize = 20UL << 30 } });
+        await send("/Manager/DiskAdd", new { _storeId = storeId, recovery = new { disks = new[] { new { filePath = @"D:\vhd\base.vhd", key = 0x11L, logicalDrive = '\0', memo = (string?)null, physicalDrive = 0, serverGroupId = 1, type = DiskType.File } } } });
+        await send("/Manager/DiskAdd", new { _storeId = storeId, recovery = new { disks = new object[] { new { filePath = @"D:\vhd\base-C.vhd", key = 0x22L, parentKey = 0x11L, serverGroupId = 1, type = DiskType.File } } } });
+        var store = await get();
+        Assert.Equal(((int?)450, 1400, @"X:\_wb\", 20UL << 30), (store.recovery!.autoRestartTime, store.recovery.mtu, store.recovery.writebackPath, store.recovery.writebackResetSize));
+        var child = store.recovery.disks!.Single(i => i.key == 0x22);
+        Assert.Equal(((long?)0x11L, 1), ((child.parent as Disk)?.key, child.parent!.getChildren().Count));
+
+        // Detach and merge send the keys that leave: the child goes, the parent and the settings stay.
+        await send("/Manager/DiskDelete", new { _storeId = storeId, diskKeys = new[] { 0x22L } });
+        store = await get();
+        Assert.Equal((0x11L, 1400), (Assert.Single(store.recovery!.disks!).key, store.recovery.mtu));
+    }
 }

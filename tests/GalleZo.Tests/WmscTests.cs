@@ -122,6 +122,25 @@ public class WmscTests
     }
 
     [Fact]
+    public void disk_merge_reset_and_compact_go_to_the_store_with_their_disk_keys()
+    {
+        Wmsc.sendRecoveryServerVhdMerge("S1", 0x22, 0x11);
+        var merge = sentModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.VhdMerge, "S1", "");
+        Assert.Equal((0x22L, 0x11L), (i64(merge), i64(merge)));
+
+        var utcNow = new DateTime(2026, 12, 13, 1, 2, 3, DateTimeKind.Utc);
+        Wmsc.sendRecoveryServerVhdReset("S1", 0x22, utcNow);
+        var reset = sentModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.VhdReset, "S1", "");
+        Assert.Equal((0x22L, utcNow.Ticks), (i64(reset), i64(reset)));
+
+        Wmsc.sendRecoveryServerVhdCompact("S1", [0x11, 0x33]);
+        var compact = sentModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.VhdCompact, "S1", "");
+        Assert.True(compact.readVSize(out uint count));
+        Assert.Equal((2u, 0x11L, 0x33L), (count, i64(compact), i64(compact)));
+        Assert.Equal(0, Wmsc.outbox.Reader.Count);
+    }
+
+    [Fact]
     public void machine_lists_decode_into_what_their_windows_read()
     {
         var drives = Wmsc.readDriveList(reply(WmscPacketId.DriveListResponse, ms =>

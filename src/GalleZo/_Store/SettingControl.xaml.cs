@@ -14,7 +14,7 @@ namespace GalleZo._Store
         {
             InitializeComponent();
 
-            foreach (GalleZo tv in from i in GalleZo.getMap().Values
+            foreach (Syravan.Manager tv in from i in Syravan.Manager.getMap().Values
                                         where !i.isDeleted
                                         orderby i.name
                                         select i)
@@ -36,7 +36,7 @@ namespace GalleZo._Store
 
             foreach (ComboBoxItem i in managerComboBox.Items)
             {
-                if (((i.Tag as GalleZo)!._id == store._managerId))
+                if (((i.Tag as Syravan.Manager)!._id == store._managerId))
                 {
                     managerComboBox.SelectedItem = i;
 
@@ -67,6 +67,18 @@ namespace GalleZo._Store
             memoTextBox_TextChanged(null, null);
         }
 
+        private void licenseTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (isLicenseTypeComboBoxSelectionChanging)
+            {
+                return;
+            }
+
+            var visibility = licenseTypeComboBox.SelectedIndex == (int)Syravan.LicenseType.Long ? Visibility.Visible : Visibility.Collapsed;
+            licenseCountTextBlock.Visibility = visibility;
+            licenseCountTextBox.Visibility = visibility;
+        }
+
         private void licenseTypeTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
         {
             norveRio.wMessageBox.show(this,
@@ -90,7 +102,7 @@ namespace GalleZo._Store
                 return;
             }
 
-            var manager = (managerComboBox.SelectedItem as ComboBoxItem)?.Tag as GalleZo;
+            var manager = (managerComboBox.SelectedItem as ComboBoxItem)?.Tag as Syravan.Manager;
 
             if (manager == null)
             {

@@ -507,7 +507,7 @@ namespace GalleZo._Store
 
             // Finds the clients whose settings refer to any disk being detached, so the user can
             // confirm a second time before those clients lose the disk.
-            List<Client>? clients = store.clients?.Where(i => i.setting.disks?.Find(j => disks.Find(k => k.key == j.diskKey) != null) != null).ToList();
+            List<Client>? clients = store.clients?.Where(i => i.recovery?.diskSettings?.Find(j => disks.Find(k => k.key == j.diskKey) != null) != null).ToList();
             if (clients?.Count > 0)
             {
                 if (wMessageBox.show(this, $"연결 해제하려는 디스크의 설정이 적용된 {clients.Count}개의 클라이언트가 존재합니다. 계속 진행하시겠습니까?", "연결 해제 확인", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.No) != MessageBoxResult.Yes)
@@ -624,6 +624,115 @@ namespace GalleZo._Store
             }
         }
 
+        private async void diskListViewContextMenuMergeChildDisk_Click(object sender, RoutedEventArgs e)
+        {
+            Store? store = this.DataContext as Store;
+            if (store == null)
+            {
+                return;
+            }
+
+            List<Disk> disks = App.getSelectedItems<Disk>(this.diskListView);
+            if (disks.Count != 1 || disks[0].type != DiskType.File || disks[0].parentKey == 0)
+            {
+                return;
+            }
+
+            if (store.servers?.Any(i => i.groupId == disks[0].serverGroupId && i.live.isOnline == true) != true)
+            {
+                wMessageBox.show(this, $"현재 {disks[0].serverGroupId}번 그룹의 온라인 상태인 서버가 없습니다.", "실패", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            if (wMessageBox.show(this, $"{disks[0].name} 디스크를 부모 디스크에 병합하시겠습니까?\r\n\r\n병합된 자식 디스크는 연결 해제됩니다.", "자식 디스크 병합 확인", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.No) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            // After the merge the child file no longer exists, so the child leaves the store's
+            // disk list the way the detach handler removes disks.
+            Wmsc.sendRecoveryServerVhdMerge(store._id, disks[0].key, disks[0].parentKey);
+
+            this.IsEnabled = false;
+
+            string url = "/Manager/DiskDelete";
+            string content = wJson.serialize(new { _storeId = store._id, diskKeys = new[] { disks[0].key } });
+
+            wHttpClientContext context = new wHttpClientContext
+            {
+                requestContent = content,
+                requestContentType = "application/json",
+                requestTimeout = 10 * 1000,
+            };
+            context.addRequestHeader("__auth", App.auth);
+            await wHttpClient.request("http", App.domainSet, url, App.httpSuccessStatus, context);
+
+            this.IsEnabled = true;
+
+            if (context.responseStatusCode != HttpStatusCode.OK)
+            {
+                wMessageBox.show(this, $"자식 디스크 병합을 실패하였습니다. ({context.responseStatusCode})", "자식 디스크 병합 실패", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void diskListViewContextMenuRecreateDisk_Click(object sender, RoutedEventArgs e)
+        {
+            Store? store = this.DataContext as Store;
+            if (store == null)
+            {
+                return;
+            }
+
+            List<Disk> disks = App.getSelectedItems<Disk>(this.diskListView);
+            if (disks.Count != 1 || disks[0].type != DiskType.File)
+            {
+                return;
+            }
+
+            if (store.servers?.Any(i => i.groupId == disks[0].serverGroupId && i.live.isOnline == true) != true)
+            {
+                wMessageBox.show(this, $"현재 {disks[0].serverGroupId}번 그룹의 온라인 상태인 서버가 없습니다.", "실패", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            if (wMessageBox.show(this, $"{disks[0].name} 디스크를 재생성하시겠습니까?\r\n\r\n디스크에 저장된 내용은 모두 삭제됩니다.", "디스크 재생성 확인", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.No) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            Wmsc.sendRecoveryServerVhdReset(store._id, disks[0].key, DateTime.UtcNow);
+        }
+
+        private void diskListViewContextMenuCompactDisk_Click(object sender, RoutedEventArgs e)
+        {
+            Store? store = this.DataContext as Store;
+            if (store == null)
+            {
+                return;
+            }
+
+            // Only file disks without children are compacted, as the menu's enable rule counts them.
+            List<Disk> disks = App.getSelectedItems<Disk>(this.diskListView).Where(i => i.type == DiskType.File && i.children.Count == 0).ToList();
+            if (disks.Count < 1)
+            {
+                return;
+            }
+
+            Disk? offlineDisk = disks.Find(j => store.servers?.Any(i => i.groupId == j.serverGroupId && i.live.isOnline == true) != true);
+            if (offlineDisk != null)
+            {
+                wMessageBox.show(this, $"현재 {offlineDisk.serverGroupId}번 그룹의 온라인 상태인 서버가 없습니다.", "실패", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            if (wMessageBox.show(this, $"선택된 {disks.Count}개의 디스크를 압축하시겠습니까?", "디스크 압축 확인", MessageBoxButton.YesNo, MessageBoxImage.Information, MessageBoxResult.No) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+
+            Wmsc.sendRecoveryServerVhdCompact(store._id, disks.Select(i => i.key).ToList());
+        }
+
         private async void diskListViewContextMenuMemo_Click(object sender, RoutedEventArgs e)
         {
             Store? store = this.DataContext as Store;
@@ -677,6 +786,7 @@ namespace GalleZo._Store
 
         private void diskListView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            diskListViewContextMenuMemo_Click(sender, e);
         }
 
         /// <summary>

@@ -46,6 +46,19 @@ namespace GalleZo._Store
             }
         }
 
+        /// <summary>
+        /// Only the long licence uses a client count. The XAML selects it while it is still
+        /// loading, before the count row exists, so changes before Loaded are left out.
+        /// </summary>
+        private void licenseTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (isLicenseTypeComboBoxSelectionChanging || IsLoaded == false) return;
+
+            Visibility visibility = licenseTypeComboBox.SelectedIndex == (int)LicenseType.Long ? Visibility.Visible : Visibility.Collapsed;
+            licenseCountTextBlock.Visibility = visibility;
+            licenseCountTextBox.Visibility = visibility;
+        }
+
         private void licenseTypeTextBlock_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             norveRio.wMessageBox.show(this, "월 라이센스 - 클라이언트 수에 상관없이 월 단위로 과금되는 라이센스입니다.\r\n\r\n" +
