@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using GalleZo._Client;
 using GalleZo._Patch;
 using GalleZo._Store;
 using norveRio;
@@ -72,6 +73,9 @@ namespace GalleZo;
  *     PowerOffRequest     list<string clientId>, byte type
  *     CollectClientsRequest -
  *     CollectClientsResponse list<client>: string mac, long addressIp, long gatewayIp, string comment
+ *     NicDriversRequest   -
+ *     NicDriversResponse  list<nicDriver>: string directoryName, string manufacturer, string provider,
+ *                           int driverVerYear, int driverVerMonth, int driverVerDay, list<int> driverVerNumbers
  *     VhdCreateChild      long parentDiskKey, string fileName, DateTime utcNow
  *   Module PatchServer:
  *     AppDatasRequest     -
@@ -270,6 +274,10 @@ public static class Wmsc
                         case (WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.CollectClientsResponse):
                             if (readCollectClients(body) is { } clients)
                                 toWindow<CollectClientsWindow>($"CollectClientsWindow {sender.id0}", w => w.addClients(clients));
+                            break;
+                        case (WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.NicDriversResponse):
+                            if (readNicDrivers(body) is { } nicDrivers)
+                                toWindow<ClientWindow>($"ClientWindow {sender.id0}", w => w.recoveryControl.setNicDrivers(nicDrivers));
                             break;
                     }
                     break;
@@ -489,6 +497,11 @@ public static class Wmsc
     public static void sendRecoveryServerCollectClientsRequest(string storeId)
     {
         sendModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.CollectClientsRequest, new WmscId(storeId, ""), ms => { });
+    }
+
+    public static void sendRecoveryServerNicDriversRequest(string storeId)
+    {
+        sendModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.NicDriversRequest, new WmscId(storeId, ""), ms => { });
     }
 
     public static void sendRecoveryServerVhdCreateChild(string storeId, long parentDiskKey, string fileName, DateTime utcNow)
@@ -769,6 +782,20 @@ public static class Wmsc
         return readArray(ms, i => i.readString(out string mac) && i.read(out long addressIp) && i.read(out long gatewayIp) && i.readString(out string comment)
             ? new Client { comment = comment, recovery = new ClientRecovery { mac = mac, addressIp = addressIp, gatewayIp = gatewayIp } }
             : null);
+    }
+
+    internal static List<NicDriver>? readNicDrivers(wMemoryStream ms)
+    {
+        return readArray(ms, i =>
+            i.readString(out string directoryName) && i.readString(out string manufacturer) && i.readString(out string provider) &&
+            i.read(out int driverVerYear) && i.read(out int driverVerMonth) && i.read(out int driverVerDay) &&
+            readArray<int?>(i, j => j.read(out int number) ? number : null) is { } driverVerNumbers
+                ? new NicDriver
+                {
+                    directoryName = directoryName, manufacturer = manufacturer, provider = provider, driverVerYear = driverVerYear,
+                    driverVerMonth = driverVerMonth, driverVerDay = driverVerDay, driverVerNumbers = driverVerNumbers.Select(k => k!.Value).ToList(),
+                }
+                : null)?.ToList();
     }
 
     internal static List<AppData>? readAppDatas(wMemoryStream ms)

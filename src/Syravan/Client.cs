@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Text.Json.Serialization;
 using System.Windows;
 using GalleZo;
@@ -23,6 +24,10 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
     public string? name { get; set; }
     public string? groupName { get; set; }
     public string? comment { get; set; }
+    /// <summary>
+    /// "사용 안 함": the servers give this client no answer.
+    /// </summary>
+    public bool isDisabled { get; set; }
     public ClientRecovery? recovery { get; set; }
     public ClientPatch? patch { get; set; }
     public ClientStreamCloud? streamCloud { get; set; }
@@ -119,6 +124,23 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
             return result;
 
         return string.CompareOrdinal(recovery?.mac, other.recovery?.mac);
+    }
+
+    /// <summary>
+    /// The request of ClientWindow.httpRequest: the clients whole, with the store id, to
+    /// /Manager/ClientAdd (a client without an _id gets a new one there) or to
+    /// /Manager/ClientUpdate (each client replaces the one with its _id).
+    /// </summary>
+    public static Task<wHttpClientContext> httpRequest(string storeId, List<Client> clients, bool isAdd, wDomainSet domainSet, IReadOnlySet<HttpStatusCode> successStatus, string auth)
+    {
+        var context = new wHttpClientContext
+        {
+            requestContent = wJson.serialize(new { _storeId = storeId, clients }),
+            requestContentType = "application/json",
+            requestTimeout = 10000,
+        };
+        context.addRequestHeader("__auth", auth);
+        return wHttpClient.request("http", domainSet, isAdd ? "/Manager/ClientAdd" : "/Manager/ClientUpdate", successStatus, context);
     }
 
     /// <summary>

@@ -29,6 +29,13 @@ public class ModelTests
         Assert.True(new MonitorSetting { isPrimary = true }.has());
     }
 
+    [Fact]
+    public void nic_driver_text_names_the_maker_or_else_the_provider_then_date_version_and_folder()
+    {
+        Assert.Equal("[Realtek] 2024-03-07 10.68 rt640x64", new NicDriver { directoryName = "rt640x64", manufacturer = "Realtek", provider = "Microsoft", driverVerYear = 2024, driverVerMonth = 3, driverVerDay = 7, driverVerNumbers = [10, 68] }.ToString());
+        Assert.Equal("[Intel] 2023-11-02 e1d", new NicDriver { directoryName = "e1d", manufacturer = "", provider = "Intel", driverVerYear = 2023, driverVerMonth = 11, driverVerDay = 2, driverVerNumbers = [] }.ToString());
+    }
+
     // Sort orders.
 
     [Fact]

@@ -234,6 +234,41 @@ public class WmscTests
     }
 
     [Fact]
+    public void nic_driver_request_goes_to_the_store_and_its_reply_decodes_into_drivers()
+    {
+        Wmsc.sendRecoveryServerNicDriversRequest("S1");
+        Assert.Equal(0, sentModule(WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.NicDriversRequest, "S1", "").available());
+        Assert.Equal(0, Wmsc.outbox.Reader.Count);
+
+        void driver(wMemoryStream ms, int numberCount)
+        {
+            ms.writeString("rt640x64");
+            ms.writeString("Realtek");
+            ms.writeString("Microsoft");
+            ms.write(2024);
+            ms.write(3);
+            ms.write(7);
+            ms.writeVSize(numberCount);
+            ms.write(10);
+            ms.write(68);
+        }
+        var drivers = Wmsc.readNicDrivers(reply(WmscPacketId.Module, ms =>
+        {
+            ms.writeVSize(1);
+            driver(ms, 2);
+        }));
+        var nicDriver = Assert.Single(drivers!);
+        Assert.Equal(("rt640x64", "Realtek", "Microsoft", 2024, 3, 7), (nicDriver.directoryName, nicDriver.manufacturer, nicDriver.provider, nicDriver.driverVerYear, nicDriver.driverVerMonth, nicDriver.driverVerDay));
+        Assert.Equal([10, 68], nicDriver.driverVerNumbers);
+        // A version list cut short reads as nothing.
+        Assert.Null(Wmsc.readNicDrivers(reply(WmscPacketId.Module, ms =>
+        {
+            ms.writeVSize(1);
+            driver(ms, 3);
+        })));
+    }
+
+    [Fact]
     public void patch_replies_decode_into_app_datas_and_drive_cleanup_progress()
     {
         var appDatas = Wmsc.readAppDatas(reply(WmscPacketId.Module, ms =>

@@ -14,7 +14,7 @@ using static norveRio.wCommon;
 
 namespace GalleZo._Client
 {
-    public partial class ClientRecoveryControl1 : UserControl
+    public partial class ClientRecoveryControl : UserControl
     {
         List<NicDriver> nicDrivers = new List<NicDriver>();
         public uint? netmaskIpUInt;
@@ -23,8 +23,8 @@ namespace GalleZo._Client
         public uint? dnsIp2UInt;
         public string? autoRunCommand;
         public bool? autoWol;
-        public int bootOption;
-        public int bootOrder;
+        public int? bootOption;
+        public int? bootOrder;
         public List<DiskSetting> diskSettings;
         public bool? driverIntelPep;
         public string? nicDriver;
@@ -32,17 +32,27 @@ namespace GalleZo._Client
         public bool? personalIsEnabled;
         public bool? powerSavingMode;
         public SortedSet<string> _primaryServerIds;
-        public PxeType pxeType;
+        public PxeType? pxeType;
         public bool? secureBoot;
-        public SsdVhdTransferType ssdVhdTransferType;
+        public SsdVhdTransferType? ssdVhdTransferType;
         public string? vanguardDriverPath;
+        /// <summary>
+        /// Working copy of the rate limits shown in the list view, cloned from the first client; null
+        /// until the data context is set.
+        /// </summary>
+        public List<Syravan.ProcessNetworkRateLimit>? processNetworkRateLimits = null;
+        /// <summary>
+        /// Result of okButton_Click: false, true, or null when the combo box still shows the
+        /// multiple-values entry.
+        /// </summary>
+        public bool? useMonitorOutputOrder;
         /// <summary>
         /// Builds the editor from the clients held by the owning ClientWindow, then reads the
         /// edited values back in okButton_Click. When the selected machines disagree on a field, a
         /// "multiple values" marker is shown and later read back as null, meaning "leave each
         /// machine's own value".
         /// </summary>
-        public ClientRecoveryControl1()
+        public ClientRecoveryControl()
         {
             InitializeComponent();
             // The resizer gets the name column by matching its localized header, so each list's
@@ -75,6 +85,10 @@ namespace GalleZo._Client
                 client.recovery ??= new();
                 client.recovery.diskSettings ??= new();
                 client.recovery._primaryServerIds ??= new();
+                client.recovery.monitor1Setting ??= new Syravan.MonitorSetting();
+                client.recovery.monitor2Setting ??= new Syravan.MonitorSetting();
+                client.recovery.gpuSetting ??= new Syravan.GpuSetting();
+                client.recovery.processNetworkRateLimits ??= [];
             }
             netmaskIpTextBox.Text = clients.All(i => i.recovery.netmaskIp == clients[0].recovery.netmaskIp) ? clients[0].recovery.netmaskIp == 0 ? "" : ipUIntToString((uint)clients[0].recovery.netmaskIp) : L.i["TextBlock_MultipleValue"];
             gatewayIpTextBox.Text = clients.All(i => i.recovery.gatewayIp == clients[0].recovery.gatewayIp) ? clients[0].recovery.gatewayIp == 0 ? "" : ipUIntToString((uint)clients[0].recovery.gatewayIp) : L.i["TextBlock_MultipleValue"];
@@ -84,9 +98,9 @@ namespace GalleZo._Client
             // order must match the PxeType values.
             if (clients.All(i => i.recovery.pxeType == clients[0].recovery.pxeType)) pxeTypeComboBox.SelectedIndex = (int)clients[0].recovery.pxeType;
             else {
-                // The marker is appended after the real items, so it sits at index 2 for the
-                // two-item boxes and at index 3 for personalEnabledComboBox. okButton_Click relies
-                // on those positions to read it back as null.
+                // The marker is appended after the real items, so its index is the box's item
+                // count (2 for the two-item boxes, 3 for personalEnabledComboBox). okButton_Click
+                // relies on those positions to read it back as null.
                 var childComboBoxItem = new ComboBoxItem {
                     Content = L.i["TextBlock_MultipleValue"]
                 };
@@ -203,6 +217,55 @@ namespace GalleZo._Client
             }
             autoRunCommandTextBox.Text = clients.All(i => i.recovery.autoRunCommand == clients[0].recovery.autoRunCommand) ? clients[0].recovery.autoRunCommand : L.i["TextBlock_MultipleValue"];
             vanguardDriverPathTextBox.Text = clients.All(i => i.recovery.vanguardDriverPath == clients[0].recovery.vanguardDriverPath) ? clients[0].recovery.vanguardDriverPath : L.i["TextBlock_MultipleValue"];
+
+            monitorControl1.DataContext = clients.Select(i => i.recovery.monitor1Setting).ToList();
+            monitorControl2.DataContext = clients.Select(i => i.recovery.monitor2Setting).ToList();
+
+            // A null setting compares equal to null, so a set of clients that all have no value counts
+            // as the same value.
+            if (clients.All(i => i.recovery.useMonitorOutputOrder == clients[0].recovery.useMonitorOutputOrder))
+            {
+                // Only an explicit false selects index 0; null is shown as index 1 along with true.
+                useMonitorOutputOrderComboBox.SelectedIndex = clients[0].recovery.useMonitorOutputOrder != false ? 1 : 0;
+            }
+            else
+            {
+                // The extra item lands after the existing ones, so its index is neither 0 nor 1 and
+                // okButton_Click reads it as null.
+                var comboBoxItem = new ComboBoxItem { Content = L.i["TextBlock_MultipleValue"] };
+                useMonitorOutputOrderComboBox.Items.Add(comboBoxItem);
+                useMonitorOutputOrderComboBox.SelectedItem = comboBoxItem;
+            }
+
+            gpuControl.DataContext = clients.Select(i => i.recovery.gpuSetting).ToList();
+
+            // Clones keep edits in the list view off the first client's objects until the values are
+            // read back.
+            processNetworkRateLimits = clients[0].recovery.processNetworkRateLimits.Select(i => i.clone()).ToList();
+            // Sorting here lets each client's sorted list be compared item by item with this one.
+            processNetworkRateLimits.Sort();
+            processNetworkRateLimitListView.ItemsSource = processNetworkRateLimits;
+
+            var isProcessNetworkRateLimitsSame = clients.All(client =>
+            {
+                var processNetworkRateLimits = client.recovery.processNetworkRateLimits; // 불러온 값
+                // Count check first, because Zip stops at the shorter sequence and would miss extra
+                // items.
+                if (processNetworkRateLimits.Count != this.processNetworkRateLimits.Count) return false;
+
+                var orderedProcessNetworkRateLimits = processNetworkRateLimits.OrderBy(i => i); // 정렬된 값
+
+                // 모든 값을 비교해 달라진 값이 없으면 true
+                return orderedProcessNetworkRateLimits.Zip(this.processNetworkRateLimits, (left, right) => left.CompareTo(right) == 0).All(i => i);
+            });
+
+            // When clients differ, the list is hidden behind a panel; clicking its edit text shows the
+            // first client's list for editing.
+            if (!isProcessNetworkRateLimitsSame)
+            {
+                processNetworkRateLimitListView.Visibility = Visibility.Collapsed;
+                processNetworkRateLimitStackPanel.Visibility = Visibility.Visible;
+            }
         }
         void pxeTypeTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
         {
@@ -248,10 +311,6 @@ namespace GalleZo._Client
         {
             wMessageBox.show(this, L.i["MessageBoxMessage_PersonalDiskSize"], (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        void disableTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
-        {
-            wMessageBox.show(this, L.i["MessageBoxMessage_ClientDisable"], (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
-        }
         void autoWolTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
         {
             wMessageBox.show(this, L.i["MessageBoxMessage_AutoWol"], (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -268,8 +327,14 @@ namespace GalleZo._Client
         {
             wMessageBox.show(this, L.i["MessageBoxMessage_PrimaryServer"], (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
+        /// <summary>
+        /// A double-click on a row ticks or unticks its server, like its check box.
+        /// </summary>
         void primaryServerListView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
+            if ((sender as ListViewItem)?.Content is not Server server) return;
+            server.isSelected = !server.isSelected;
+            server.changed(nameof(Server.isSelected));
         }
         /// <summary>
         /// Shows the real list in place of the "multiple values" panel. Whatever is checked then is
@@ -421,16 +486,16 @@ namespace GalleZo._Client
                 dnsIp2TextBox.Text = text = dnsIp2.ToString();
             }
             dnsIp2UInt = dnsIp2 != null ? ipAddressToIpUInt(dnsIp2) : null;
-            pxeType = (PxeType)pxeTypeComboBox.SelectedIndex;
-            bootOrder = bootOrderComboBox.SelectedIndex;
-            bootOption = bootOptionComboBox.SelectedIndex;
+            pxeType = pxeTypeComboBox.SelectedIndex is >= 0 and < (int)PxeType.Max ? (PxeType)pxeTypeComboBox.SelectedIndex : null;
+            bootOrder = bootOrderComboBox.SelectedIndex is 0 or 1 ? bootOrderComboBox.SelectedIndex : null;
+            bootOption = bootOptionComboBox.SelectedIndex is 0 or 1 ? bootOptionComboBox.SelectedIndex : null;
             // Index 0 is false and index 1 is true. Any other index is the appended "multiple
             // values" item and gives null.
             secureBoot = secureBootComboBox.SelectedIndex == 0 ? false : secureBootComboBox.SelectedIndex == 1 ? true : null;
             // Index 0 is the fixed "Default" entry and is stored as an empty string. The marker
             // item has no NicDriver tag, so it yields null.
             nicDriver = nicDriverComboBox.SelectedIndex == 0 ? "" : ((nicDriverComboBox.SelectedItem as ComboBoxItem)?.Tag as NicDriver)?.directoryName;
-            ssdVhdTransferType = (SsdVhdTransferType)(byte)ssdVhdTransferTypeComboBox.SelectedIndex;
+            ssdVhdTransferType = ssdVhdTransferTypeComboBox.SelectedIndex is >= 0 and < (int)SsdVhdTransferType.Max ? (SsdVhdTransferType)(byte)ssdVhdTransferTypeComboBox.SelectedIndex : null;
             // Index 3 is the "multiple values" item and yields null. Index 0 means disabled, and 1
             // or 2 mean enabled.
             personalIsEnabled = personalEnabledComboBox.SelectedIndex > 2 ? null : personalEnabledComboBox.SelectedIndex != 0;
@@ -496,6 +561,21 @@ namespace GalleZo._Client
                     }
                 }
             }
+
+            monitorControl1.okButton_Click(type);
+            monitorControl2.okButton_Click(type);
+
+            // Index 0 and 1 are the fixed false/true items; the added multiple-values item maps to
+            // null, meaning leave unchanged.
+            useMonitorOutputOrder = useMonitorOutputOrderComboBox.SelectedIndex switch
+            {
+                0 => false,
+                1 => true,
+                _ => null
+            };
+
+            gpuControl.okButton_Click(type);
+
             return true;
         }
         /// <summary>
@@ -564,6 +644,127 @@ namespace GalleZo._Client
         {
             if (!recovery.personalIsEnabled) return 0;
             return recovery.personalDiskSize != 0 ? 2 : 1;
+        }
+
+        /// <summary>
+        /// Keeps at most one of the two monitors marked primary: choosing index 1 on one resets the
+        /// other to 0.
+        /// </summary>
+        public void isPrimaryComboBox_SelectionChanged(ClientRecoveryMonitorControl monitorControl)
+        {
+            if (monitorControl == monitorControl1 && monitorControl1.isPrimaryComboBox.SelectedIndex == 1)
+            {
+                monitorControl2.isPrimaryComboBox.SelectedIndex = 0;
+            }
+
+            if (monitorControl == monitorControl2 && monitorControl2.isPrimaryComboBox.SelectedIndex == 1)
+            {
+                monitorControl1.isPrimaryComboBox.SelectedIndex = 0;
+            }
+        }
+
+        private void UseMonitorOutputOrderTextBlock_MouseUp(object sender, MouseButtonEventArgs e) => norveRio.wMessageBox.show
+        (
+            this,
+            L.i["MessageBoxMessage_UseMonitorOutputOrder"],
+            (sender as TextBlock)?.Text,
+            image: MessageBoxImage.Information
+        );
+
+        private void soundOutputVolumeTextBlock_MouseUp(object sender, MouseButtonEventArgs e) => norveRio.wMessageBox.show
+        (
+            this,
+            L.i["MessageBoxMessage_SpeakerVolume"],
+            (sender as TextBlock)?.Text,
+            image: MessageBoxImage.Information
+        );
+
+        private void soundInputVolumeTextBlock_MouseUp(object sender, MouseButtonEventArgs e) => norveRio.wMessageBox.show
+        (
+            this,
+            L.i["MessageBoxMessage_MicVolume"],
+            (sender as TextBlock)?.Text,
+            image: MessageBoxImage.Information
+        );
+
+        /// <summary>
+        /// Menu items are taken by position, so the XAML order must stay Add, Edit, Delete.
+        /// </summary>
+        private void processNetworkRateLimitListViewContextMenu_Opened(object sender, RoutedEventArgs e)
+        {
+            var i = 0;
+
+            var contextMenu = sender as ContextMenu;
+            var contextMenuAdd = contextMenu!.Items[i++] as MenuItem;
+            var contextMenuEdit = contextMenu.Items[i++] as MenuItem;
+            var contextMenuDelete = contextMenu.Items[i++] as MenuItem;
+
+            var processNetworkRateLimits = App.getSelectedItems<Syravan.ProcessNetworkRateLimit>(processNetworkRateLimitListView);
+            contextMenuEdit!.IsEnabled = processNetworkRateLimits.Count > 0;
+            contextMenuDelete!.IsEnabled = processNetworkRateLimits.Count > 0;
+        }
+
+        private void processNetworkRateLimitListViewContextMenuAdd_Click(object sender, RoutedEventArgs e)
+        {
+            var window = new ProcessNetworkRateLimitWindow
+            {
+                Owner = Window.GetWindow(this)
+            };
+
+            if (window.ShowDialog() != true) return;
+
+            processNetworkRateLimits = processNetworkRateLimitListView.ItemsSource as List<Syravan.ProcessNetworkRateLimit>;
+            // New entries whose name already exists in the list are dropped rather than replacing the
+            // existing one.
+            processNetworkRateLimits!.AddRange(window.processNetworkRateLimits.Where(i => !processNetworkRateLimits.Exists(j => j.name == i.name)).ToList());
+            processNetworkRateLimits.Sort();
+
+            processNetworkRateLimitListView.Items.Refresh();
+        }
+
+        private void processNetworkRateLimitListViewContextMenuEdit_Click(object sender, RoutedEventArgs e)
+        {
+            var processNetworkRateLimitToChanges = App.getSelectedItems<Syravan.ProcessNetworkRateLimit>(processNetworkRateLimitListView);
+            if (processNetworkRateLimitToChanges.Count == 0) return;
+
+            var window = new ProcessNetworkRateLimitWindow
+            {
+                Owner = Window.GetWindow(this),
+                processNetworkRateLimits = processNetworkRateLimitToChanges
+            };
+
+            // The dialog edits the selected objects in place, so only the re-sort and refresh remain
+            // here.
+            if (window.ShowDialog() != true) return;
+
+            processNetworkRateLimits = processNetworkRateLimitListView.ItemsSource as List<Syravan.ProcessNetworkRateLimit>;
+            processNetworkRateLimits!.Sort();
+
+            processNetworkRateLimitListView.Items.Refresh();
+        }
+
+        private void processNetworkRateLimitListViewContextMenuDelete_Click(object sender, RoutedEventArgs e)
+        {
+            var processNetworkRateLimits = App.getSelectedItems<Syravan.ProcessNetworkRateLimit>(processNetworkRateLimitListView);
+            if (processNetworkRateLimits.Count == 0) return;
+
+            // Removal works on object identity against the list view's own source list.
+            this.processNetworkRateLimits = processNetworkRateLimitListView.ItemsSource as List<Syravan.ProcessNetworkRateLimit>;
+
+            foreach (var processNetworkRateLimit in processNetworkRateLimits)
+            {
+                this.processNetworkRateLimits!.Remove(processNetworkRateLimit);
+            }
+
+            processNetworkRateLimitListView.Items.Refresh();
+        }
+
+        private void processNetworkRateLimitListView_MouseDoubleClick(object sender, MouseButtonEventArgs e) => processNetworkRateLimitListViewContextMenuEdit_Click(sender, e);
+
+        private void processNetworkRateLimitEditTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
+        {
+            processNetworkRateLimitStackPanel.Visibility = Visibility.Collapsed;
+            processNetworkRateLimitListView.Visibility = Visibility.Visible;
         }
     }
 }
