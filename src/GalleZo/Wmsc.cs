@@ -68,6 +68,12 @@ namespace GalleZo;
  *   TerminateProcessRequest list<uint pid>
  *   FileIconListRequest   list<string fileName>
  *   FileIconListResponse  list<icon>: string fileName, bytes icon (empty when there is none)
+ *   UpdateRequest         -
+ *   RestartRequest        -
+ *   MonitorControlRequest -   (turns the monitors off)
+ *   LockScreenRequest     -
+ *   ResetMaxTemperatures  -
+ *   WakeOnLanRequest      to (storeId, ""): list<bytes mac> (6 bytes each, the PCs to wake)
  *   Module RecoveryServer, to (storeId, ""):
  *     RebootRequest       list<string clientId>, byte type
  *     PowerOffRequest     list<string clientId>, byte type
@@ -504,6 +510,39 @@ public static class Wmsc
     public static void sendFileIconListRequest(WmscId wmscId, IEnumerable<string> fileNames)
     {
         send(WmscPacketId.FileIconListRequest, wmscId, ms => writeList(ms, fileNames, ms.writeString));
+    }
+
+    public static void sendUpdateRequest(WmscId wmscId)
+    {
+        send(WmscPacketId.UpdateRequest, wmscId, ms => { });
+    }
+
+    public static void sendRestartRequest(WmscId wmscId)
+    {
+        send(WmscPacketId.RestartRequest, wmscId, ms => { });
+    }
+
+    public static void sendMonitorControlRequest(WmscId wmscId)
+    {
+        send(WmscPacketId.MonitorControlRequest, wmscId, ms => { });
+    }
+
+    public static void sendLockScreenRequest(WmscId wmscId)
+    {
+        send(WmscPacketId.LockScreenRequest, wmscId, ms => { });
+    }
+
+    public static void sendResetMaxTemperatures(WmscId wmscId)
+    {
+        send(WmscPacketId.ResetMaxTemperatures, wmscId, ms => { });
+    }
+
+    /// <summary>
+    /// The store's servers, which are on, send the magic packets on their network.
+    /// </summary>
+    public static void sendWakeOnLanRequest(string storeId, List<byte[]> macs)
+    {
+        send(WmscPacketId.WakeOnLanRequest, new WmscId(storeId, ""), ms => writeList(ms, macs, i => ms.writeBytes(i)));
     }
 
     /// <summary>

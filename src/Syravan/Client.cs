@@ -74,6 +74,18 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
     public string? firstDiskFileName => Path.GetFileName(recovery?.diskSettings?.Find(i => i.disk?.type == DiskType.File)?.disk.filePath);
 
     /// <summary>
+    /// RAM writeback size set for that first file disk; empty when there is none or it is 0.
+    /// </summary>
+    [JsonIgnore]
+    public string firstDiskWritebackSizeStr => recovery?.diskSettings?.Find(i => i.disk?.type == DiskType.File) is { ramWritebackSize: > 0 } diskSetting ? wCommon.byteSizeToString((long)diskSetting.ramWritebackSize) : "";
+
+    /// <summary>
+    /// Names of the store's servers that are among the client's primary servers.
+    /// </summary>
+    [JsonIgnore]
+    public List<string> primaryServerNames => store?.servers?.Where(i => recovery?._primaryServerIds?.Contains(i._id) == true).Select(i => i.name ?? "").ToList() ?? new();
+
+    /// <summary>
     /// Sort key of the state, highest first: 2 when the agent is online, 1 when only the
     /// stream-cloud side is, 0 otherwise.
     /// </summary>
@@ -141,6 +153,22 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
         };
         context.addRequestHeader("__auth", auth);
         return wHttpClient.request("http", domainSet, isAdd ? "/Manager/ClientAdd" : "/Manager/ClientUpdate", successStatus, context);
+    }
+
+    /// <summary>
+    /// The delete request of the client list, in the form of httpRequest: the store id and the ids
+    /// of the clients to remove, to /Manager/ClientDelete.
+    /// </summary>
+    public static Task<wHttpClientContext> httpDeleteRequest(string storeId, List<string> clientIds, wDomainSet domainSet, IReadOnlySet<HttpStatusCode> successStatus, string auth)
+    {
+        var context = new wHttpClientContext
+        {
+            requestContent = wJson.serialize(new { _storeId = storeId, clientIds }),
+            requestContentType = "application/json",
+            requestTimeout = 10000,
+        };
+        context.addRequestHeader("__auth", auth);
+        return wHttpClient.request("http", domainSet, "/Manager/ClientDelete", successStatus, context);
     }
 
     /// <summary>

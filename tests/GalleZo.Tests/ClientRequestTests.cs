@@ -8,7 +8,7 @@ namespace GalleZo.Tests;
 public class ClientRequestTests
 {
     [Fact]
-    public async Task client_add_gets_a_new_id_and_edit_replaces_the_client_with_that_id()
+    public async Task client_add_gets_a_new_id_edit_replaces_the_client_with_that_id_and_delete_removes_it()
     {
         await using var server = await StandIn.start();
         await server.register("boss", "password1", "010-1234-5678");
@@ -34,5 +34,10 @@ public class ClientRequestTests
         Assert.Equal(HttpStatusCode.OK, (await Client.httpRequest(storeId, [added], false, server.domainSet, StandIn.successStatus, auth)).responseStatusCode);
         var edited = await stored();
         Assert.Equal((added._id, "PC-4", true, "001122AABBCC"), (edited._id, edited.name, edited.isDisabled, edited.recovery!.mac));
+
+        Assert.Equal(HttpStatusCode.OK, (await Client.httpDeleteRequest(storeId, [added._id], server.domainSet, StandIn.successStatus, auth)).responseStatusCode);
+        var get = await server.call("/Manager/StoreGet", auth, $"_storeId={storeId}");
+        Assert.True(wJson.deserialize(out Store store, StandIn.encDec.decryptDecompress(get.responseContentBytes)));
+        Assert.Empty(store.clients ?? []);
     }
 }

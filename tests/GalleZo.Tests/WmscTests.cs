@@ -90,6 +90,27 @@ public class WmscTests
     }
 
     [Fact]
+    public void agent_requests_go_to_the_machine_and_wake_on_lan_to_the_store_with_the_macs()
+    {
+        var client = new WmscId("S1", "C1");
+        Wmsc.sendUpdateRequest(client);
+        Wmsc.sendRestartRequest(client);
+        Wmsc.sendMonitorControlRequest(client);
+        Wmsc.sendLockScreenRequest(client);
+        Wmsc.sendResetMaxTemperatures(client);
+        foreach (var id in new[] { WmscPacketId.UpdateRequest, WmscPacketId.RestartRequest, WmscPacketId.MonitorControlRequest, WmscPacketId.LockScreenRequest, WmscPacketId.ResetMaxTemperatures })
+            Assert.Equal(0, sent(id, "S1", "C1").available());
+
+        Wmsc.sendWakeOnLanRequest("S1", [new ClientRecovery { mac = "001122AABBCC" }.macBytes, new byte[] { 1, 2, 3, 4, 5, 6 }]);
+        var wakeOnLan = sent(WmscPacketId.WakeOnLanRequest, "S1", "");
+        Assert.True(wakeOnLan.readVSize(out uint count));
+        Assert.True(wakeOnLan.readBytes(out byte[] mac1));
+        Assert.True(wakeOnLan.readBytes(out byte[] mac2));
+        Assert.Equal((2u, "001122AABBCC", "010203040506"), (count, Convert.ToHexString(mac1), Convert.ToHexString(mac2)));
+        Assert.Equal(0, Wmsc.outbox.Reader.Count);
+    }
+
+    [Fact]
     public void module_requests_carry_module_inner_id_and_fields()
     {
         Wmsc.sendRecoveryServerRebootRequest("S1", ["C1", "C2"], 3);

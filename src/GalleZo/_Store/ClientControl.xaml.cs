@@ -18,6 +18,7 @@ namespace GalleZo._Store
         {
             InitializeComponent();
             this.clientRecoveryControl.clientControl = this;
+            this.clientStreamCloudControl.clientControl = this;
         }
 
         /// <summary>
@@ -72,6 +73,7 @@ namespace GalleZo._Store
                     gpuStackPanel.Visibility = Visibility.Visible;
                     nicStackPanel.Visibility = Visibility.Visible;
                     this.clientRecoveryControl.Visibility = Visibility.Visible;
+                    this.clientStreamCloudControl.Visibility = Visibility.Collapsed;
                     break;
                 case 1:
                     firstDiskFileNameStackPanel.Visibility = Visibility.Collapsed;
@@ -80,6 +82,7 @@ namespace GalleZo._Store
                     gpuStackPanel.Visibility = Visibility.Collapsed;
                     nicStackPanel.Visibility = Visibility.Collapsed;
                     this.clientRecoveryControl.Visibility = Visibility.Collapsed;
+                    this.clientStreamCloudControl.Visibility = Visibility.Visible;
                     break;
             }
         }
@@ -114,11 +117,17 @@ namespace GalleZo._Store
             updateListView();
         }
 
+        /// <summary>
+        /// Sets the hardware filters (baseboard, GPU, NIC) back to "(전체 보기)".
+        /// </summary>
         void showAllSpecButton_Click(object sender, RoutedEventArgs e)
         {
             var store = DataContext as Store;
             if (store == null)
                 return;
+            baseboardFilterComboBox.SelectedIndex = 0;
+            gpuFilterComboBox.SelectedIndex = 0;
+            nicFilterComboBox.SelectedIndex = 0;
         }
 
         void columnButton_Click(object sender, RoutedEventArgs e)
@@ -133,11 +142,13 @@ namespace GalleZo._Store
         public void updateColumns()
         {
             clientRecoveryControl.updateColumns();
+            clientStreamCloudControl.updateColumns();
         }
 
         public void updateListView()
         {
             clientRecoveryControl.updateListView();
+            clientStreamCloudControl.updateListView();
         }
 
         /// <summary>
@@ -280,7 +291,7 @@ namespace GalleZo._Store
             }
             // The count covers the rows now in the list view, not the whole store, and is written
             // only when that list is a List<Client>.
-            IList<Client> list = this.clientRecoveryControl.listView.ItemsSource as List<Client>;
+            IList<Client> list = (featureTypeComboBox.SelectedIndex == 1 ? this.clientStreamCloudControl.listView : this.clientRecoveryControl.listView).ItemsSource as List<Client>;
             if (list != null)
             {
                 // Shown as "online / total"; a client with no live data counts as offline.

@@ -44,7 +44,7 @@ namespace GalleZo._Store
 				new norveRio.wListViewColumnSorter.Sort("iconInt", ListSortDirection.Descending)
 			});
 
-			listViewColumnResizer = new norveRio.wListViewColumnResizer(listView);
+			listViewColumnResizer = new norveRio.wListViewColumnResizer(listView, double.NaN, i => i == ((GridView)listView.View).Columns.Last() && i.Width > 0);
 
 			updateColumns();
 
@@ -75,14 +75,14 @@ namespace GalleZo._Store
 			var columns = ((GridView)listView.View).Columns;
 
 			int i = 0;
-			columns[i].Width = App.setting.client_column_isOnline ? 0 : columnWidths[i++];
-			columns[i].Width = App.setting.client_column_number ? 0 : columnWidths[i++];
-			columns[i].Width = App.setting.client_column_groupName ? 0 : columnWidths[i++];
-			columns[i].Width = App.setting.client_column_nameOrNumber ? 0 : columnWidths[i++];
-			columns[i].Width = App.setting.client_column_os_version_elapsed ? 0 : columnWidths[i++];
-			columns[i].Width = App.setting.client_column_baseboard_cpu_memory ? 0 : columnWidths[i++];
-			columns[i].Width = App.setting.client_column_gpu_monitor ? 0 : columnWidths[i++];
-			columns[i].Width = App.setting.client_column_nic ? 0 : columnWidths[i++];
+			columns[i].Width = App.setting.client_column_isOnline ? 0 : columnWidths[i]; i++;
+			columns[i].Width = App.setting.client_column_number ? 0 : columnWidths[i]; i++;
+			columns[i].Width = App.setting.client_column_groupName ? 0 : columnWidths[i]; i++;
+			columns[i].Width = App.setting.client_column_nameOrNumber ? 0 : columnWidths[i]; i++;
+			columns[i].Width = App.setting.client_column_os_version_elapsed ? 0 : columnWidths[i]; i++;
+			columns[i].Width = App.setting.client_column_baseboard_cpu_memory ? 0 : columnWidths[i]; i++;
+			columns[i].Width = App.setting.client_column_gpu_monitor ? 0 : columnWidths[i]; i++;
+			columns[i].Width = App.setting.client_column_nic ? 0 : columnWidths[i]; i++;
 
 			// Lets the resizer redistribute space after widths change; it is called with no event
 			// source.
