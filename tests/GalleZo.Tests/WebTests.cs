@@ -75,4 +75,30 @@ public class WebTests
         store = await get();
         Assert.Equal((0x11L, 1400), (Assert.Single(store.recovery!.disks!).key, store.recovery.mtu));
     }
+    [Fact]
+    public async Task manager_and_log_lists_decrypt_into_managers_and_logs()
+    {
+        await using var server = await StandIn.start();
+        await server.register("boss", "password1", "010-1234-5678");
+        string auth = StandIn.auth("boss", "password1");
+        await server.register("staff2", "password2", "010-2222-2222", auth);
+        await server.register("staff1", "password3", "010-3333-3333", auth);
+
+        // ManagerControl's list, linked into the tree it shows.
+        var managers = await server.call("/Manager/ManagerGetList", auth);
+        Assert.True(wJson.deserialize(out List<Manager> list, StandIn.encDec.decryptDecompress(managers.responseContentBytes)));
+        var tree = wParentChildrenStatic.calc(list, true);
+        Assert.Equal(["boss", "staff1", "staff2"], tree.Select(i => i._id));
+        Assert.Equal(2, tree[0].getChildren().Count);
+
+        // LogControl's date list in this machine's time zone, then that day's logs.
+        var dates = await server.call("/Manager/LogGetDateList", auth, $"timezone={(int)DateTimeOffset.Now.Offset.TotalMinutes}");
+        Assert.True(wJson.deserialize(out List<long> days, StandIn.encDec.decryptDecompress(dates.responseContentBytes)));
+        var day = new DateTime(Assert.Single(days), DateTimeKind.Utc);
+        Assert.Equal(DateTime.Now.Date, day.Date);
+        var logs = await server.call("/Manager/LogGetList", auth, $"utcDate={new DateTime(day.Year, day.Month, day.Day).ToUniversalTime().Ticks}");
+        Assert.True(wJson.deserialize(out List<Log> entries, StandIn.encDec.decryptDecompress(logs.responseContentBytes)));
+        Assert.Equal(3, entries.Count(i => i.tag == "Manager" && i._managerId == "boss"));
+        Assert.Equal("127.0.0.1", entries[0].ipStr);
+    }
 }
