@@ -171,11 +171,6 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
         return wHttpClient.request("http", domainSet, "/Manager/ClientDelete", successStatus, context);
     }
 
-    /// <summary>
-    /// Lists without columns (collected clients) show address, MAC and comment.
-    /// </summary>
-    public override string ToString() => $"{recovery?.addressIpStr ?? "-"} {recovery?.macStr ?? "-"} {comment}".TrimEnd();
-
     public event PropertyChangedEventHandler? PropertyChanged;
 
     public void changed(string? propertyName = null)
