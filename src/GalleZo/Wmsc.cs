@@ -74,6 +74,7 @@ namespace GalleZo;
  *   LockScreenRequest     -
  *   ResetMaxTemperatures  -
  *   WakeOnLanRequest      to (storeId, ""): list<bytes mac> (6 bytes each, the PCs to wake)
+ *   StoreIsChanged        from (storeId, ""): -   (the store changed on the web server)
  *   Module RecoveryServer, to (storeId, ""):
  *     RebootRequest       list<string clientId>, byte type
  *     PowerOffRequest     list<string clientId>, byte type
@@ -229,6 +230,9 @@ public static class Wmsc
             {
                 case WmscPacketId.StatusResponse:
                     applyStatus(body, wCommon.getTimerMsLong());
+                    break;
+                case WmscPacketId.StoreIsChanged:
+                    toWindow<StoreWindow>($"StoreWindow {sender.id0}", w => w.refresh());
                     break;
                 case WmscPacketId.DriveListResponse:
                     if (readDriveList(body) is var (driveWindowName, drives))

@@ -18,9 +18,4 @@ public class DiskLive
     public long size { get; set; }
 
     public string sizeStr => wCommon.byteSizeToString(size);
-
-    /// <summary>
-    /// Lists without columns show a disk as "0: model (size)".
-    /// </summary>
-    public override string ToString() => $"{index}: {name} ({wCommon.byteSizeToString(size)})";
 }

@@ -19,9 +19,4 @@ public class DriveLive
     public long freeSize { get; set; }
 
     public string sizeStr => $"{wCommon.byteSizeToString(totalSize)} 중 {wCommon.byteSizeToString(freeSize)} 사용 가능";
-
-    /// <summary>
-    /// Lists without columns show a volume as "label (D:) size".
-    /// </summary>
-    public override string ToString() => $"{label} ({drive}:) {sizeStr}";
 }

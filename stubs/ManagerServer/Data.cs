@@ -23,6 +23,12 @@ public sealed class Data
     readonly Dictionary<string, JsonObject> stores = new();
     readonly List<JsonObject> logs = new();
 
+    /// <summary>
+    /// Raised with a store's _id after a call changed or deleted that store; the hub tells the
+    /// program's open channels.
+    /// </summary>
+    public event Action<string>? storeChanged;
+
     public IResult handle(string name, Request request)
     {
         lock (sync)
@@ -274,6 +280,7 @@ public sealed class Data
         else
             target["deletedDate"] = DateTime.UtcNow;
         log(manager, request, "Store", $"매장 {(completely ? "완전 삭제" : "삭제")}: {str(target["name"])} ({str(target["_id"])})");
+        storeChanged?.Invoke(str(target["_id"])!);
         return Results.Ok();
     }
 
@@ -308,24 +315,24 @@ public sealed class Data
                 store["licenseType"] = (int?)json["licenseType"] ?? 0;
                 store["licenseCount"] = (int?)json["licenseCount"] ?? 0;
                 store["featureTypeSet"] = json["featureTypeSet"]?.DeepClone() ?? new JsonArray();
-                return changed(manager, request, "Store", $"매장 수정: {str(json["name"])}");
+                return changed(manager, request, store, "Store", $"매장 수정: {str(json["name"])}");
             }
             case "StoreMemoUpdate":
                 store["memo"] = str(json["memo"]);
-                return changed(manager, request, "Store", $"매장 메모 수정: {storeName}");
+                return changed(manager, request, store, "Store", $"매장 메모 수정: {storeName}");
             case "StorePatchUpdate":
                 store["patch"] = json["patch"]?.DeepClone() ?? new JsonObject();
-                return changed(manager, request, "Store", $"매장 패치 설정 수정: {storeName}");
+                return changed(manager, request, store, "Store", $"매장 패치 설정 수정: {storeName}");
             case "StoreRecoveryUpdate":
             {
                 var newRecovery = json["recovery"]?.DeepClone() as JsonObject ?? new JsonObject();
                 newRecovery["disks"] = disks.DeepClone();
                 store["recovery"] = newRecovery;
-                return changed(manager, request, "Store", $"매장 복구 설정 수정: {storeName}");
+                return changed(manager, request, store, "Store", $"매장 복구 설정 수정: {storeName}");
             }
             case "StoreStreamCloudUpdate":
                 streamCloud["allowConnections"] = (bool?)json["allowConnections"]?["value"] ?? false;
-                return changed(manager, request, "Store", $"매장 스트림 클라우드 설정 수정: {storeName}");
+                return changed(manager, request, store, "Store", $"매장 스트림 클라우드 설정 수정: {storeName}");
             case "DiskAdd":
             {
                 var added = json["recovery"]?["disks"] as JsonArray ?? new JsonArray();
@@ -341,7 +348,7 @@ public sealed class Data
                 }
                 foreach (var disk in added)
                     disks.Add(disk?.DeepClone());
-                return changed(manager, request, "Disk", $"디스크 추가: {storeName} ({wordsOf(added.Select(i => $"{(long?)i?["key"]:X8}"))})");
+                return changed(manager, request, store, "Disk", $"디스크 추가: {storeName} ({wordsOf(added.Select(i => $"{(long?)i?["key"]:X8}"))})");
             }
             case "DiskDelete":
             {
@@ -352,7 +359,7 @@ public sealed class Data
                 foreach (var client in array(store, "clients").OfType<JsonObject>())
                     if (client["recovery"]?["diskSettings"] is JsonArray settings)
                         removeWhere(settings, i => keys.Contains((long?)i["diskKey"] ?? 0));
-                return changed(manager, request, "Disk", $"디스크 삭제: {storeName} ({wordsOf(keys.Select(i => $"{i:X8}"))})");
+                return changed(manager, request, store, "Disk", $"디스크 삭제: {storeName} ({wordsOf(keys.Select(i => $"{i:X8}"))})");
             }
             case "DiskMemoUpdate":
             {
@@ -363,7 +370,7 @@ public sealed class Data
                 int index = request.body.IndexOf("diskMemo=", StringComparison.Ordinal);
                 string memo = index >= 0 ? request.body[(index + "diskMemo=".Length)..] : "";
                 disk["memo"] = memo.Length > 0 ? memo : null;
-                return changed(manager, request, "Disk", $"디스크 메모 수정: {storeName} ({key:X8})");
+                return changed(manager, request, store, "Disk", $"디스크 메모 수정: {storeName} ({key:X8})");
             }
             case "WireGuardConfigAdd" or "WireGuardConfigUpdate" or "WireGuardConfigDelete":
             {
@@ -385,7 +392,7 @@ public sealed class Data
                     else
                         configs.RemoveAt(index);
                 }
-                return changed(manager, request, "WireGuard", $"WireGuard 설정 {(name == "WireGuardConfigAdd" ? "추가" : name == "WireGuardConfigUpdate" ? "수정" : "삭제")}: {storeName} ({wordsOf(given.Select(i => str(i["name"]) ?? str(i["_id"]) ?? ""))})");
+                return changed(manager, request, store, "WireGuard", $"WireGuard 설정 {(name == "WireGuardConfigAdd" ? "추가" : name == "WireGuardConfigUpdate" ? "수정" : "삭제")}: {storeName} ({wordsOf(given.Select(i => str(i["name"]) ?? str(i["_id"]) ?? ""))})");
             }
             case "ServerAdd" or "ServerUpdate":
             {
@@ -408,7 +415,7 @@ public sealed class Data
                 {
                     servers[index] = json.DeepClone();
                 }
-                return changed(manager, request, "Server", $"서버 {(name == "ServerAdd" ? "추가" : "수정")}: {storeName} - {str(json["name"])} ({serverId})");
+                return changed(manager, request, store, "Server", $"서버 {(name == "ServerAdd" ? "추가" : "수정")}: {storeName} - {str(json["name"])} ({serverId})");
             }
             case "ClientAdd" or "ClientUpdate":
             {
@@ -434,13 +441,13 @@ public sealed class Data
                         clients[index] = copy;
                     }
                 }
-                return changed(manager, request, "Client", $"클라이언트 {(name == "ClientAdd" ? "추가" : "수정")}: {storeName} ({wordsOf(given.Select(i => (str(i["number"]) ?? "0") + (str(i["name"]) is { } n ? " " + n : "")))})");
+                return changed(manager, request, store, "Client", $"클라이언트 {(name == "ClientAdd" ? "추가" : "수정")}: {storeName} ({wordsOf(given.Select(i => (str(i["number"]) ?? "0") + (str(i["name"]) is { } n ? " " + n : "")))})");
             }
             case "ClientDelete":
             {
                 var ids = (json["clientIds"] as JsonArray ?? new JsonArray()).Select(i => str(i)).ToHashSet();
                 int removed = removeWhere(array(store, "clients"), i => ids.Contains(str(i["_id"])));
-                return removed == 0 ? Results.NotFound() : changed(manager, request, "Client", $"클라이언트 삭제: {storeName} ({removed})");
+                return removed == 0 ? Results.NotFound() : changed(manager, request, store, "Client", $"클라이언트 삭제: {storeName} ({removed})");
             }
         }
         return Results.NotFound();
@@ -479,9 +486,10 @@ public sealed class Data
         });
     }
 
-    IResult changed(JsonObject manager, Request request, string tag, string message)
+    IResult changed(JsonObject manager, Request request, JsonObject store, string tag, string message)
     {
         log(manager, request, tag, message);
+        storeChanged?.Invoke(str(store["_id"])!);
         return Results.Ok();
     }
 

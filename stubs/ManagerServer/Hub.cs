@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using norveRio;
 
@@ -7,16 +8,30 @@ namespace ManagerServer;
 /// A plain stand-in for the hub at /Wmsc. The real hub passes the program's requests to the
 /// stores' servers and clients and their replies back; it commands other machines and is not
 /// rebuilt. This one accepts the program's WebSocket (checking __auth), answers a status request
-/// from the stand-in's own stores (their servers and clients, none of them online) and drops every
-/// other frame, since it has no machine to pass it to. Frames are as in the program's Wmsc.cs.
+/// from the stand-in's own stores (their servers and clients, none of them online), tells every open
+/// channel when a store changed, and drops every other frame, since it has no machine to pass it
+/// to. Frames are as in the program's Wmsc.cs.
 /// </summary>
-public static class Hub
+public sealed class Hub
 {
     static readonly byte[] sign = { 0x57, 0x4D };
     const byte version = 1;
-    const byte statusRequest = 22, statusResponse = 23;
+    const byte statusRequest = 22, statusResponse = 23, storeIsChanged = 24;
 
-    public static async Task run(HttpContext http, Data data)
+    readonly Data data;
+
+    /// <summary>
+    /// The open channels, each with the lock that keeps its sends one at a time.
+    /// </summary>
+    readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> channels = new();
+
+    public Hub(Data data)
+    {
+        this.data = data;
+        data.storeChanged += storeId => _ = sendStoreIsChanged(storeId);
+    }
+
+    public async Task run(HttpContext http)
     {
         string? auth = http.Request.Headers["__auth"];
         if (!http.WebSockets.IsWebSocketRequest || data.status(auth, []) == null)
@@ -25,11 +40,20 @@ public static class Hub
             return;
         }
         using var socket = await http.WebSockets.AcceptWebSocketAsync();
+        channels[socket] = new SemaphoreSlim(1);
         var buffer = new byte[64 * 1024];
         using var message = new MemoryStream();
         while (socket.State == WebSocketState.Open)
         {
-            var result = await socket.ReceiveAsync(buffer, http.RequestAborted);
+            WebSocketReceiveResult result;
+            try
+            {
+                result = await socket.ReceiveAsync(buffer, http.RequestAborted);
+            }
+            catch (Exception e) when (e is WebSocketException or OperationCanceledException)
+            {
+                break; // the program's channel dropped: the session ends quietly
+            }
             if (result.MessageType == WebSocketMessageType.Close || message.Length > 1 << 20)
                 break;
             message.Write(buffer, 0, result.Count);
@@ -44,9 +68,41 @@ public static class Hub
                 for (uint i = 0; i < count && packet.readString(out string storeId); i++)
                     storeIds.Add(storeId);
                 if (data.status(auth, storeIds) is { } stores)
-                    await socket.SendAsync(reply(stores, withClients), WebSocketMessageType.Binary, true, http.RequestAborted);
+                    await send(socket, reply(stores, withClients));
             }
         }
+        channels.TryRemove(socket, out _);
+    }
+
+    async Task send(WebSocket socket, ArraySegment<byte> frame)
+    {
+        if (!channels.TryGetValue(socket, out var gate))
+            return;
+        await gate.WaitAsync();
+        try
+        {
+            await socket.SendAsync(frame, WebSocketMessageType.Binary, true, CancellationToken.None);
+        }
+        catch (Exception e) when (e is WebSocketException or ObjectDisposedException)
+        {
+            // the channel dropped; its receive loop ends the session
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// StoreIsChanged from (storeId, "") to every open channel.
+    /// </summary>
+    async Task sendStoreIsChanged(string storeId)
+    {
+        var packet = new wPacket2(sign, version, storeIsChanged);
+        packet.writeString(storeId);
+        packet.writeString("");
+        foreach (var socket in channels.Keys)
+            await send(socket, packet.getSpan());
     }
 
     static ArraySegment<byte> reply(List<(string storeId, string[] serverIds, string[] clientIds)> stores, bool withClients)

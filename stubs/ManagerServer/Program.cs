@@ -23,7 +23,8 @@ public static class ManagerServerApp
         app.MapGet("/Home/Term", () => page("이용 약관", "이 서버는 GalleZo 웹 서버의 대역이며, 시험용으로만 씁니다."));
         app.MapPost("/Manager/{name}", async (string name, HttpContext http) => data.handle(name, await Request.read(http)));
         app.UseWebSockets();
-        app.Map("/Wmsc", (HttpContext http) => Hub.run(http, data));
+        var hub = new Hub(data);
+        app.Map("/Wmsc", hub.run);
         return app;
     }
 

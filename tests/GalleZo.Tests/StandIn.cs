@@ -1,5 +1,6 @@
 extern alias stub;
 using System.Net;
+using System.Net.Sockets;
 using norveRio;
 
 namespace GalleZo.Tests;
@@ -24,10 +25,19 @@ public sealed class StandIn : IAsyncDisposable
 
     public static async Task<StandIn> start()
     {
-        string domain = $"127.0.0.1:{HttpClientTests.freePort()}";
+        string domain = $"127.0.0.1:{freePort()}";
         var app = stub::ManagerServer.ManagerServerApp.build(["--urls", $"http://{domain}"]);
         await app.StartAsync();
         return new StandIn(app, domain);
+    }
+
+    internal static int freePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     public async ValueTask DisposeAsync() => await app.DisposeAsync();

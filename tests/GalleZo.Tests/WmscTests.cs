@@ -435,6 +435,30 @@ public class WmscTests
     }
 
     [Fact]
+    public async Task a_store_change_reaches_an_open_channel_as_StoreIsChanged_from_that_store()
+    {
+        await using var server = await StandIn.start();
+        await server.register("boss", "password1", "010-1234-5678");
+        string auth = StandIn.auth("boss", "password1");
+        await server.call("/Manager/StoreRegister", auth, wJson.serialize(new { licenseCount = 0, licenseTypeIndex = 0, managerId = "boss", storeName = "강남점" }), true);
+        Assert.True(wJson.deserialize(out List<Store> stores, StandIn.encDec.decryptDecompress((await server.call("/Manager/StoreGetList", auth)).responseContentBytes)));
+        string storeId = Assert.Single(stores)._id;
+
+        // The channel as Wmsc.connect opens it, then a change sent by the store window.
+        using var socket = new System.Net.WebSockets.ClientWebSocket();
+        socket.Options.SetRequestHeader("__auth", auth);
+        socket.Options.SetRequestHeader("role", "_MANAGER");
+        await socket.ConnectAsync(new Uri($"ws://{server.domainSet.lastDomain}/Wmsc"), CancellationToken.None);
+        await Client.httpRequest(storeId, [new Client { number = 1 }], true, server.domainSet, StandIn.successStatus, auth);
+
+        var buffer = new byte[1024];
+        using var timeout = new CancellationTokenSource(5000);
+        var result = await socket.ReceiveAsync(buffer, timeout.Token);
+        var (id, sender, _) = Wmsc.open(buffer[..result.Count])!.Value;
+        Assert.Equal((WmscPacketId.StoreIsChanged, storeId, ""), (id, sender.id0, sender.id1));
+    }
+
+    [Fact]
     public void short_foreign_or_overlong_frames_are_rejected_without_a_throw()
     {
         Wmsc.sendLogContentRequest(new WmscId("S1", "C1"), "a.log");

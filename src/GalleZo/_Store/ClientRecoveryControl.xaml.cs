@@ -246,14 +246,6 @@ namespace GalleZo._Store
             return App.getSelectedItems<Client>(list ?? listView);
         }
 
-        /// <summary>
-        /// Reloads the store after a change was sent to the web server.
-        /// </summary>
-        private void refreshStoreWindow()
-        {
-            (Window.GetWindow(this) as StoreWindow)?.refresh();
-        }
-
         private void openClientWindow(List<Client>? clients, ClientWindow.Type type)
         {
             if (DataContext is not Store store)
@@ -261,11 +253,7 @@ namespace GalleZo._Store
                 return;
             }
 
-            var window = new ClientWindow { Owner = Window.GetWindow(this), clients = clients, store = store, type = type };
-            if (window.ShowDialog() == true)
-            {
-                refreshStoreWindow();
-            }
+            new ClientWindow { Owner = Window.GetWindow(this), clients = clients, store = store, type = type }.ShowDialog();
         }
 
         /// <summary>
@@ -326,9 +314,7 @@ namespace GalleZo._Store
             if (context.responseStatusCode != HttpStatusCode.OK)
             {
                 wMessageBox.show(this, $"클라이언트 삭제를 실패하였습니다. ({context.responseStatusCode})", "클라이언트 삭제 실패", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
             }
-            refreshStoreWindow();
         }
 
         public void listViewContextMenuClone_Click(object sender, RoutedEventArgs e)
@@ -367,9 +353,7 @@ namespace GalleZo._Store
                     client.isDisabled = !client.isDisabled;
                 }
                 wMessageBox.show(this, $"사용 / 사용 안 함 요청을 실패하였습니다. ({context.responseStatusCode})", "사용 / 사용 안 함 실패", MessageBoxButton.OK, MessageBoxImage.Error);
-                return;
             }
-            refreshStoreWindow();
         }
 
         public void listViewContextMenuDiskVolume_Click(object sender, RoutedEventArgs e)
@@ -433,10 +417,7 @@ namespace GalleZo._Store
             {
                 return;
             }
-            if (new KernelDebugWindow { Owner = Window.GetWindow(this), client = clients[0] }.ShowDialog() == true)
-            {
-                refreshStoreWindow();
-            }
+            new KernelDebugWindow { Owner = Window.GetWindow(this), client = clients[0] }.ShowDialog();
         }
 
         public void listViewContextMenuRdpServiceOn_Click(object sender, RoutedEventArgs e)

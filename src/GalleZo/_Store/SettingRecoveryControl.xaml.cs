@@ -649,10 +649,9 @@ namespace GalleZo._Store
                 return;
             }
 
-            // After the merge the child file no longer exists, so the child leaves the store's
-            // disk list the way the detach handler removes disks.
-            Wmsc.sendRecoveryServerVhdMerge(store._id, disks[0].key, disks[0].parentKey);
-
+            // After the merge the child file no longer exists, so the child first leaves the
+            // store's disk list the way the detach handler removes disks, and the file is merged
+            // only when the web server has accepted that.
             this.IsEnabled = false;
 
             string url = "/Manager/DiskDelete";
@@ -672,7 +671,9 @@ namespace GalleZo._Store
             if (context.responseStatusCode != HttpStatusCode.OK)
             {
                 wMessageBox.show(this, $"자식 디스크 병합을 실패하였습니다. ({context.responseStatusCode})", "자식 디스크 병합 실패", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
             }
+            Wmsc.sendRecoveryServerVhdMerge(store._id, disks[0].key, disks[0].parentKey);
         }
 
         private void diskListViewContextMenuRecreateDisk_Click(object sender, RoutedEventArgs e)
