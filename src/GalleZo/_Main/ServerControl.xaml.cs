@@ -106,15 +106,12 @@ namespace GalleZo._Main {
             MenuItem listViewContextMenuDiskVolume = (MenuItem)listViewContextMenu.Items[i++];
             MenuItem listViewContextMenuLog = (MenuItem)listViewContextMenu.Items[i++];
             MenuItem listViewContextMenuCommand = (MenuItem)listViewContextMenu.Items[i++];
-            i++;
-            MenuItem listViewContextMenuUpdate = (MenuItem)listViewContextMenu.Items[i++];
-            MenuItem listViewContextMenuRestart = (MenuItem)listViewContextMenu.Items[i++];
 
             var servers = App.getSelectedItems<Syravan.Server>(listView);
             bool isOneOnline = servers.Count == 1 && servers[0].live.isOnline;
 
-            // A new server goes into the selected server's store.
-            listViewContextMenuRegister.IsEnabled = servers.Count == 1;
+            // A new server goes into the selected server's store, or with no server selected into the store selected in the store tab.
+            listViewContextMenuRegister.IsEnabled = servers.Count == 1 || (servers.Count == 0 && MainWindow.mainWindow.storeControl.listView.SelectedItems.Count == 1);
             listViewContextMenuRegister.Visibility = App.managerTypeVisibility;
             listViewContextMenuEdit.IsEnabled = servers.Count == 1;
             listViewContextMenuEdit.Visibility = App.managerTypeVisibility;
@@ -124,17 +121,16 @@ namespace GalleZo._Main {
             listViewContextMenuLog.IsEnabled = isOneOnline;
             // CommandWindow takes one store.
             listViewContextMenuCommand.IsEnabled = servers.Any(j => j.live.isOnline) && servers.Select(j => j.store?._id).Distinct().Count() == 1;
-            listViewContextMenuUpdate.IsEnabled = servers.Any(j => j.live.isOnline);
-            listViewContextMenuRestart.IsEnabled = servers.Any(j => j.live.isOnline);
         }
 
         private void listViewContextMenuRegister_Click(object sender, RoutedEventArgs e) {
-            if (listView.SelectedItem is not Syravan.Server server) {
+            var store = listView.SelectedItem is Syravan.Server server ? server.store : MainWindow.mainWindow.storeControl.listView.SelectedItem as Syravan.Store;
+            if (store == null) {
                 return;
             }
             var window = new ServerWindow {
                 Owner = Window.GetWindow(this),
-                _storeId = server.store?._id,
+                _storeId = store._id,
                 type = ServerWindow.Type.Add
             };
             if (window.ShowDialog() == true) {
@@ -206,19 +202,11 @@ namespace GalleZo._Main {
             new CommandWindow { Owner = Window.GetWindow(this), servers = servers, store = store }.ShowDialog();
         }
 
-        private void listViewContextMenuUpdate_Click(object sender, RoutedEventArgs e) {
-            foreach (var server in App.getSelectedItems<Syravan.Server>(listView).Where(i => i.live.isOnline)) {
-                Wmsc.sendUpdateRequest(server.wmscId);
-            }
-        }
-
-        private void listViewContextMenuRestart_Click(object sender, RoutedEventArgs e) {
-            foreach (var server in App.getSelectedItems<Syravan.Server>(listView).Where(i => i.live.isOnline)) {
-                Wmsc.sendRestartRequest(server.wmscId);
-            }
-        }
-
         private void listView_MouseDoubleClick(object sender, MouseButtonEventArgs e) {
+            if (App.managerType != Syravan.ManagerType.Admin) {
+                return;
+            }
+
             this.listViewContextMenuEdit_Click(sender, e);
         }
     }

@@ -315,7 +315,7 @@ public partial class DriveCleanupWindow : Window
     private void deleteButton_Click(object sender, RoutedEventArgs e)
     {
         // The server finds the checked nodes by their ids in the scan that listed them.
-        var nodeIds = this.nodeMap.Values.Where(i => i.isSelected).Select(i => i.id).ToList();
+        var nodeIds = this.nodeMap.Values.Where(i => i.isSelected && i.parent?.isSelected != true).Select(i => i.id).ToList();
         if (nodeIds.Count == 0)
             return;
 

@@ -690,11 +690,7 @@ namespace GalleZo._Patch
 
         private void gameListView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            // A double-click goes through the Download button, and only while it is enabled.
-            if (downloadButton.IsEnabled)
-            {
-                gameListViewContextMenuDownload_Click(sender, e);
-            }
+
         }
     }
 }

@@ -786,7 +786,6 @@ namespace GalleZo._Store
 
         private void diskListView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            diskListViewContextMenuMemo_Click(sender, e);
         }
 
         /// <summary>
