@@ -45,7 +45,8 @@ namespace GalleZo;
  *                             string versionStr, string baseboard, list<gpu>: string instanceId, string name,
  *                             list<nic>: string hardwareId, string name, int rdpPort, int vncPort,
  *                             string vncPassword, string rustdeskId, string rustdeskPassword,
- *                             uint writebackRamSize, bool streamCloudIsOnline, bool isRunningSunshine
+ *                             uint writebackRamSize, long diskBytes, string currentServerName,
+ *                             bool streamCloudIsOnline, bool isRunningSunshine
  *   DriveListRequest      string windowName
  *   DriveListResponse     string windowName, list<drive>: char drive, string label, long totalSize, long freeSize
  *   DriveFormatRequest    char drive
@@ -748,7 +749,8 @@ public static class Wmsc
                 if (gpus == null || nics == null ||
                     !ms.read(out int rdpPort) || !ms.read(out int vncPort) || !ms.readString(out string vncPassword) ||
                     !ms.readString(out string rustdeskId) || !ms.readString(out string rustdeskPassword) ||
-                    !ms.read(out uint writebackRamSize) || !ms.read(out bool streamCloudIsOnline) || !ms.read(out bool isRunningSunshine))
+                    !ms.read(out uint writebackRamSize) || !ms.read(out long diskBytes) || !ms.readString(out string currentServerName) ||
+                    !ms.read(out bool streamCloudIsOnline) || !ms.read(out bool isRunningSunshine))
                     return false;
                 var wmscId = new WmscId(storeId, clientId);
                 apply.Add(() =>
@@ -765,6 +767,8 @@ public static class Wmsc
                     live.rustdeskId = rustdeskId;
                     live.rustdeskPassword = rustdeskPassword;
                     live.recovery.writebackRamSize = writebackRamSize;
+                    live.recovery.diskBytes = diskBytes;
+                    live.recovery.currentServerName = currentServerName;
                     live.streamCloud.isOnline = streamCloudIsOnline;
                     live.streamCloud.isRunningSunshine = isRunningSunshine;
                     live.timer = timer;

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using GalleZo;
+using norveRio;
 
 namespace Syravan;
 
@@ -103,6 +104,15 @@ public class ClientLiveRecovery
     /// RAM writeback in use now; 0 when none.
     /// </summary>
     public uint writebackRamSize { get; set; }
+    /// <summary>
+    /// In bytes, as the client reports its disks.
+    /// </summary>
+    public long diskBytes { get; set; }
+    public string diskBytesStr => wCommon.byteSizeToString(diskBytes);
+    /// <summary>
+    /// Name of the server the client is booted from now; empty when none.
+    /// </summary>
+    public string? currentServerName { get; set; }
 }
 
 /// <summary>

@@ -138,6 +138,8 @@ public sealed class Hub
                 packet.writeString(""); // rustdeskId
                 packet.writeString(""); // rustdeskPassword
                 packet.write(0u); // writebackRamSize
+                packet.write(0L); // diskBytes
+                packet.writeString(""); // currentServerName
                 packet.write(false); // streamCloud isOnline
                 packet.write(false); // isRunningSunshine
             }

@@ -417,6 +417,8 @@ public class WmscTests
             ms.writeString("123456789");
             ms.writeString("pw");
             ms.write(1024u);
+            ms.write(3L << 30);
+            ms.writeString("서버1");
             ms.write(true);
             ms.write(true);
         }, "", "");
@@ -427,6 +429,7 @@ public class WmscTests
         Assert.Equal(("patching", (ushort)7, 5000), (server.live.patch!.message, server.live.patch.appData.id, server.live.patch.appData.currentGraph));
         var client = new Client { _id = "CL", store = new Store { _id = "ST" } };
         Assert.Equal((true, "B650", 3389, "123456789", 1024u, true), (client.live0!.isOnline, client.live!.baseboard, client.live0.rdpPort, client.live0.rustdeskId, client.live.recovery.writebackRamSize, client.liveStreamCloud!.isRunningSunshine));
+        Assert.Equal((3L << 30, "서버1"), (client.live.recovery.diskBytes, client.live.recovery.currentServerName));
 
         server.live.changedAll(5000);
         Assert.True(server.live.isOnline);

@@ -139,7 +139,7 @@ namespace GalleZo._Store
                         (i.live0?.versionStr?.Contains(k) ?? false) || (i.recovery?.addressIpStr.Contains(k) ?? false) || (i.recovery?.macStrLower.Contains(k) ?? false))) &&
                     (groupName == null || i.groupName == groupName) &&
                     (firstDiskFileName == null || i.firstDiskFileName == firstDiskFileName) &&
-                    (currentServerName == null || i.primaryServerNames.Contains(currentServerName)) &&
+                    (currentServerName == null || i.live0?.recovery.currentServerName == currentServerName) &&
                     (string.IsNullOrEmpty(baseboard) || i.live0?.baseboard == baseboard) &&
                     (string.IsNullOrEmpty(gpuId) || (i.live0?.gpus?.Any(j => j.instanceId?.Contains(gpuId) ?? false) ?? false)) &&
                     (string.IsNullOrEmpty(nicId) || (i.live0?.nics?.Any(j => j.hardwareId?.Contains(nicId) ?? false) ?? false))).ToList();
