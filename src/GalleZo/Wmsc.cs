@@ -143,11 +143,10 @@ public static class Wmsc
         if (Interlocked.Exchange(ref isInitialized, 1) == 1)
             return;
         var domainSet = App.domainSet;
-        string auth = App.auth;
-        Task.Run(() => connect(domainSet, auth, role));
+        Task.Run(() => connect(domainSet, role));
     }
 
-    static async Task connect(wDomainSet domainSet, string auth, string role)
+    static async Task connect(wDomainSet domainSet, string role)
     {
         int delay = 1000;
         while (true)
@@ -155,7 +154,7 @@ public static class Wmsc
             foreach (var domain in domainSet.ordered().ToList())
             {
                 using var socket = new ClientWebSocket();
-                socket.Options.SetRequestHeader("__auth", auth);
+                socket.Options.SetRequestHeader("__auth", App.auth);
                 socket.Options.SetRequestHeader("role", role);
                 try
                 {

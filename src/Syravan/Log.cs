@@ -20,10 +20,9 @@ public class Log
 
     /// <summary>
     /// Each tag gets a colour from its SDBM hash of the UTF-8 bytes, so equal tags always share a
-    /// colour; an untagged entry is transparent. Typed object (the value is a brush) so the log
-    /// list can be read where WPF is not loaded.
+    /// colour; an untagged entry is transparent.
     /// </summary>
-    public object background => this.tag != null ? wColor.generate((int)wCommon.getHashCodeSdbm(System.Text.Encoding.UTF8.GetBytes(this.tag))) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
+    public System.Windows.Media.SolidColorBrush background => this.tag != null ? wColor.generate((int)wCommon.getHashCodeSdbm(System.Text.Encoding.UTF8.GetBytes(this.tag))) : new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Transparent);
 
     public string dateStr
     {

@@ -21,8 +21,8 @@ namespace norveRio {
 		}
 
 		/// <summary>
-		/// Null when text is minLength..maxLength characters of the kind, else what to type.
-		/// Password is printable ASCII without spaces.
+		/// Null when text is minLength..maxLength characters of the kind (digits for Phone), else
+		/// what to type. Password is printable ASCII without spaces.
 		/// </summary>
 		internal static string? rule(string text, int minLength, int maxLength, EnumInputString kind) {
 			var (isKind, kindName) = kind switch {
@@ -31,7 +31,8 @@ namespace norveRio {
 				EnumInputString.Hangul => (i => i is >= '가' and <= '힣', "한글"),
 				_ => (i => i is >= '0' and <= '9' or '-' or '+', "숫자, -, +") // Phone
 			};
-			return text.Length >= minLength && text.Length <= maxLength && text.All(isKind) ? null : $"{kindName} {minLength}~{maxLength}자로 입력하세요.";
+			int length = kind == EnumInputString.Phone ? text.Count(char.IsAsciiDigit) : text.Length;
+			return length >= minLength && length <= maxLength && text.All(isKind) ? null : $"{kindName} {minLength}~{maxLength}자로 입력하세요.";
 		}
 
 		internal static string errorMessage(string tagName, string hint) {

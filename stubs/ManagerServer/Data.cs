@@ -82,8 +82,9 @@ public sealed class Data
 
     /// <summary>
     /// The form of ManagerWindow (values URL-escaped): type is the window's type, 0 register me,
-    /// 1 register another (below the caller), 2 edit me, 3 edit another (below the caller). The
-    /// answer is the name of the result: Success, AlreadyId, AlreadyTel or Error.
+    /// 1 register another (under _bossId, the caller or below it), 2 edit me, 3 edit another (below
+    /// the caller); 1 and 3 send managerType, and a Monitor caller may not use them. The answer is
+    /// the name of the result: Success, AlreadyId, AlreadyTel or Error.
     /// </summary>
     IResult register(Request request)
     {
@@ -92,6 +93,9 @@ public sealed class Data
         string pw = form.GetValueOrDefault("pw", ""), name = form.GetValueOrDefault("name", ""), tel = form.GetValueOrDefault("tel", "");
         var caller = authenticate(request.header("__auth"));
         bool telTaken = managers.Values.Any(i => str(i["tel"]) == tel && str(i["_id"]) != id);
+        int.TryParse(form.GetValueOrDefault("managerType"), out int managerType);
+        if (form.GetValueOrDefault("type") is "1" or "3" && caller != null && str(caller["type"]) != adminType.ToString())
+            return Results.StatusCode(403);
         switch (form.GetValueOrDefault("type"))
         {
             case "0" or "1" when id.Length > 0 && pw.Length > 0:
@@ -101,13 +105,15 @@ public sealed class Data
                 {
                     if (caller == null)
                         return Results.StatusCode(401);
-                    bossId = str(caller["_id"]);
+                    bossId = form.GetValueOrDefault("_bossId", "");
+                    if (!below(str(caller["_id"])!).Contains(bossId))
+                        return Results.StatusCode(403);
                 }
                 if (managers.ContainsKey(id))
                     return Results.Text("AlreadyId");
                 if (telTaken)
                     return Results.Text("AlreadyTel");
-                managers[id] = new JsonObject { ["_id"] = id, ["_bossId"] = bossId, ["name"] = name, ["tel"] = tel, ["type"] = adminType, ["registerDate"] = DateTime.UtcNow };
+                managers[id] = new JsonObject { ["_id"] = id, ["_bossId"] = bossId, ["name"] = name, ["tel"] = tel, ["type"] = bossId != null ? managerType : adminType, ["registerDate"] = DateTime.UtcNow };
                 passwordHashes[id] = hash(pw);
                 log(caller ?? managers[id], request, "Manager", $"관리자 등록: {name} ({id})");
                 return Results.Text("Success");
@@ -123,6 +129,8 @@ public sealed class Data
                     return Results.Text("AlreadyTel");
                 manager["name"] = name;
                 manager["tel"] = tel;
+                if (form["type"] == "3")
+                    manager["type"] = managerType;
                 if (pw.Length > 0)
                     passwordHashes[id] = hash(pw);
                 log(caller, request, "Manager", $"관리자 수정: {name} ({id})");

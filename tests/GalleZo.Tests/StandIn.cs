@@ -1,6 +1,7 @@
 extern alias stub;
 using System.Net;
 using norveRio;
+using Syravan;
 
 namespace GalleZo.Tests;
 
@@ -48,12 +49,17 @@ public sealed class StandIn : IAsyncDisposable
     }
 
     /// <summary>
-    /// ManagerWindow's register request and what it reads of the answer: type 0 (register me), or
-    /// type 1 (register another) with the logged-in manager's auth as admin.
+    /// ManagerWindow's register/edit request and what it reads of the answer: type 0 (register me),
+    /// or with the logged-in manager's auth as admin, type 1 (register another under boss), 2 (edit
+    /// me) or 3 (edit another); 1 and 3 send the manager type, as the window does.
     /// </summary>
-    public async Task<(NetworkCredentialStatus status, RegisterResult result)> register(string id, string pw, string tel, string? admin = null)
+    public async Task<(NetworkCredentialStatus status, RegisterResult result)> register(string id, string pw, string tel, string? admin = null, string boss = "boss", ManagerType managerType = ManagerType.Admin, int type = 1)
     {
-        var form = new Dictionary<string, string> { { "type", admin == null ? "0" : "1" }, { "id", id }, { "pw", pw }, { "name", "관리자" }, { "tel", tel } };
+        var form = new Dictionary<string, string> { { "type", admin == null ? "0" : type.ToString() }, { "id", id }, { "pw", pw }, { "name", "관리자" }, { "tel", tel } };
+        if (admin != null && type == 1)
+            form.Add("_bossId", boss);
+        if (admin != null && type is 1 or 3)
+            form.Add("managerType", ((int)managerType).ToString());
         var context = new wHttpClientContext("Manager/Register", BuilderObject.format(form));
         await context.run(admin, domainSet, successStatus);
         return (context.result.status, BuilderObject.parse(context.resultString));

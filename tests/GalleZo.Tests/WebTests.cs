@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.Json.Nodes;
 using norveRio;
 using Syravan;
 using Xunit;
@@ -97,8 +98,9 @@ public class WebTests
         var day = new DateTime(Assert.Single(days), DateTimeKind.Utc);
         Assert.Equal(DateTime.Now.Date, day.Date);
         var logs = await server.call("/Manager/LogGetList", auth, $"utcDate={new DateTime(day.Year, day.Month, day.Day).ToUniversalTime().Ticks}");
-        Assert.True(wJson.deserialize(out List<Log> entries, StandIn.encDec.decryptDecompress(logs.responseContentBytes)));
-        Assert.Equal(3, entries.Count(i => i.tag == "Manager" && i._managerId == "boss"));
-        Assert.Equal("127.0.0.1", entries[0].ipStr);
+        // Log's brush needs WPF, so the entries are read as JSON nodes by Log's member names.
+        Assert.True(wJson.deserialize(out JsonArray entries, StandIn.encDec.decryptDecompress(logs.responseContentBytes)));
+        Assert.Equal(3, entries.Count(i => (string?)i!["tag"] == "Manager" && (string?)i["_managerId"] == "boss"));
+        Assert.Equal("127.0.0.1", wCommon.ipUIntToString((uint)(long)entries[0]!["ip"]!));
     }
 }

@@ -114,7 +114,7 @@ namespace GalleZo._Main
             if (listView.SelectedItem is not Manager manager) return;
             var window = new ManagerWindow() { Owner = Window.GetWindow(this), _bossId = manager._id, type = ManagerWindow.Type.RegisterAnother };
             window.ShowDialog();
-            if (window.DialogResult == true) refreshButton_Click(sender, e);
+            refreshButton_Click(sender, e);
         }
 
         private void listViewContextMenuEdit_Click(object sender, RoutedEventArgs e) // 수정
@@ -130,7 +130,7 @@ namespace GalleZo._Main
             window.type = manager._id == App.id ? ManagerWindow.Type.EditMe : ManagerWindow.Type.EditAnother;
             window.manager = manager;
             window.ShowDialog();
-            if (window.DialogResult == true) refreshButton_Click(sender, e);
+            refreshButton_Click(sender, e);
         }
 
         private async void listViewContextMenuDelete_Click(object sender, RoutedEventArgs e)

@@ -95,6 +95,12 @@ namespace GalleZo._Manager {
                 { "type", ((int)type).ToString() },
                 { "id", idTextBox.Text.noBlankTrim() },
             };
+            if (type == Type.RegisterAnother) {
+                stringDic.Add("_bossId", _bossId);
+            }
+            if (type == Type.RegisterAnother || type == Type.EditAnother) {
+                stringDic.Add("managerType", Math.Max(managerTypeComboBox.SelectedIndex, 0).ToString());
+            }
 
             // Strips everything but digits, '-' and '+' before validation, and writes the result
             // back into the box so the user sees what will be checked and sent.
@@ -168,6 +174,15 @@ namespace GalleZo._Manager {
                     pwPasswordBox2.Clear();
                     nameTextBox.Clear();
                     telTextBox.Clear();
+                }
+                // A new password of one's own replaces the login's, as LoginWindow builds them.
+                if (type == Type.EditMe && stringDic["pw"].Length > 0) {
+                    App.pwEnc = App.encDec.encryptStr(stringDic["pw"]);
+                    App.auth = App.encDec.encryptStr("_id=" + App.idEnc + "&pw=" + App.pwEnc);
+                    if (!App.isAdmin && App.setting.pw?.Length > 0) {
+                        App.setting.pw = App.pwEnc;
+                        App.setting.save();
+                    }
                 }
 
                 break;
