@@ -452,10 +452,15 @@ public class WmscTests
         socket.Options.SetRequestHeader("__auth", auth);
         socket.Options.SetRequestHeader("role", "_MANAGER");
         await socket.ConnectAsync(new Uri($"ws://{server.domainSet.lastDomain}/Wmsc"), CancellationToken.None);
-        await Client.httpRequest(storeId, [new Client { number = 1 }], true, server.domainSet, StandIn.successStatus, auth);
-
         var buffer = new byte[1024];
         using var timeout = new CancellationTokenSource(5000);
+        // A status reply first: the hub holds the channel by then.
+        Wmsc.sendStatusRequest([storeId], false);
+        Assert.True(Wmsc.outbox.Reader.TryRead(out var frame));
+        await socket.SendAsync(frame, System.Net.WebSockets.WebSocketMessageType.Binary, true, timeout.Token);
+        await socket.ReceiveAsync(buffer, timeout.Token);
+        await Client.httpRequest(storeId, [new Client { number = 1 }], true, server.domainSet, StandIn.successStatus, auth);
+
         var result = await socket.ReceiveAsync(buffer, timeout.Token);
         var (id, sender, _) = Wmsc.open(buffer[..result.Count])!.Value;
         Assert.Equal((WmscPacketId.StoreIsChanged, storeId, ""), (id, sender.id0, sender.id1));
