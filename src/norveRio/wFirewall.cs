@@ -132,7 +132,7 @@ namespace norveRio {
 			// location, then base directory plus friendly name.
 			return add(new Rule {
 				applicationName = fileName ?? Assembly.GetCallingAssembly()?.Location ?? AppDomain.CurrentDomain.BaseDirectory + AppDomain.CurrentDomain.FriendlyName,
-				name = ruleName ?? Assembly.GetExecutingAssembly().GetName().Name
+				name = ruleName ?? (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Name
 			});
 		}
 
@@ -141,7 +141,7 @@ namespace norveRio {
 		/// </summary>
 		public static bool addLocalPorts(string ruleName, NET_FW_IP_PROTOCOL_ protocol, params int[] localPorts) {
 			return add(new Rule {
-				name = ruleName ?? Assembly.GetExecutingAssembly().GetName().Name,
+				name = ruleName ?? (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName().Name,
 				localPorts = wCommon.arrayConcatenate(localPorts, ","),
 				protocol = protocol
 			});

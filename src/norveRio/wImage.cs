@@ -177,6 +177,11 @@ namespace norveRio {
 			try {
 				using (Bitmap bitmap = new Bitmap(inputSteam)) {
 					RotateFlipType rotation = getRotation(bitmap);
+					// A 90° or 270° turn (the odd RotateFlipType values) swaps the saved width and
+					// height, so the image is fitted into the box turned the same way.
+					if (((int) rotation & 1) == 1) {
+						(maxWidth, maxHeight) = (maxHeight, maxWidth);
+					}
 					double ratio = 1;
 					if (bitmap.Width > maxWidth) {
 						if (bitmap.Height > maxHeight) {
@@ -194,7 +199,7 @@ namespace norveRio {
 					else if (scaleUp) {
 						double widthRatio = (double) maxWidth / bitmap.Width;
 						double heightRatio = (double) maxHeight / bitmap.Height;
-						ratio = widthRatio > heightRatio ? widthRatio : heightRatio;
+						ratio = widthRatio < heightRatio ? widthRatio : heightRatio;
 					}
 					int width = (int) (bitmap.Width * ratio);
 					int height = (int) (bitmap.Height * ratio);
@@ -211,8 +216,7 @@ namespace norveRio {
 							g.CompositingQuality = CompositingQuality.HighQuality;
 							g.InterpolationMode = InterpolationMode.HighQualityBicubic;
 							g.DrawImage(bitmap, (newWidth - width) / 2, (newHeight - height) / 2, width, height);
-							// The rotation is applied after scaling, so with 90° or 270° turns the
-							// saved width and height are swapped relative to the maximums.
+							// The rotation is applied after scaling, into the box swapped above.
 							newBmp.RotateFlip(rotation);
 							newBmp.Save(outputStream, imageFormat);
 							return true;

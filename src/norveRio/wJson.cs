@@ -95,16 +95,21 @@ namespace norveRio {
 		}
 
 		/// <summary>
-		/// The converters are added to the caller's options object, so passing the same options
-		/// twice adds them twice.
+		/// The converters the caller's options object lacks are added to it; options already used
+		/// once are locked, so a copy of them takes the converters instead.
 		/// </summary>
 		public static string? serialize(object? data, JsonSerializerOptions options) {
 			if (data == null) {
 				return null;
 			}
 			try {
+				if (options.IsReadOnly) {
+					options = new JsonSerializerOptions(options);
+				}
 				foreach (JsonConverter converter in converters) {
-					options.Converters.Add(converter);
+					if (!options.Converters.Contains(converter)) {
+						options.Converters.Add(converter);
+					}
 				}
 				return JsonSerializer.Serialize(data, options);
 			} catch {

@@ -210,9 +210,9 @@ namespace norveRio
 			public MIB_IPNET_ROW2[] Table;
 
 			/// <summary>
-			/// The rows start IntPtr.Size bytes in, after the entry count and its alignment
-			/// padding. Example: on a 64-bit process, row 0 is at offset 8 and row i at 8 + i *
-			/// size.
+			/// The rows start 8 bytes in, after the entry count and its alignment padding (a row
+			/// holds a 64-bit LUID, so in a 32-bit process too). Example: row 0 is at offset 8 and
+			/// row i at 8 + i * size.
 			/// </summary>
 			public static MIB_IPNET_TABLE2 get( IntPtr intPtr )
 			{
@@ -223,7 +223,7 @@ namespace norveRio
 
 				for( int i = 0; i < value.NumEntries; i++ )
 				{
-					value.Table[ i ] = (MIB_IPNET_ROW2) Marshal.PtrToStructure( new IntPtr( intPtr.ToInt64() + (long) IntPtr.Size + (long) ( i * size ) ), typeof( MIB_IPNET_ROW2 ) );
+					value.Table[ i ] = (MIB_IPNET_ROW2) Marshal.PtrToStructure( new IntPtr( intPtr.ToInt64() + 8L + (long) ( i * size ) ), typeof( MIB_IPNET_ROW2 ) );
 				}
 
 				return value;
@@ -470,8 +470,8 @@ namespace norveRio
 			}
 
 			// The packet views the caller's array without copying and is left positioned just
-			// after the header. sign stays empty on parsed packets.
-			packet = new wPacket2( bytes, offset, (int) size );
+			// after the header. It keeps the sign, so getSpan finds its length field.
+			packet = new wPacket2( bytes, offset, (int) size ) { sign = sign };
 			packet.seek( sign.Length );
 			packet.read( out packet.version );
 			packet.read( out packet.id );
@@ -504,18 +504,20 @@ namespace norveRio
 
 		/// <summary>
 		/// Writes the current size into the header on every call. The segment shares the live
-		/// buffer, so later writes change it.
+		/// buffer, so later writes change it. A parsed packet's segment starts where the packet
+		/// starts in the received array.
 		/// </summary>
 		public ArraySegment<byte> getSpan()
 		{
-			byte[] bytes = data();
+			MemoryMarshal.TryGetArray<byte>( this.memory(), out ArraySegment<byte> segment );
+			byte[] bytes = segment.Array!;
 
 			int packetSize = (int) this.size();
 
-			int offsetSize = this.sign.Length + headerSize - 4;
+			int offsetSize = segment.Offset + this.sign.Length + headerSize - 4;
 			System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian( bytes.AsSpan( offsetSize, 4 ), (uint) packetSize );
 
-			return new ArraySegment<byte>( bytes, 0, packetSize );
+			return new ArraySegment<byte>( bytes, segment.Offset, packetSize );
 		}
 
 		public byte[] getVector()

@@ -32,3 +32,36 @@ public class JsonIniTests
         Assert.Equal(2, sections.Count);
     }
 }
+
+/// <summary>
+/// Registers a shared converter, so it runs alone: no other test reads wJson.converters meanwhile.
+/// </summary>
+[CollectionDefinition(nameof(JsonConverterTests), DisableParallelization = true)]
+[Collection(nameof(JsonConverterTests))]
+public class JsonConverterTests
+{
+    public record Mark(int value);
+
+    class MarkConverter : System.Text.Json.Serialization.JsonConverter<Mark>
+    {
+        public override Mark Read(ref System.Text.Json.Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options) => new(reader.GetInt32());
+        public override void Write(System.Text.Json.Utf8JsonWriter writer, Mark value, System.Text.Json.JsonSerializerOptions options) => writer.WriteNumberValue(value.value);
+    }
+
+    [Fact]
+    public void the_same_options_serve_twice_with_a_shared_converter()
+    {
+        var converter = new MarkConverter();
+        wJson.converters.Add(converter);
+        try
+        {
+            var options = new System.Text.Json.JsonSerializerOptions();
+            Assert.Equal("7", wJson.serialize(new Mark(7), options));
+            Assert.Equal("8", wJson.serialize(new Mark(8), options));
+        }
+        finally
+        {
+            wJson.converters.Remove(converter);
+        }
+    }
+}

@@ -49,6 +49,12 @@ public class PacketTests
         Assert.True(read.read(out uint value));
         Assert.Equal(("안녕", 42u), (text, value));
 
+        // A packet read from inside a larger buffer gives back its own frame and leaves the buffer as it was.
+        byte[] buffer = [1, 2, 3, .. frame];
+        Assert.True(wPacket2.createFromBytes(out var inner, sign, buffer, 3, frame.Length, 1024));
+        Assert.Equal(frame, inner!.getVector());
+        Assert.Equal([1, 2, 3, .. frame], buffer);
+
         // More bytes needed: true with no packet; wrong sign or a length out of range: false.
         Assert.True(wPacket2.createFromBytes(out var partial, sign, frame, 0, frame.Length - 1, 1024));
         Assert.Null(partial);
