@@ -157,6 +157,7 @@ namespace Syravan
                 name = name,
                 patchSize = patchSize,
                 priority = priority,
+                recvSpeed = recvSpeed,
                 revision = revision,
                 revisionTimeUtc = revisionTimeUtc,
                 state = state,
