@@ -374,9 +374,7 @@ public sealed class Data
                 long.TryParse(request.form.GetValueOrDefault("diskKey"), out long key);
                 if (disks.OfType<JsonObject>().FirstOrDefault(i => (long?)i["key"] == key) is not { } disk)
                     return Results.NotFound();
-                // The memo is the last field and free text, so it runs to the end of the body.
-                int index = request.body.IndexOf("diskMemo=", StringComparison.Ordinal);
-                string memo = index >= 0 ? request.body[(index + "diskMemo=".Length)..] : "";
+                string memo = Uri.UnescapeDataString(request.form.GetValueOrDefault("diskMemo", "").Replace('+', ' '));
                 disk["memo"] = memo.Length > 0 ? memo : null;
                 return changed(manager, request, store, "Disk", $"디스크 메모 수정: {storeName} ({key:X8})");
             }

@@ -55,6 +55,11 @@ namespace GalleZo._Store
                 licenseCountTextBlock.Visibility = Visibility.Visible;
                 licenseCountTextBox.Visibility = Visibility.Visible;
             }
+            else
+            {
+                licenseCountTextBlock.Visibility = Visibility.Collapsed;
+                licenseCountTextBox.Visibility = Visibility.Collapsed;
+            }
 
             licenseCountTextBox.Text = store.licenseCount > 0 ? store.licenseCount.ToString() : null;
 

@@ -25,13 +25,10 @@ public partial class SettingPatchControl : UserControl
 
 		// setting
 		patchDownloadDriveComboBox.SelectedIndex = (store.patch?.downloadDrive >= 'A' && store.patch?.downloadDrive <= 'Z' ? store.patch.downloadDrive - 'A' + 1 : 0);
-		// A limit of 0 or less, or a missing patch, leaves the box as it is.
-		if (store.patch?.downloadSpeedLimit > 0)
-			patchDownloadSpeedLimitTextBox.Text = store.patch.downloadSpeedLimit.ToString();
-		if (store.patch?.fileRwSpeedLimit > 0)
-			patchFileRwSpeedLimitTextBox.Text = store.patch.fileRwSpeedLimit.ToString();
-		if (store.patch?.fileIoSpeedLimit > 0)
-			patchFileIoSpeedLimitTextBox.Text = store.patch.fileIoSpeedLimit.ToString();
+		// A limit of 0 or less, or a missing patch, empties the box.
+		patchDownloadSpeedLimitTextBox.Text = (store.patch?.downloadSpeedLimit > 0 ? store.patch.downloadSpeedLimit.ToString() : null);
+		patchFileRwSpeedLimitTextBox.Text = (store.patch?.fileRwSpeedLimit > 0 ? store.patch.fileRwSpeedLimit.ToString() : null);
+		patchFileIoSpeedLimitTextBox.Text = (store.patch?.fileIoSpeedLimit > 0 ? store.patch.fileIoSpeedLimit.ToString() : null);
 	}
 
 	private void patchDownloadDriveComboBox_MouseUp(object sender, MouseButtonEventArgs e)

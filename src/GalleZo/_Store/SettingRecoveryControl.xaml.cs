@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Web;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -758,16 +759,15 @@ namespace GalleZo._Store
                 return;
             }
 
-            // An empty memo is stored as null. The memo is also set on the local disk object
-            // before the server confirms the change.
-            disks[0].memo = window.memo?.Length > 0 ? window.memo : null;
+            // An empty memo is stored as null. The local disk object takes the memo once the
+            // server has stored it.
+            string? memo = window.memo?.Length > 0 ? window.memo : null;
 
             this.IsEnabled = false;
 
             string url = "/Manager/DiskMemoUpdate";
-            // This request is form-encoded rather than JSON, and the memo text is inserted into it
-            // without escaping.
-            string content = $"_storeId={store._id}&diskKey={disks[0].key}&diskMemo={disks[0].memo}";
+            // This request is form-encoded rather than JSON, so the memo text is escaped.
+            string content = $"_storeId={store._id}&diskKey={disks[0].key}&diskMemo={HttpUtility.UrlEncode(memo)}";
 
             wHttpClientContext context = new wHttpClientContext
             {
@@ -782,6 +782,10 @@ namespace GalleZo._Store
             if (context.responseStatusCode != HttpStatusCode.OK)
             {
                 wMessageBox.show(this, $"수정을 실패하였습니다. ({context.responseStatusCode})", "수정 실패", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            else
+            {
+                disks[0].memo = memo;
             }
         }
 

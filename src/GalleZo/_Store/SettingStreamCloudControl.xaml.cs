@@ -38,6 +38,10 @@ namespace GalleZo._Store
                 {
                     allowConnectionsComboBox.SelectedIndex = 1;
                 }
+                else
+                {
+                    allowConnectionsComboBox.SelectedIndex = 0;
+                }
             }
 
             {
@@ -312,8 +316,9 @@ namespace GalleZo._Store
                             File.Delete(configFileName);
                         }
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        wMessageBox.show(this, $"WireGuard 접속을 실패하였습니다. ({ex.Message})", "접속 실패", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
             }

@@ -106,7 +106,8 @@ namespace GalleZo._Store
 
         private void Window_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Back)
+            // In the directory box, Backspace edits the typed path.
+            if (e.Key == Key.Back && !directoryTextBox.IsKeyboardFocusWithin)
             {
                 // listView.Tag holds the directory currently shown. It is null while a request is
                 // pending, so Backspace does nothing then.
