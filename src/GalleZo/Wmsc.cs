@@ -15,7 +15,7 @@ namespace GalleZo;
 /*
  * Wmsc: the program's channel to the stores' servers and clients, through the hub.
  *
- * Transport: one WebSocket to ws://{App.domainSet.lastDomain}/Wmsc, opened with the headers
+ * Transport: one WebSocket to wss://{App.domainSet.lastDomain}/Wmsc, opened with the headers
  * __auth (App.auth) and role ("_MANAGER"), reconnected in the background (next domain, 1 s to 10 s
  * apart). Every binary message is one wPacket2 frame: sign "WM" (0x57 0x4D), version 1, id (a
  * WmscPacketId), uint32 LE total length.
@@ -161,7 +161,7 @@ public static class Wmsc
                 try
                 {
                     using var timeout = new CancellationTokenSource(10000);
-                    await socket.ConnectAsync(new Uri($"ws://{domain}/Wmsc"), timeout.Token);
+                    await socket.ConnectAsync(new Uri($"wss://{domain}/Wmsc"), timeout.Token);
                 }
                 catch (Exception)
                 {

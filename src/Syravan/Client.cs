@@ -152,7 +152,7 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
             requestTimeout = 10000,
         };
         context.addRequestHeader("__auth", auth);
-        return wHttpClient.request("http", domainSet, isAdd ? "/Manager/ClientAdd" : "/Manager/ClientUpdate", successStatus, context);
+        return wHttpClient.request("https", domainSet, isAdd ? "/Manager/ClientAdd" : "/Manager/ClientUpdate", successStatus, context);
     }
 
     /// <summary>
@@ -168,7 +168,7 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
             requestTimeout = 10000,
         };
         context.addRequestHeader("__auth", auth);
-        return wHttpClient.request("http", domainSet, "/Manager/ClientDelete", successStatus, context);
+        return wHttpClient.request("https", domainSet, "/Manager/ClientDelete", successStatus, context);
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

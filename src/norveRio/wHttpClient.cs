@@ -66,7 +66,7 @@ namespace norveRio {
 			if (admin != null) {
 				addRequestHeader("__auth", admin.ToString()!);
 			}
-			await wHttpClient.request("http", domainSet, "/" + path, successStatus, this).ConfigureAwait(false);
+			await wHttpClient.request("https", domainSet, "/" + path, successStatus, this).ConfigureAwait(false);
 		}
 
 		internal HttpRequestMessage createRequest(string url) {

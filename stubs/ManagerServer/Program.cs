@@ -2,7 +2,7 @@
 // that commands the stores' machines, so it is not rebuilt. This one keeps managers, stores (with
 // their servers, clients, disks and settings) and a log in memory and answers the calls the
 // program makes, in the forms the program uses. Start it with
-//   dotnet run --project stubs/ManagerServer -- --urls http://127.0.0.1:5080
+//   dotnet run --project stubs/ManagerServer -- --urls https://127.0.0.1:5080
 // and list "127.0.0.1:5080" in the program's GalleZo.json "domains".
 using System.Text;
 

@@ -27,7 +27,7 @@ public sealed class StandIn : IAsyncDisposable
     public static async Task<StandIn> start()
     {
         string domain = $"127.0.0.1:{freePort()}";
-        var app = stub::ManagerServer.ManagerServerApp.build(["--urls", $"http://{domain}"]);
+        var app = stub::ManagerServer.ManagerServerApp.build(["--urls", $"https://{domain}"]);
         await app.StartAsync();
         return new StandIn(app, domain);
     }
@@ -55,7 +55,7 @@ public sealed class StandIn : IAsyncDisposable
             context.requestContentType = "application/json";
         if (auth != null)
             context.addRequestHeader("__auth", auth);
-        return await wHttpClient.request("http", domainSet, path, successStatus, context);
+        return await wHttpClient.request("https", domainSet, path, successStatus, context);
     }
 
     /// <summary>

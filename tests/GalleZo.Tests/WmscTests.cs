@@ -451,7 +451,7 @@ public class WmscTests
         using var socket = new System.Net.WebSockets.ClientWebSocket();
         socket.Options.SetRequestHeader("__auth", auth);
         socket.Options.SetRequestHeader("role", "_MANAGER");
-        await socket.ConnectAsync(new Uri($"ws://{server.domainSet.lastDomain}/Wmsc"), CancellationToken.None);
+        await socket.ConnectAsync(new Uri($"wss://{server.domainSet.lastDomain}/Wmsc"), CancellationToken.None);
         var buffer = new byte[1024];
         using var timeout = new CancellationTokenSource(5000);
         // A status reply first: the hub holds the channel by then.

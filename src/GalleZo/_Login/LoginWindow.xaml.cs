@@ -82,7 +82,7 @@ namespace GalleZo._Login {
             context.addRequestHeader("__auth", auth);
 
             await wHttpClient.request(
-                "http", App.domainSet, "/Manager/Login",
+                "https", App.domainSet, "/Manager/Login",
                 App.httpSuccessStatus, context
             );
 

@@ -46,7 +46,7 @@ namespace GalleZo._Main {
 				requestTimeout = 10000
 			};
 			context.addRequestHeader("__auth", App.auth);
-			await wHttpClient.request("http", App.domainSet, "/Manager/LogGetList", App.httpSuccessStatus, context);
+			await wHttpClient.request("https", App.domainSet, "/Manager/LogGetList", App.httpSuccessStatus, context);
 			IsEnabled = true;
 
 			try {
@@ -105,7 +105,7 @@ namespace GalleZo._Main {
 				requestTimeout = 10000
 			};
 			context.addRequestHeader("__auth", App.auth);
-			await wHttpClient.request("http", App.domainSet, "/Manager/LogGetDateList", App.httpSuccessStatus, context);
+			await wHttpClient.request("https", App.domainSet, "/Manager/LogGetDateList", App.httpSuccessStatus, context);
 			IsEnabled = true;
 
 			try {

@@ -114,7 +114,7 @@ namespace GalleZo._Main {
 				if (updateHistoryWebView2.Source != null) {
 					return;
 				}
-				updateHistoryWebView2.Source = new Uri("http://" + App.domainSet.lastDomain + "/Home/History");
+				updateHistoryWebView2.Source = new Uri("https://" + App.domainSet.lastDomain + "/Home/History");
 			}
 		}
 

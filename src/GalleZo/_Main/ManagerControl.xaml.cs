@@ -26,7 +26,7 @@ namespace GalleZo._Main
             IsEnabled = false;
             var context = new wHttpClientContext() { requestTimeout = 10000 };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, "/Manager/ManagerGetList", App.httpSuccessStatus, context);
+            await wHttpClient.request("https", App.domainSet, "/Manager/ManagerGetList", App.httpSuccessStatus, context);
             IsEnabled = true;
             try
             {
@@ -139,7 +139,7 @@ namespace GalleZo._Main
             var context = new wHttpClientContext();
             context.addRequestHeader("__auth", App.auth);
             context.addRequestHeader("_id", ((Manager)listView.SelectedItem)._id);
-            await wHttpClient.request("http", App.domainSet, "/Manager/ManagerDelete", App.httpSuccessStatus, context);
+            await wHttpClient.request("https", App.domainSet, "/Manager/ManagerDelete", App.httpSuccessStatus, context);
             IsEnabled = true;
             if (context.responseStatusCode == HttpStatusCode.OK)
             {
@@ -157,7 +157,7 @@ namespace GalleZo._Main
             var context = new wHttpClientContext();
             context.addRequestHeader("__auth", App.auth);
             context.addRequestHeader("_id", ((Manager)listView.SelectedItem)._id);
-            await wHttpClient.request("http", App.domainSet, "/Manager/ManagerDeleteCompletely", App.httpSuccessStatus, context);
+            await wHttpClient.request("https", App.domainSet, "/Manager/ManagerDeleteCompletely", App.httpSuccessStatus, context);
             IsEnabled = true;
             if (context.responseStatusCode == HttpStatusCode.OK)
             {

@@ -37,7 +37,7 @@ namespace GalleZo._Main {
                 requestTimeout = 10000
             };
             context.addRequestHeader("__auth", App.auth);
-            await norveRio.wHttpClient.request("http", App.domainSet, "/Manager/ServerGetList", App.httpSuccessStatus, context);
+            await norveRio.wHttpClient.request("https", App.domainSet, "/Manager/ServerGetList", App.httpSuccessStatus, context);
             this.IsEnabled = true;
 
             try {

@@ -39,7 +39,7 @@ namespace GalleZo._Main {
                 requestTimeout=10000
             };
             context.addRequestHeader("__auth",App.auth);
-            await norveRio.wHttpClient.request("http",App.domainSet,"/Manager/StoreGetList",App.httpSuccessStatus,context);
+            await norveRio.wHttpClient.request("https",App.domainSet,"/Manager/StoreGetList",App.httpSuccessStatus,context);
             // The control is re-enabled right after the request, before the response is parsed, so
             // it is enabled again even when parsing fails.
             this.IsEnabled=true;
@@ -196,7 +196,7 @@ namespace GalleZo._Main {
                 };
                 context.addRequestHeader("__auth",App.auth);
                 context.addRequestHeader("_id",store._id);
-                await norveRio.wHttpClient.request("http",App.domainSet,path,App.httpSuccessStatus,context);
+                await norveRio.wHttpClient.request("https",App.domainSet,path,App.httpSuccessStatus,context);
                 if(context.responseStatusCode!=HttpStatusCode.OK) {
                     this.IsEnabled=true;
                     norveRio.wMessageBox.show(this,$"{title}에 실패하였습니다. ({context.responseStatusCode})",title+" 실패",MessageBoxButton.OK,MessageBoxImage.Error);

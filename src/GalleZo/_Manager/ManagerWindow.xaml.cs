@@ -83,7 +83,7 @@ namespace GalleZo._Manager {
             // Failures to launch the browser are swallowed so the form stays open.
             try {
                 Process.Start(new ProcessStartInfo {
-                    FileName = "http://" + App.domainSet.lastDomain + "/Home/Term",
+                    FileName = "https://" + App.domainSet.lastDomain + "/Home/Term",
                     UseShellExecute = true,
                     Verb = "open"
                 })?.Dispose();

@@ -208,7 +208,7 @@ namespace GalleZo._Store
 
             context.addRequestHeader("__auth", App.auth);
 
-            await norveRio.wHttpClient.request("http",
+            await norveRio.wHttpClient.request("https",
                                                App.domainSet,
                                                "/Manager/StoreUpdate",
                                                App.httpSuccessStatus,
@@ -272,7 +272,7 @@ namespace GalleZo._Store
 
             context.addRequestHeader("__auth", App.auth);
 
-            await norveRio.wHttpClient.request("http",
+            await norveRio.wHttpClient.request("https",
                                                App.domainSet,
                                                "/Manager/StoreMemoUpdate",
                                                App.httpSuccessStatus,

@@ -126,7 +126,7 @@ public partial class SettingPatchControl : UserControl
 			requestTimeout = 10000
 		};
 		context.addRequestHeader("__auth", App.auth);
-		await wHttpClient.request("http", App.domainSet, "/Manager/StorePatchUpdate", App.httpSuccessStatus, context);
+		await wHttpClient.request("https", App.domainSet, "/Manager/StorePatchUpdate", App.httpSuccessStatus, context);
 		IsEnabled = true;
 		// Only a 200 status counts as success; no message is shown on success.
 		if (context.responseStatusCode != HttpStatusCode.OK)

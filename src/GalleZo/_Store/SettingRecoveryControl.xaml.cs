@@ -303,7 +303,7 @@ namespace GalleZo._Store
                 requestTimeout = 10 * 1000,
             };
             context.addRequestHeader("__auth", App.auth);
-            await norveRio.wHttpClient.request("http", App.domainSet, "/Manager/StoreRecoveryUpdate", App.httpSuccessStatus, context);
+            await norveRio.wHttpClient.request("https", App.domainSet, "/Manager/StoreRecoveryUpdate", App.httpSuccessStatus, context);
 
             this.IsEnabled = true;
 
@@ -477,7 +477,7 @@ namespace GalleZo._Store
                 requestTimeout = 10 * 1000,
             };
             context.addRequestHeader("__auth", App.auth);
-            await norveRio.wHttpClient.request("http", App.domainSet, url, App.httpSuccessStatus, context);
+            await norveRio.wHttpClient.request("https", App.domainSet, url, App.httpSuccessStatus, context);
 
             this.IsEnabled = true;
 
@@ -529,7 +529,7 @@ namespace GalleZo._Store
                 requestTimeout = 10 * 1000,
             };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, url, App.httpSuccessStatus, context);
+            await wHttpClient.request("https", App.domainSet, url, App.httpSuccessStatus, context);
 
             this.IsEnabled = true;
 
@@ -615,7 +615,7 @@ namespace GalleZo._Store
                 requestTimeout = 10 * 1000,
             };
             context.addRequestHeader("__auth", App.auth);
-            await norveRio.wHttpClient.request("http", App.domainSet, url, App.httpSuccessStatus, context);
+            await norveRio.wHttpClient.request("https", App.domainSet, url, App.httpSuccessStatus, context);
 
             this.IsEnabled = true;
 
@@ -665,7 +665,7 @@ namespace GalleZo._Store
                 requestTimeout = 10 * 1000,
             };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, url, App.httpSuccessStatus, context);
+            await wHttpClient.request("https", App.domainSet, url, App.httpSuccessStatus, context);
 
             this.IsEnabled = true;
 
@@ -775,7 +775,7 @@ namespace GalleZo._Store
                 requestTimeout = 10 * 1000,
             };
             context.addRequestHeader("__auth", App.auth);
-            await norveRio.wHttpClient.request("http", App.domainSet, url, App.httpSuccessStatus, context);
+            await norveRio.wHttpClient.request("https", App.domainSet, url, App.httpSuccessStatus, context);
 
             this.IsEnabled = true;
 

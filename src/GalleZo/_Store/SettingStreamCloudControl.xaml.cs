@@ -81,7 +81,7 @@ namespace GalleZo._Store
                     requestTimeout = 10 * 1000,
                 };
                 httpClientContext.addRequestHeader("__auth", App.auth);
-                await wHttpClient.request("http", App.domainSet, "/Manager/StoreStreamCloudUpdate", App.httpSuccessStatus, httpClientContext);
+                await wHttpClient.request("https", App.domainSet, "/Manager/StoreStreamCloudUpdate", App.httpSuccessStatus, httpClientContext);
 
                 IsEnabled = true;
 
@@ -154,7 +154,7 @@ namespace GalleZo._Store
                     requestTimeout = 10 * 1000,
                 };
                 httpClientContext.addRequestHeader("__auth", App.auth);
-                await wHttpClient.request("http", App.domainSet, "/Manager/WireGuardConfigAdd", App.httpSuccessStatus, httpClientContext);
+                await wHttpClient.request("https", App.domainSet, "/Manager/WireGuardConfigAdd", App.httpSuccessStatus, httpClientContext);
 
                 IsEnabled = true;
 
@@ -208,7 +208,7 @@ namespace GalleZo._Store
                     requestTimeout = 10 * 1000,
                 };
                 httpClientContext.addRequestHeader("__auth", App.auth);
-                await wHttpClient.request("http", App.domainSet, "/Manager/WireGuardConfigUpdate", App.httpSuccessStatus, httpClientContext);
+                await wHttpClient.request("https", App.domainSet, "/Manager/WireGuardConfigUpdate", App.httpSuccessStatus, httpClientContext);
 
                 IsEnabled = true;
 
@@ -254,7 +254,7 @@ namespace GalleZo._Store
                     requestTimeout = 10 * 1000,
                 };
                 httpClientContext.addRequestHeader("__auth", App.auth);
-                await wHttpClient.request("http", App.domainSet, "/Manager/WireGuardConfigDelete", App.httpSuccessStatus, httpClientContext);
+                await wHttpClient.request("https", App.domainSet, "/Manager/WireGuardConfigDelete", App.httpSuccessStatus, httpClientContext);
 
                 IsEnabled = true;
 

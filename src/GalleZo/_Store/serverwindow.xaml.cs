@@ -315,12 +315,12 @@ namespace GalleZo
                 {
                     case Type.Add:
                     {
-                        await wHttpClient.request("http", App.domainSet, "/Manager/ServerAdd", App.httpSuccessStatus, context);
+                        await wHttpClient.request("https", App.domainSet, "/Manager/ServerAdd", App.httpSuccessStatus, context);
                     }
                     break;
                     case Type.Edit:
                     {
-                        await wHttpClient.request("http", App.domainSet, "/Manager/ServerUpdate", App.httpSuccessStatus, context);
+                        await wHttpClient.request("https", App.domainSet, "/Manager/ServerUpdate", App.httpSuccessStatus, context);
                     }
                     break;
                 }

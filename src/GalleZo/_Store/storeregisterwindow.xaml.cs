@@ -147,7 +147,7 @@ namespace GalleZo._Store
 
             context.addRequestHeader("__auth", App.auth);
 
-            await norveRio.wHttpClient.request("http", App.domainSet, "/Manager/StoreRegister", App.httpSuccessStatus, context);
+            await norveRio.wHttpClient.request("https", App.domainSet, "/Manager/StoreRegister", App.httpSuccessStatus, context);
 
             // Re-enabled before checking the status so a failed request leaves the form editable
             // for another attempt.

@@ -149,7 +149,7 @@ namespace GalleZo._Store
 
             context.addRequestHeader("__auth", App.auth);
 
-            await norveRio.wHttpClient.request("http", App.domainSet, "/Manager/StoreGet", App.httpSuccessStatus, context);
+            await norveRio.wHttpClient.request("https", App.domainSet, "/Manager/StoreGet", App.httpSuccessStatus, context);
             if (context.responseStatusCode != HttpStatusCode.OK ||
                 norveRio.wJson.deserialize(out store, App.encDec.decryptDecompress(context.responseContentBytes)) == false)
             {
