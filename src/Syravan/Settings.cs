@@ -31,21 +31,21 @@ namespace Syravan {
     /// one.
     /// </summary>
     public int CompareTo(object obj) {
-      if (!(obj is DiskSetting disk))
+      if (!(obj is DiskSetting other))
         return 1;
 
-      if (this == disk)
+      if (this == other)
         return 0;
       // Two settings with the same disk instance compare equal, even with different diskKey
       // values.
-      if (this.disk == disk.disk)
+      if (this.disk == other.disk)
         return 0;
 
       if (this.disk == null)
         return -1;
-      if (disk.disk == null)
+      if (other.disk == null)
         return 1;
-      return this.disk.CompareTo(disk.disk);
+      return this.disk.CompareTo(other.disk);
     }
   }
 
