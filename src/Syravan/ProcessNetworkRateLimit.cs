@@ -29,7 +29,7 @@ namespace Syravan
         public bool has()
         {
             // True if any field is set.
-            return (name?.Length > 0 || upload > 0 || download != 0) ? true : false;
+            return name?.Length > 0 || upload > 0 || download != 0;
         }
 
         public int CompareTo(object? obj)
