@@ -51,7 +51,7 @@ public class Update
                 using var p = new Process();
                 p.StartInfo = new ProcessStartInfo
                 {
-                    Arguments = HttpUtility.UrlEncode(wJson.serialize(new strA<string[], string>(domains, "/Home/GetHashes" + "?key=" + updateKey + "&isFromUpdater=1"), false)),
+                    Arguments = HttpUtility.UrlEncode(wJson.serialize(new wPair<string[], string>(domains, "/Home/GetHashes" + "?key=" + updateKey + "&isFromUpdater=1"), false)),
                     CreateNoWindow = true,
                     FileName = Path.Combine(wCommon.baseDirectory, "SyravanUpdater.exe"),
                     UseShellExecute = false,

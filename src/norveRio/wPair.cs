@@ -2,11 +2,11 @@ namespace norveRio {
 	/// <summary>
 	/// A pair that serialises as {"a":...,"b":...}.
 	/// </summary>
-	public class strA<TA, TB> {
+	public class wPair<TA, TB> {
 		public TA a { get; set; }
 		public TB b { get; set; }
 
-		public strA(TA a, TB b) {
+		public wPair(TA a, TB b) {
 			this.a = a;
 			this.b = b;
 		}
