@@ -261,8 +261,8 @@ namespace norveRio
 			{
 				// 0 means success. The table is freed only when the call succeeded, because only
 				// then does it own memory.
-				uint storage = wNetworkInterface.GetIpNetTable2( AddressFamily.Unspecified, out IntPtr ipTable );
-				if( storage == 0 )
+				uint result = wNetworkInterface.GetIpNetTable2( AddressFamily.Unspecified, out IntPtr ipTable );
+				if( result == 0 )
 				{
 					try
 					{
