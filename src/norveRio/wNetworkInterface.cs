@@ -223,7 +223,7 @@ namespace norveRio
 
 				for( int i = 0; i < value.NumEntries; i++ )
 				{
-					value.Table[ i ] = (MIB_IPNET_ROW2) Marshal.PtrToStructure( new IntPtr( intPtr.ToInt64() + 8L + (long) ( i * size ) ), typeof( MIB_IPNET_ROW2 ) );
+					value.Table[ i ] = (MIB_IPNET_ROW2) Marshal.PtrToStructure( new IntPtr( intPtr.ToInt64() + 8L + i * size ), typeof( MIB_IPNET_ROW2 ) );
 				}
 
 				return value;
@@ -456,8 +456,7 @@ namespace norveRio
 			// The length field is the last 4 bytes of the header, i.e. offset + sign.Length + 2.
 			int offsetSize = offset + sign.Length + headerSize - 4;
 
-			uint size = 0;
-			size = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian( bytes.AsSpan( offsetSize, 4 ) );
+			uint size = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian( bytes.AsSpan( offsetSize, 4 ) );
 
 			if( size > maxPacketSize || size < (uint) ( sign.Length + headerSize ) )
 			{
