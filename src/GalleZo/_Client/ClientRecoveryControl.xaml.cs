@@ -292,7 +292,7 @@ namespace GalleZo._Client
         {
             wMessageBox.show(this, L.i["MessageBoxMessage_SecureBoot"], (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
-        void ssdVhdTransferTypeBlock_MouseUp(object sender, MouseButtonEventArgs e)
+        void ssdVhdTransferTypeTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
         {
             wMessageBox.show(this, L.i["MessageBoxMessage_SsdVhdTransfer"], (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -663,7 +663,7 @@ namespace GalleZo._Client
             }
         }
 
-        private void UseMonitorOutputOrderTextBlock_MouseUp(object sender, MouseButtonEventArgs e) => norveRio.wMessageBox.show
+        private void useMonitorOutputOrderTextBlock_MouseUp(object sender, MouseButtonEventArgs e) => norveRio.wMessageBox.show
         (
             this,
             L.i["MessageBoxMessage_UseMonitorOutputOrder"],

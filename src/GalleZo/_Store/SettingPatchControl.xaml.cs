@@ -31,7 +31,7 @@ public partial class SettingPatchControl : UserControl
 		patchFileIoSpeedLimitTextBox.Text = (store.patch?.fileIoSpeedLimit > 0 ? store.patch.fileIoSpeedLimit.ToString() : null);
 	}
 
-	private void patchDownloadDriveComboBox_MouseUp(object sender, MouseButtonEventArgs e)
+	private void patchDownloadDriveTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
 	{
 		wMessageBox.show(this,
 			"게임 기본 다운로드 드라이브를 지정합니다.\r\n\r\n게임을 다운로드 받을 때 다운로드 경로를 지정하지 않으면 설정된 드라이브에 다운로드 받습니다.",
@@ -39,21 +39,21 @@ public partial class SettingPatchControl : UserControl
 
 	}
 
-	private void patchDownloadSpeedLimitTextBox_MouseUp(object sender, MouseButtonEventArgs e)
+	private void patchDownloadSpeedLimitTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
 	{
 		wMessageBox.show(this,
 			"게임 패치 다운로드 속도를 제한합니다. 단위는 MB/s입니다.\r\n\r\n(0은 속도 제한을 하지 않고, 2 이상 1000 미만으로 설정할 수 있습니다.)",
 			(sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
 	}
 
-	private void patchFileRwSpeedLimitTextBox_MouseUp(object sender, MouseButtonEventArgs e)
+	private void patchFileRwSpeedLimitTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
 	{
 		wMessageBox.show(this,
 			"게임 패치시 파일 R/W 속도를 제한합니다. 단위는 MB/s입니다.\r\n\r\n(0은 속도를 제한하지 않습니다.)",
 			(sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
 	}
 
-	private void patchFileIoSpeedLimitTextBox_MouseUp(object sender, MouseButtonEventArgs e)
+	private void patchFileIoSpeedLimitTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
 	{
 		wMessageBox.show(this,
 			"게임 패치시 파일 I/O 횟수를 제한합니다. 단위는 IO/s입니다.\r\n\r\n(0은 횟수를 제한하지 않습니다.)",

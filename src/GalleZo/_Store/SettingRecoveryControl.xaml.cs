@@ -51,7 +51,7 @@ namespace GalleZo._Store
             wMessageBox.show(this, "DHCP 기능을 켜거나 끕니다.\r\n\r\nDHCP는 클라이언트 자리에 아이피 주소를 할당해주는 프로토콜입니다.", (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        private void dhcpDiscoverResponseCountTextBox_MouseUp(object sender, MouseButtonEventArgs e)
+        private void dhcpDiscoverResponseCountTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
         {
             wMessageBox.show(this, "PXE로부터 DHCP 요청받았을 때 응답 패킷을 보낼 횟수입니다.\r\n\r\n횟수가 일정 수를 넘어가면 아래와 같은 PXE DHCP 메시지가 빠르게 넘어가게 됩니다. (0은 기본값으로 설정됩니다.)\r\n\r\nPXE가 멈추는 버그가 있는 일부 메인보드에서 응답 횟수를 1로 설정합니다.\r\n\r\n\r\n\r\nIntel UNDI, PXE-2.1 (build 083)\r\nCopyright (C) 1997-2000  Intel Corporation\r\n\r\nThis product is covered by one or more of the following parents:\r\nUS6,570,884, US6,115,776 and US6,327,625\r\n\r\nRealtek PCIe GBE Family Controller Series v2.66 (05/26/17)\r\n\r\nCLIENT MAC ADDR: XX XX XX XX XX XX  GUID: XXXXXXXX-XXXX-XXXX-XXXX-XXXXXXXXXXXX\r\nDHCP.../", (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -81,7 +81,7 @@ namespace GalleZo._Store
             wMessageBox.show(this, "서버가 자동으로 클라이언트의 SSD에 VHD 파일을 전송할 때 동시에 부팅시킬 클라이언트의 수입니다. 0은 무제한입니다.", (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        private void mtuTextBox_MouseUp(object sender, MouseButtonEventArgs e)
+        private void mtuTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
         {
             wMessageBox.show(this, "서버와 클라이언트가 통신할 때 패킷의 최대 크기를 설정합니다.\r\n\r\n(0은 기본값을 사용하도록 하고, 576 이상 1500 이하로 설정할 수 있습니다.)", (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -91,7 +91,7 @@ namespace GalleZo._Store
             wMessageBox.show(this, "클라이언트의 네트워크 속도가 설정한 기준보다 낮을 때 클라이언트를 자동으로 재부팅시킵니다.", (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
-        private void serverAutoRestartTimeTextBox_MouseUp(object sender, MouseButtonEventArgs e)
+        private void serverAutoRestartTimeTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
         {
             wMessageBox.show(this, "서버를 특정 시각에 재실행시킵니다. 칸을 비워둘 경우 재실행시키지 않습니다.", (sender as TextBlock)?.Text, MessageBoxButton.OK, MessageBoxImage.Information);
         }
