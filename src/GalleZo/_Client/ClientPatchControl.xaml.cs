@@ -31,13 +31,13 @@ public partial class ClientPatchControl : UserControl
 
 		foreach (var i in syncDriveCheckBoxes)
 		{
-			char sc = ((string)i.Tag)[0];
-			bool r = clients[0].patch.syncDriveSet.Contains(sc);
+			char drive = ((string)i.Tag)[0];
+			bool isSynced = clients[0].patch.syncDriveSet.Contains(drive);
 			// A drive shows mixed only when several clients disagree with the first client about
 			// it.
-			bool mixed = clients.Count > 1 && clients.Any(i => !(i.patch.syncDriveSet.Contains(sc) == r));
+			bool mixed = clients.Count > 1 && clients.Any(i => !(i.patch.syncDriveSet.Contains(drive) == isSynced));
 			// Null puts the checkbox in its indeterminate state.
-			i.IsChecked = mixed ? null : r;
+			i.IsChecked = mixed ? null : isSynced;
 		}
 	}
 
@@ -48,13 +48,13 @@ public partial class ClientPatchControl : UserControl
 		syncDriveRemovedSet.Clear();
 		foreach (var i in syncDriveCheckBoxes)
 		{
-			char sc = ((string)i.Tag)[0];
+			char drive = ((string)i.Tag)[0];
 			// An indeterminate box is added to neither set, so drives left mixed keep each
 			// client's own setting.
 			if (i.IsChecked == true)
-				syncDriveAddedSet.Add(sc);
+				syncDriveAddedSet.Add(drive);
 			else if (i.IsChecked == false)
-				syncDriveRemovedSet.Add(sc);
+				syncDriveRemovedSet.Add(drive);
 		}
 
 		return true;

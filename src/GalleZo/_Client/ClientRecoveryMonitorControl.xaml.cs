@@ -266,10 +266,10 @@ namespace GalleZo._Client
                 // Example: "1920x1080" splits into 1920 and 1080; "(다중 값)" has no 'x', so width
                 // and height stay default.
                 string[] pair = item.Split('x');
-                if (pair.Length == 2 && int.TryParse(pair[0], out var ww) && int.TryParse(pair[1], out var hh))
+                if (pair.Length == 2 && int.TryParse(pair[0], out var parsedWidth) && int.TryParse(pair[1], out var parsedHeight))
                 {
-                    width = new Option<int?>(ww);
-                    height = new Option<int?>(hh);
+                    width = new Option<int?>(parsedWidth);
+                    height = new Option<int?>(parsedHeight);
                 }
             }
 
@@ -283,9 +283,9 @@ namespace GalleZo._Client
             {
                 frequency = new Option<int?>(null);
             }
-            else if (item?.IndexOf("Hz") >= 0 && int.TryParse(item.Substring(0, item.Length - 2), out var ff))
+            else if (item?.IndexOf("Hz") >= 0 && int.TryParse(item.Substring(0, item.Length - 2), out var parsedFrequency))
             {
-                frequency = new Option<int?>(ff);
+                frequency = new Option<int?>(parsedFrequency);
             }
 
             scale = default;
@@ -294,9 +294,9 @@ namespace GalleZo._Client
             {
                 scale = new Option<int?>(null);
             }
-            else if (item?.IndexOf("%") >= 0 && int.TryParse(item.Substring(0, item.Length - 1), out var ss))
+            else if (item?.IndexOf("%") >= 0 && int.TryParse(item.Substring(0, item.Length - 1), out var parsedScale))
             {
-                scale = new Option<int?>(ss);
+                scale = new Option<int?>(parsedScale);
             }
 
             // The multi-value item sits at index 2, so it leaves isPrimary at default (hasValue
@@ -319,17 +319,17 @@ namespace GalleZo._Client
             {
                 positionX = new Option<int?>(null);
             }
-            else if (int.TryParse(positionXTextBox.Text?.Trim(), out var xx))
+            else if (int.TryParse(positionXTextBox.Text?.Trim(), out var parsedX))
             {
-                positionX = new Option<int?>(xx);
+                positionX = new Option<int?>(parsedX);
             }
             if (isPrimary.value == true || positionYTextBox.Text?.Trim().Length == 0)
             {
                 positionY = new Option<int?>(null);
             }
-            else if (int.TryParse(positionYTextBox.Text?.Trim(), out var yy))
+            else if (int.TryParse(positionYTextBox.Text?.Trim(), out var parsedY))
             {
-                positionY = new Option<int?>(yy);
+                positionY = new Option<int?>(parsedY);
             }
 
             rotation = default;

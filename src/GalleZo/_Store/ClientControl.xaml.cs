@@ -169,14 +169,14 @@ namespace GalleZo._Store
                 foreach (var client in clients)
                     if (!string.IsNullOrEmpty(client.groupName))
                         set.Add(client.groupName);
-                var react = new List<string>(1 + set.Count);
-                react.Add("(전체 보기)");
-                react.AddRange(set);
+                var items = new List<string>(1 + set.Count);
+                items.Add("(전체 보기)");
+                items.AddRange(set);
                 var current = this.groupNameFilterComboBox.ItemsSource as List<string>;
                 // Replaces ItemsSource only when the contents differ, so an unchanged list keeps
                 // the user's current selection.
-                if (current == null || !current.SequenceEqual(react))
-                    this.groupNameFilterComboBox.ItemsSource = react;
+                if (current == null || !current.SequenceEqual(items))
+                    this.groupNameFilterComboBox.ItemsSource = items;
                 // A new ItemsSource clears the selection; falling back to index 0 selects
                 // show-all.
                 if (this.groupNameFilterComboBox.SelectedIndex == -1)
@@ -190,12 +190,12 @@ namespace GalleZo._Store
                     if (!string.IsNullOrEmpty(s))
                         set.Add(s);
                 }
-                var react = new List<string>(1 + set.Count);
-                react.Add("(전체 보기)");
-                react.AddRange(set);
+                var items = new List<string>(1 + set.Count);
+                items.Add("(전체 보기)");
+                items.AddRange(set);
                 var current = this.firstDiskFileNameFilterComboBox.ItemsSource as List<string>;
-                if (current == null || !current.SequenceEqual(react))
-                    this.firstDiskFileNameFilterComboBox.ItemsSource = react;
+                if (current == null || !current.SequenceEqual(items))
+                    this.firstDiskFileNameFilterComboBox.ItemsSource = items;
                 if (this.firstDiskFileNameFilterComboBox.SelectedIndex == -1)
                     this.firstDiskFileNameFilterComboBox.SelectedIndex = 0;
             }
@@ -206,12 +206,12 @@ namespace GalleZo._Store
                 foreach (var server in servers)
                     if (server.name != null)
                         set.Add(server.name);
-                var react = new List<string>(1 + set.Count);
-                react.Add("(전체 보기)");
-                react.AddRange(set);
+                var items = new List<string>(1 + set.Count);
+                items.Add("(전체 보기)");
+                items.AddRange(set);
                 var current = this.currentServerNameFilterComboBox.ItemsSource as List<string>;
-                if (current == null || !current.SequenceEqual(react))
-                    this.currentServerNameFilterComboBox.ItemsSource = react;
+                if (current == null || !current.SequenceEqual(items))
+                    this.currentServerNameFilterComboBox.ItemsSource = items;
                 if (this.currentServerNameFilterComboBox.SelectedIndex == -1)
                     this.currentServerNameFilterComboBox.SelectedIndex = 0;
             }
@@ -223,12 +223,12 @@ namespace GalleZo._Store
                     if (!string.IsNullOrEmpty(s))
                         set.Add(s);
                 }
-                var react = new List<string>(1 + set.Count);
-                react.Add("(전체 보기)");
-                react.AddRange(set);
+                var items = new List<string>(1 + set.Count);
+                items.Add("(전체 보기)");
+                items.AddRange(set);
                 var current = this.baseboardFilterComboBox.ItemsSource as List<string>;
-                if (current == null || !current.SequenceEqual(react))
-                    this.baseboardFilterComboBox.ItemsSource = react;
+                if (current == null || !current.SequenceEqual(items))
+                    this.baseboardFilterComboBox.ItemsSource = items;
                 if (this.baseboardFilterComboBox.SelectedIndex == -1)
                     this.baseboardFilterComboBox.SelectedIndex = 0;
             }
@@ -255,13 +255,13 @@ namespace GalleZo._Store
                         }
                     }
                 }
-                var react = new List<string>(1 + dict.Count);
-                react.Add("(전체 보기)");
+                var items = new List<string>(1 + dict.Count);
+                items.Add("(전체 보기)");
                 // Each entry reads "key (name)", e.g. "VEN_10DE (card name)".
-                react.AddRange(dict.Select(kv => $"{kv.Key} ({kv.Value})"));
+                items.AddRange(dict.Select(kv => $"{kv.Key} ({kv.Value})"));
                 var current = this.gpuFilterComboBox.ItemsSource as List<string>;
-                if (current == null || !current.SequenceEqual(react))
-                    this.gpuFilterComboBox.ItemsSource = react;
+                if (current == null || !current.SequenceEqual(items))
+                    this.gpuFilterComboBox.ItemsSource = items;
                 if (this.gpuFilterComboBox.SelectedIndex == -1)
                     this.gpuFilterComboBox.SelectedIndex = 0;
             }
@@ -280,12 +280,12 @@ namespace GalleZo._Store
                             dict.TryAdd($"{nic.hardwareId}", nic.name);
                     }
                 }
-                var react = new List<string>(1 + dict.Count);
-                react.Add("(전체 보기)");
-                react.AddRange(dict.Select(kv => $"{kv.Key} ({kv.Value})"));
+                var items = new List<string>(1 + dict.Count);
+                items.Add("(전체 보기)");
+                items.AddRange(dict.Select(kv => $"{kv.Key} ({kv.Value})"));
                 var current = this.nicFilterComboBox.ItemsSource as List<string>;
-                if (current == null || !current.SequenceEqual(react))
-                    this.nicFilterComboBox.ItemsSource = react;
+                if (current == null || !current.SequenceEqual(items))
+                    this.nicFilterComboBox.ItemsSource = items;
                 if (this.nicFilterComboBox.SelectedIndex == -1)
                     this.nicFilterComboBox.SelectedIndex = 0;
             }

@@ -24,12 +24,12 @@ namespace GalleZo._Store {
 		/// </summary>
 		private void Window_Loaded(object sender, RoutedEventArgs e) {
 			try {
-				var num = 1;
+				var childNumber = 1;
 				while (true) {
-					var suffix = "-C" + (num == 1 ? "" : num.ToString());
+					var suffix = "-C" + (childNumber == 1 ? "" : childNumber.ToString());
 					diskFileName = Path.GetFileNameWithoutExtension(parentDisk.filePath) + suffix;
 					if (store.recovery?.disks?.Find(j => j.type == DiskType.File && Path.GetFileNameWithoutExtension(j.filePath ?? "").Equals(diskFileName)) == null) break;
-					else num++;
+					else childNumber++;
 				}
 			} catch {
 				diskFileName = null;

@@ -71,15 +71,15 @@ namespace GalleZo._Store {
 
             int i = 0;
             var menu = (sender as ContextMenu)!;
-            var menu_0 = (MenuItem)menu.Items[i++];
-            var menu_1 = (MenuItem)menu.Items[i++];
+            var downloadMenuItem = (MenuItem)menu.Items[i++];
+            var deleteMenuItem = (MenuItem)menu.Items[i++];
 
             var list = App.getSelectedItems<LogFileInfo>(logListBox);
 
             // Download needs exactly one .dmp file and a nonzero address, since the address forms
             // the URL host; Delete accepts any nonempty selection.
-            menu_0.IsEnabled = list.Count == 1 && (list[0].name?.EndsWith(".dmp") ?? false) && address != 0;
-            menu_1.IsEnabled = list.Count > 0;
+            downloadMenuItem.IsEnabled = list.Count == 1 && (list[0].name?.EndsWith(".dmp") ?? false) && address != 0;
+            deleteMenuItem.IsEnabled = list.Count > 0;
 
         }
 

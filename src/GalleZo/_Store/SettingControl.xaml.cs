@@ -14,12 +14,12 @@ namespace GalleZo._Store
         {
             InitializeComponent();
 
-            foreach (Syravan.Manager tv in from i in Syravan.Manager.getMap().Values
+            foreach (Syravan.Manager manager in from i in Syravan.Manager.getMap().Values
                                         where !i.isDeleted
                                         orderby i.name
                                         select i)
             {
-                managerComboBox.Items.Add(new ComboBoxItem() { Content = tv.nameIdStr, Tag = tv });
+                managerComboBox.Items.Add(new ComboBoxItem() { Content = manager.nameIdStr, Tag = manager });
             }
         }
 
@@ -236,29 +236,29 @@ namespace GalleZo._Store
 
         private async void memoButton_Click(object sender, RoutedEventArgs e)
         {
-            var f_store = DataContext as Syravan.Store;
+            var store = DataContext as Syravan.Store;
 
-            if (f_store == null)
+            if (store == null)
             {
                 return;
             }
 
-            var f_memo = memoTextBox.Text.Trim();
+            var memo = memoTextBox.Text.Trim();
 
-            if (f_memo.Length > memoTextBox.MaxLength)
+            if (memo.Length > memoTextBox.MaxLength)
             {
-                f_memo = f_memo.Substring(0, memoTextBox.MaxLength);
+                memo = memo.Substring(0, memoTextBox.MaxLength);
             }
 
-            if (f_memo.Length == 0)
+            if (memo.Length == 0)
             {
-                f_memo = null;
+                memo = null;
             }
 
             var content = norveRio.wJson.serialize(new
             {
-                storeId = f_store._id,
-                memo = f_memo
+                storeId = store._id,
+                memo = memo
             });
 
             IsEnabled = false;

@@ -179,7 +179,7 @@ namespace GalleZo._Store
             SortedSet<string> storeRecoveryMacsDuplicate = new SortedSet<string>();
             SortedSet<int> storeClientNumbersDuplicate = new SortedSet<int>();
             bool isClientNumberZero = false;
-            SortedSet<int> cientNumberInvalidNetwork = new SortedSet<int>();
+            SortedSet<int> clientNumbersInvalidNetwork = new SortedSet<int>();
 
             foreach (Client client in store.clients)
             {
@@ -211,7 +211,7 @@ namespace GalleZo._Store
                             (client.recovery.gatewayIp != 0 &&
                             (client.recovery.addressIp & client.recovery.netmaskIp) != (client.recovery.gatewayIp & client.recovery.netmaskIp)))
                         {
-                            cientNumberInvalidNetwork.Add(client.number);
+                            clientNumbersInvalidNetwork.Add(client.number);
                         }
                     }
                 }
@@ -233,9 +233,9 @@ namespace GalleZo._Store
             if (isClientNumberZero == true)
                 norveRio.wMessageBox.show(this, "번호 설정이 0번인 클라이언트가 있습니다. 번호를 반드시 지정해 주시기 바랍니다.", "클라이언트 번호 설정 오류", MessageBoxButton.OK, MessageBoxImage.Error);
 
-            if (cientNumberInvalidNetwork.Count > 0)
+            if (clientNumbersInvalidNetwork.Count > 0)
                 norveRio.wMessageBox.show(this, "잘못된 클라이언트 네트워크 설정이 있습니다. 네트워크 설정을 확인하시기 바랍니다.\r\n\r\n" +
-                    "클라이언트 번호 : " + norveRio.wCommon.arrayConcatenate(cientNumberInvalidNetwork, ", "), "클라이언트 네트워크 설정 오류", MessageBoxButton.OK, MessageBoxImage.Error);
+                    "클라이언트 번호 : " + norveRio.wCommon.arrayConcatenate(clientNumbersInvalidNetwork, ", "), "클라이언트 네트워크 설정 오류", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
 
