@@ -495,7 +495,7 @@ namespace GalleZo._Client
             // Index 0 is the fixed "Default" entry and is stored as an empty string. The marker
             // item has no NicDriver tag, so it yields null.
             nicDriver = nicDriverComboBox.SelectedIndex == 0 ? "" : ((nicDriverComboBox.SelectedItem as ComboBoxItem)?.Tag as NicDriver)?.directoryName;
-            ssdVhdTransferType = ssdVhdTransferTypeComboBox.SelectedIndex is >= 0 and < (int)SsdVhdTransferType.Max ? (SsdVhdTransferType)(byte)ssdVhdTransferTypeComboBox.SelectedIndex : null;
+            ssdVhdTransferType = ssdVhdTransferTypeComboBox.SelectedIndex is >= 0 and < (int)SsdVhdTransferType.Max ? (SsdVhdTransferType)ssdVhdTransferTypeComboBox.SelectedIndex : null;
             // Index 3 is the "multiple values" item and yields null. Index 0 means disabled, and 1
             // or 2 mean enabled.
             personalIsEnabled = personalEnabledComboBox.SelectedIndex > 2 ? null : personalEnabledComboBox.SelectedIndex != 0;

@@ -42,23 +42,23 @@ namespace GalleZo._Store {
             // IsChecked is bool?, and comparing it with false yields a plain bool, so an
             // indeterminate (null) box counts as not false and stores true, the same as a checked
             // box.
-            App.setting.client_column_isOnline = (bool)(client_column_isOnline.IsChecked == false);
-            App.setting.client_column_number = (bool)(client_column_number.IsChecked == false);
-            App.setting.client_column_groupName = (bool)(client_column_groupName.IsChecked == false);
-            App.setting.client_column_nameOrNumber = (bool)(client_column_nameOrNumber.IsChecked == false);
-            App.setting.client_column_ip_mac = (bool)(client_column_ip_mac.IsChecked == false);
-            App.setting.client_column_pxe_ssd = (bool)(client_column_pxe_ssd.IsChecked == false);
+            App.setting.client_column_isOnline = client_column_isOnline.IsChecked == false;
+            App.setting.client_column_number = client_column_number.IsChecked == false;
+            App.setting.client_column_groupName = client_column_groupName.IsChecked == false;
+            App.setting.client_column_nameOrNumber = client_column_nameOrNumber.IsChecked == false;
+            App.setting.client_column_ip_mac = client_column_ip_mac.IsChecked == false;
+            App.setting.client_column_pxe_ssd = client_column_pxe_ssd.IsChecked == false;
 
-            App.setting.client_column_diskBytes = (bool)(client_column_diskBytes.IsChecked == false);
-            App.setting.client_column_drives = (bool)(client_column_drives.IsChecked == false);
-            App.setting.client_column_firstFileDiskName_writebackSize = (bool)(client_column_firstFileDiskName_writebackSize.IsChecked == false);
+            App.setting.client_column_diskBytes = client_column_diskBytes.IsChecked == false;
+            App.setting.client_column_drives = client_column_drives.IsChecked == false;
+            App.setting.client_column_firstFileDiskName_writebackSize = client_column_firstFileDiskName_writebackSize.IsChecked == false;
 
-            App.setting.client_column_primaryServerNames_currentServerNames = (bool)(client_column_primaryServerNames_currentServerNames.IsChecked == false);
+            App.setting.client_column_primaryServerNames_currentServerNames = client_column_primaryServerNames_currentServerNames.IsChecked == false;
 
-            App.setting.client_column_os_version_elapsed = (bool)(client_column_os_version_elapsed.IsChecked == false);
-            App.setting.client_column_baseboard_cpu_memory = (bool)(client_column_baseboard_cpu_memory.IsChecked == false);
-            App.setting.client_column_gpu_monitor = (bool)(client_column_gpu_monitor.IsChecked == false);
-            App.setting.client_column_nic = (bool)(client_column_nic.IsChecked == false);
+            App.setting.client_column_os_version_elapsed = client_column_os_version_elapsed.IsChecked == false;
+            App.setting.client_column_baseboard_cpu_memory = client_column_baseboard_cpu_memory.IsChecked == false;
+            App.setting.client_column_gpu_monitor = client_column_gpu_monitor.IsChecked == false;
+            App.setting.client_column_nic = client_column_nic.IsChecked == false;
 
             App.setting.save();
             DialogResult = true;
