@@ -43,7 +43,6 @@ public partial class ClientPatchControl : UserControl
 
 	public bool okButton_Click(ClientWindow.Type? type)
 	{
-		var clients = (DataContext as ClientWindow)?.clients;
 		syncDriveAddedSet.Clear();
 		syncDriveRemovedSet.Clear();
 		foreach (var i in syncDriveCheckBoxes)

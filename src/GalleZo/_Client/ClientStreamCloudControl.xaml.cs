@@ -76,8 +76,6 @@ public partial class ClientStreamCloudControl : UserControl
     /// </summary>
     public bool okButton_Click(ClientWindow.Type? type)
     {
-        var clients = (DataContext as ClientWindow)?.clients;
-
         runSunshine = runSunshineComboBox.SelectedIndex switch
         {
             0 => false,

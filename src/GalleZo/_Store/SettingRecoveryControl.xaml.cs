@@ -23,7 +23,7 @@ namespace GalleZo._Store
         {
             this.InitializeComponent();
 
-            wListViewColumnResizer columnResizer = new wListViewColumnResizer(this.diskListView);
+            new wListViewColumnResizer(this.diskListView);
         }
 
         private void writebackPathTextBlock_MouseUp(object sender, MouseButtonEventArgs e)
