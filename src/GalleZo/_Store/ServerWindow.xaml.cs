@@ -237,9 +237,6 @@ namespace GalleZo
                 }).Where((i) =>
                 {
                     return i != null;
-                }).Select<IPAddress, IPAddress>((i) =>
-                {
-                    return i;
                 }).ToList();
                 // The box is rewritten with only the addresses that parsed, so the user sees what
                 // will actually be sent.

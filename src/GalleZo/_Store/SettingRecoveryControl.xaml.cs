@@ -171,7 +171,7 @@ namespace GalleZo._Store
 
             // Index 0 means "off", so the stored flag is the negation: isDhcpDisabled is true when
             // the box shows off. The PXE input flag follows the same rule.
-            bool isDhcpDisabled = this.dhcpComboBox.SelectedIndex == 0 ? true : false;
+            bool isDhcpDisabled = this.dhcpComboBox.SelectedIndex == 0;
 
             int dhcpDiscoverResponseCount;
             if (int.TryParse(this.dhcpDiscoverResponseCountTextBox.Text.Trim(), out dhcpDiscoverResponseCount) == false)
@@ -189,11 +189,11 @@ namespace GalleZo._Store
             }
             this.dhcpDiscoverResponseCountTextBox.Text = dhcpDiscoverResponseCount.ToString();
 
-            bool isPxeInputDisabled = this.pxeInputComboBox.SelectedIndex == 0 ? true : false;
+            bool isPxeInputDisabled = this.pxeInputComboBox.SelectedIndex == 0;
             // Index 0 of this box is labelled as not using multithreading. It maps to
             // useDiskSingleThread = true, so the flag is the inverse of what the label shows.
-            bool useDiskSingleThread = this.useDiskSingleThreadComboBox.SelectedIndex == 0 ? true : false;
-            bool useVideoReg = this.videoRegComboBox.SelectedIndex == 0 ? false : true;
+            bool useDiskSingleThread = this.useDiskSingleThreadComboBox.SelectedIndex == 0;
+            bool useVideoReg = this.videoRegComboBox.SelectedIndex != 0;
             // The combo index is sent as the value as it is. Reordering the items in the XAML
             // would change what the server receives.
             int permanentWritebackPath = this.permanentWritebackPathComboBox.SelectedIndex;
@@ -267,7 +267,7 @@ namespace GalleZo._Store
             // null rather than 0, because 0 would be a valid restart time of 00:00.
             int? autoRestartTime = autoRestartTimeText.Length > 0 ? autoRestartTimeHour * 60 + autoRestartTimeMinute : null;
 
-            bool customBootLogo = this.customBootLogoComboBox.SelectedIndex == 0 ? false : true;
+            bool customBootLogo = this.customBootLogoComboBox.SelectedIndex != 0;
 
             string content = wJson.serialize(new
             {
