@@ -1,3 +1,0 @@
-using System.Net.NetworkInformation;
-
-namespace GalleZo;

@@ -1,4 +1,0 @@
-using System.Management;
-using System.Security.Cryptography;
-
-namespace GalleZo;

@@ -1,3 +1,0 @@
-using System.Windows;
-
-namespace GalleZo;

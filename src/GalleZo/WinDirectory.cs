@@ -1,4 +1,0 @@
-using Syravan;
-using System.Web;
-
-namespace GalleZo;

@@ -1,4 +1,0 @@
-using NetFwTypeLib;
-using System.Net.Sockets;
-
-namespace GalleZo;
