@@ -7,7 +7,7 @@ using System.Windows.Controls;
 
 namespace GalleZo._Patch {
     /// <summary>
-    /// confirmWindow.xaml の相互作用ロジック
+    /// ConfirmWindow.xaml の相互作用ロジック
     /// </summary>
     public partial class ConfirmWindow : Window {
         /// <summary>
