@@ -32,13 +32,13 @@ namespace GalleZo._Patch {
 
             if (appData == null) {
                 dstCheckBox.IsEnabled = false;
-                rootPathLiewView.IsEnabled = false;
+                rootPathListView.IsEnabled = false;
             } else {
                 dstCheckBox.IsChecked = false;
-                rootPathLiewView.IsEnabled = false;
+                rootPathListView.IsEnabled = false;
                 // Each row is a copy built with with-expressions, so edits to rows never touch
                 // appData's own config.
-                rootPathLiewView.ItemsSource = appData.destinationToConfigMap.Select(kv => {
+                rootPathListView.ItemsSource = appData.destinationToConfigMap.Select(kv => {
                     string path;
                     // A path already chosen for this destination overrides the config's default
                     // source path.
@@ -55,23 +55,23 @@ namespace GalleZo._Patch {
 
         private void dstCheckBox_Checked(object sender, RoutedEventArgs e) {
             // IsChecked is bool?, so an indeterminate state also counts as enabled.
-            rootPathLiewView.IsEnabled = dstCheckBox.IsChecked != false;
+            rootPathListView.IsEnabled = dstCheckBox.IsChecked != false;
         }
 
-        private void rootPathLiewViewContextMenu_Opened(object sender, RoutedEventArgs e) {
+        private void rootPathListViewContextMenu_Opened(object sender, RoutedEventArgs e) {
             int i = 0;
-            MenuItem rootPathLiewViewContextMenuModify = ((ContextMenu)sender).Items[i++] as MenuItem;
-            List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = App.getSelectedItems<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>(rootPathLiewView);
+            MenuItem rootPathListViewContextMenuModify = ((ContextMenu)sender).Items[i++] as MenuItem;
+            List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = App.getSelectedItems<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>(rootPathListView);
 
             // Modify applies to exactly one destination, so it is disabled for zero or several
             // selected rows.
-            rootPathLiewViewContextMenuModify.IsEnabled = (items.Count == 1);
+            rootPathListViewContextMenuModify.IsEnabled = (items.Count == 1);
         }
 
-        private void rootPathLiewViewContextMenuModify_Click(object sender, RoutedEventArgs e) {
-            Tuple<Syravan.DestinationKey, Syravan.DestinationConfig> item = rootPathLiewView.SelectedItem as Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>;
+        private void rootPathListViewContextMenuModify_Click(object sender, RoutedEventArgs e) {
+            Tuple<Syravan.DestinationKey, Syravan.DestinationConfig> item = rootPathListView.SelectedItem as Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>;
             // Only one destination at a time, and only one whose config lets its source be set.
-            if (item == null || rootPathLiewView.SelectedItems.Count != 1 || !item.Item2.canSetSourcePath) return;
+            if (item == null || rootPathListView.SelectedItems.Count != 1 || !item.Item2.canSetSourcePath) return;
             _Store.ServerSelectWindow serverSelectWindow = new _Store.ServerSelectWindow {
                 Owner = this,
                 servers = servers
@@ -87,22 +87,22 @@ namespace GalleZo._Patch {
             };
             if (remoteFileSelectWindow.ShowDialog() != true) return;
             // Rows are tuples, so the row is replaced in the list that OK copies out.
-            List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = (List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>)rootPathLiewView.ItemsSource;
+            List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = (List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>)rootPathListView.ItemsSource;
             items[items.IndexOf(item)] = Tuple.Create(item.Item1, item.Item2 with {
                 source = item.Item2.source with {
                     path = remoteFileSelectWindow.fileNames[0],
                 },
             });
-            rootPathLiewView.Items.Refresh();
+            rootPathListView.Items.Refresh();
         }
 
         private void okButton_Click(object sender, RoutedEventArgs e) {
             // The source list is enabled only while appData is set and the checkbox is checked, so
             // only then are the rows copied out.
-            if (rootPathLiewView.IsEnabled) {
+            if (rootPathListView.IsEnabled) {
                 // This cast holds because Window_Loaded assigns a List of these tuples as
                 // ItemsSource.
-                List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = (List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>)rootPathLiewView.ItemsSource;
+                List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>> items = (List<Tuple<Syravan.DestinationKey, Syravan.DestinationConfig>>)rootPathListView.ItemsSource;
 
                 destinationToSources = items.Select(i => {
                     return Tuple.Create(i.Item1, i.Item2.source);
