@@ -24,7 +24,7 @@ namespace GalleZo;
  * its IEEE bits; DateTime a long of UTC ticks; string and bytes a vsize then the UTF-8 bytes;
  * list<T> a vsize count then the items.
  *
- * Every body starts with a WmscId, string id0 (store _id) and string id1 (server or client _id):
+ * Every body starts with a WmscId, string storeId (store _id) and string machineId (server or client _id):
  * the target of a request, the sender of a reply. ("", "") is the hub; (storeId, "") is the
  * store's recovery servers, which the hub reaches.
  *
@@ -232,7 +232,7 @@ public static class Wmsc
                     applyStatus(body, wCommon.getTimerMsLong());
                     break;
                 case WmscPacketId.StoreIsChanged:
-                    toWindow<StoreWindow>($"StoreWindow {sender.id0}", w => w.refresh());
+                    toWindow<StoreWindow>($"StoreWindow {sender.storeId}", w => w.refresh());
                     break;
                 case WmscPacketId.DriveListResponse:
                     if (readDriveList(body) is var (driveWindowName, drives))
@@ -289,7 +289,7 @@ public static class Wmsc
                     {
                         case (WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.CollectClientsResponse):
                             if (readCollectClients(body) is { } clients)
-                                toWindow<CollectClientsWindow>($"CollectClientsWindow {sender.id0}", w => w.addClients(clients));
+                                toWindow<CollectClientsWindow>($"CollectClientsWindow {sender.storeId}", w => w.addClients(clients));
                             break;
                         case (WmscModule.PatchServer, (byte)WmscPatchServerPacketId.AppDatasResponse):
                             if (readAppDatas(body) is { } appDatas)
@@ -301,7 +301,7 @@ public static class Wmsc
                                 post(() =>
                                 {
                                     foreach (var window in windows)
-                                        window.setAppDatas(sender.id1, appDatas);
+                                        window.setAppDatas(sender.machineId, appDatas);
                                 });
                             }
                             break;
@@ -323,7 +323,7 @@ public static class Wmsc
                             break;
                         case (WmscModule.RecoveryServer, (byte)WmscRecoveryServerPacketId.NicDriversResponse):
                             if (readNicDrivers(body) is { } nicDrivers)
-                                toWindow<ClientWindow>($"ClientWindow {sender.id0}", w => w.recoveryControl.setNicDrivers(nicDrivers));
+                                toWindow<ClientWindow>($"ClientWindow {sender.storeId}", w => w.recoveryControl.setNicDrivers(nicDrivers));
                             break;
                     }
                     break;
@@ -367,9 +367,9 @@ public static class Wmsc
     {
         if (!wPacket2.createFromBytes(out var packet, sign, bytes, 0, bytes.Length, maxPacketSize) || packet == null || packet.version != version)
             return null;
-        if (!packet.readString(out string id0) || !packet.readString(out string id1))
+        if (!packet.readString(out string storeId) || !packet.readString(out string machineId))
             return null;
-        return ((WmscPacketId)packet.id, new WmscId(id0, id1), packet);
+        return ((WmscPacketId)packet.id, new WmscId(storeId, machineId), packet);
     }
 
     /// <summary>
@@ -388,8 +388,8 @@ public static class Wmsc
         try
         {
             var packet = new wPacket2(sign, version, (byte)id);
-            packet.writeString(target.id0 ?? "");
-            packet.writeString(target.id1 ?? "");
+            packet.writeString(target.storeId ?? "");
+            packet.writeString(target.machineId ?? "");
             write(packet);
             outbox.Writer.TryWrite(packet.getSpan().ToArray());
         }

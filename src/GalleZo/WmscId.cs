@@ -12,32 +12,32 @@ namespace GalleZo
     /// </summary>
     public class WmscId
     {
-        public string id0, id1;
+        public string storeId, machineId;
 
-        public WmscId(string id0, string id1)
+        public WmscId(string storeId, string machineId)
         {
-            this.id0 = id0;
-            this.id1 = id1;
+            this.storeId = storeId;
+            this.machineId = machineId;
         }
 
         public WmscId(Client client)
         {
-            id0 = client.store._id;
-            id1 = client._id;
+            storeId = client.store._id;
+            machineId = client._id;
         }
 
         public WmscId(Server server)
         {
-            id0 = server.store._id;
-            id1 = server._id;
+            storeId = server.store._id;
+            machineId = server._id;
         }
 
         /// <summary>
-        /// Formats as "storeId_itemId", e.g. store "s1" and client "c7" give "s1_c7".
+        /// Formats as "storeId_machineId", e.g. store "s1" and client "c7" give "s1_c7".
         /// </summary>
         public override string ToString()
         {
-            return $"{id0}_{id1}";
+            return $"{storeId}_{machineId}";
         }
     }
 }

@@ -42,7 +42,7 @@ public class Client : INotifyPropertyChanged, IComparable<Client>
     /// Kept until the store id or the client id changes.
     /// </summary>
     [JsonIgnore]
-    public WmscId wmscId => _wmscId is { } i && i.id0 == store?._id && i.id1 == _id ? i : (_wmscId = new WmscId(this));
+    public WmscId wmscId => _wmscId is { } i && i.storeId == store?._id && i.machineId == _id ? i : (_wmscId = new WmscId(this));
 
     /// <summary>
     /// null until the agent has reported, or while the client has no store.

@@ -48,7 +48,7 @@ public class Server : INotifyPropertyChanged
     /// Kept until the store id or the server id changes.
     /// </summary>
     [JsonIgnore]
-    public WmscId wmscId => _wmscId is { } i && i.id0 == store?._id && i.id1 == _id ? i : (_wmscId = new WmscId(this));
+    public WmscId wmscId => _wmscId is { } i && i.storeId == store?._id && i.machineId == _id ? i : (_wmscId = new WmscId(this));
 
     [JsonIgnore]
     public ServerLive live => ServerLive.get(wmscId);

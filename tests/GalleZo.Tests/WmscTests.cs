@@ -11,31 +11,31 @@ namespace GalleZo.Tests;
 /// </summary>
 public class WmscTests
 {
-    static wMemoryStream sent(WmscPacketId expectedId, string id0, string id1)
+    static wMemoryStream sent(WmscPacketId expectedId, string storeId, string machineId)
     {
         Assert.True(Wmsc.outbox.Reader.TryRead(out var frame));
         var opened = Wmsc.open(frame!);
         Assert.NotNull(opened);
         var (id, wmscId, body) = opened.Value;
-        Assert.Equal((expectedId, id0, id1), (id, wmscId.id0, wmscId.id1));
+        Assert.Equal((expectedId, storeId, machineId), (id, wmscId.storeId, wmscId.machineId));
         return body;
     }
 
-    static wMemoryStream sentModule(WmscModule module, byte innerId, string id0, string id1)
+    static wMemoryStream sentModule(WmscModule module, byte innerId, string storeId, string machineId)
     {
-        var body = sent(WmscPacketId.Module, id0, id1);
+        var body = sent(WmscPacketId.Module, storeId, machineId);
         Assert.Equal((module, innerId), Wmsc.openModule(body));
         return body;
     }
 
     /// <summary>
-    /// A reply frame from (id0, id1) with the body written by the test, opened by the program.
+    /// A reply frame from (storeId, machineId) with the body written by the test, opened by the program.
     /// </summary>
-    static wMemoryStream reply(WmscPacketId id, Action<wMemoryStream> write, string id0 = "S1", string id1 = "M1")
+    static wMemoryStream reply(WmscPacketId id, Action<wMemoryStream> write, string storeId = "S1", string machineId = "M1")
     {
         var packet = new wPacket2(Wmsc.sign, Wmsc.version, (byte)id);
-        packet.writeString(id0);
-        packet.writeString(id1);
+        packet.writeString(storeId);
+        packet.writeString(machineId);
         write(packet);
         var opened = Wmsc.open(packet.getSpan().ToArray());
         Assert.NotNull(opened);
@@ -463,7 +463,7 @@ public class WmscTests
 
         var result = await socket.ReceiveAsync(buffer, timeout.Token);
         var (id, sender, _) = Wmsc.open(buffer[..result.Count])!.Value;
-        Assert.Equal((WmscPacketId.StoreIsChanged, storeId, ""), (id, sender.id0, sender.id1));
+        Assert.Equal((WmscPacketId.StoreIsChanged, storeId, ""), (id, sender.storeId, sender.machineId));
     }
 
     [Fact]

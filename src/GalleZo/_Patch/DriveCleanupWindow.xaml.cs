@@ -70,7 +70,7 @@ public partial class DriveCleanupWindow : Window
     {
         // Drive lists can arrive for any server; only the one matching both id parts of this
         // window's server is used.
-        if (wmscId.id0 != this.server.wmscId.id0 || wmscId.id1 != this.server.wmscId.id1)
+        if (wmscId.storeId != this.server.wmscId.storeId || wmscId.machineId != this.server.wmscId.machineId)
             return;
 
         this.Dispatcher.BeginInvoke(() =>
