@@ -35,18 +35,18 @@ namespace GalleZo._Main
                     var managerMap = new Dictionary<string, Manager>();
                     foreach (var manager in managers)
                     {
-                        var _manager = Manager.getById(manager._id.ToLowerInvariant()) ?? new Manager();
-                        _manager._id = manager._id.ToLowerInvariant();
-                        _manager._bossId = manager._bossId?.ToLowerInvariant();
-                        _manager.bossName = string.IsNullOrEmpty(manager.bossName) ? "(없음)" : manager.bossName;
-                        _manager.deletedDate = manager.deletedDate;
-                        _manager.lastLoginDate = manager.lastLoginDate;
-                        _manager.name = manager.name;
-                        _manager.pw = manager.pw;
-                        _manager.registerDate = manager.registerDate;
-                        _manager.tel = manager.tel;
-                        _manager.type = manager.type;
-                        managerMap[_manager._id] = _manager;
+                        var cachedManager = Manager.getById(manager._id.ToLowerInvariant()) ?? new Manager();
+                        cachedManager._id = manager._id.ToLowerInvariant();
+                        cachedManager._bossId = manager._bossId?.ToLowerInvariant();
+                        cachedManager.bossName = string.IsNullOrEmpty(manager.bossName) ? "(없음)" : manager.bossName;
+                        cachedManager.deletedDate = manager.deletedDate;
+                        cachedManager.lastLoginDate = manager.lastLoginDate;
+                        cachedManager.name = manager.name;
+                        cachedManager.pw = manager.pw;
+                        cachedManager.registerDate = manager.registerDate;
+                        cachedManager.tel = manager.tel;
+                        cachedManager.type = manager.type;
+                        managerMap[cachedManager._id] = cachedManager;
                     }
                     Manager.setMap(managerMap);
                     Manager.refresh();
@@ -77,14 +77,14 @@ namespace GalleZo._Main
         {
             if (listView.ItemsSource is not List<Manager> managers) return;
             var searchKeywords = searchTextBox.Text.ToLowerInvariant().Split(' ').Where(i => i.Length > 0).ToList();
-            var scrollIntoViewed = true;
+            var isFirstMatch = true;
             foreach (var manager in managers)
             {
                 manager.isHighlighted = searchKeywords.Count > 0 && searchKeywords.All(k => manager._id?.Contains(k) == true || manager.nameLower?.Contains(k) == true || manager.tel?.Contains(k) == true || manager.typeStr?.Contains(k) == true || manager.registerDateStr?.Contains(k) == true || manager.deletedDateStr?.Contains(k) == true || manager.lastLoginDateStr?.Contains(k) == true);
                 manager.changed(nameof(Manager.isHighlighted));
-                if (manager.isHighlighted && scrollIntoViewed)
+                if (manager.isHighlighted && isFirstMatch)
                 {
-                    scrollIntoViewed = false;
+                    isFirstMatch = false;
                     listView.ScrollIntoView(manager);
                 }
             }

@@ -70,16 +70,16 @@ namespace GalleZo._Patch {
             set {
                 // Protected nodes can never become selected; asking to select one acts as a
                 // deselect.
-                bool value2 = canDelete && value;
-                if (_isSelected != value2) {
-                    _isSelected = value2;
+                bool newValue = canDelete && value;
+                if (_isSelected != newValue) {
+                    _isSelected = newValue;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("isSelected"));
                 }
 
                 // The setter always cascades, even when this node's value did not change, so a
                 // protected parent clears every descendant's selection.
                 foreach (var i in children) {
-                    i.isSelected = value2;
+                    i.isSelected = newValue;
                 }
             }
         }
