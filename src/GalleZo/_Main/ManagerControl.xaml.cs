@@ -112,8 +112,7 @@ namespace GalleZo._Main
         private void listViewContextMenuRegister_Click(object sender, RoutedEventArgs e) // 다른 사람 등록
         {
             if (listView.SelectedItem is not Manager manager) return;
-            var window = new ManagerWindow() { Owner = Window.GetWindow(this), _bossId = manager._id, type = ManagerWindow.Type.RegisterAnother };
-            window.ShowDialog();
+            new ManagerWindow() { Owner = Window.GetWindow(this), _bossId = manager._id, type = ManagerWindow.Type.RegisterAnother }.ShowDialog();
             refreshButton_Click(sender, e);
         }
 

@@ -148,8 +148,7 @@ namespace GalleZo._Main {
             listViewContextMenuDeleteCompletely.Visibility=App.isAdmin ? Visibility.Visible : Visibility.Collapsed;
         }
         private void listViewContextMenuRegister_Click(object sender,RoutedEventArgs e) {
-            var window = new StoreRegisterWindow();
-            window.ShowDialog();
+            new StoreRegisterWindow().ShowDialog();
         }
         private void listViewContextMenuEdit_Click(object sender,RoutedEventArgs e) {
             if(listView.SelectedItems.Count==0) {
