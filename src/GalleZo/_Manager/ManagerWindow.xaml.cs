@@ -38,7 +38,7 @@ namespace GalleZo._Manager {
 
             var boss = Manager.getById(_bossId);
             if (boss != null) {
-                bossManagerTextBox.Text = boss.nameIdStr;
+                bossManagerTextBlock.Text = boss.nameIdStr;
             }
 
             idTextBox.Focus(); // 커서를 아이디칸에 넣기
